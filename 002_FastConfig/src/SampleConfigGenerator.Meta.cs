@@ -1,0 +1,435 @@
+using System;
+using System.Collections.Generic;
+
+namespace Fast.Config;
+
+public static partial class SampleConfigGenerator
+{
+    /// <summary>
+    /// Builds the map from grid key to its short header label in each supported language.
+    /// </summary>
+    private static Dictionary<string, ExtraPack> BuildExtraShorts()
+    {
+        // Keys are compared with StringComparer.Ordinal, so lookups are case-sensitive and
+        // culture-independent and match only the exact "Grid." spelling used here. "Grid.rt" finds
+        // nothing, even though "Grid.RT" exists. Ordinal comparison also works on raw UTF-16 code
+        // units with no Unicode normalization, so "Grid.ΔRT" and "Grid.ΔPct" match only when the
+        // caller uses the same Δ code point as these keys.
+        var map = new Dictionary<string, ExtraPack>(StringComparer.Ordinal)
+        {
+            ["Grid.Sample"] = new ExtraPack("Sample", "Sample", "Sample", "Sample", "Sample", "Sample"),
+            ["Grid.SmpKey"] = new ExtraPack("SmpKey", "SmpKey", "SmpKey", "SmpKey", "SmpKey", "SmpKey"),
+            ["Grid.Type"] = new ExtraPack("Typ", "Type", "Tipo", "Tipo", "类型", "類型"),
+            ["Grid.Dose"] = new ExtraPack("Dosis", "Dose", "Dosis", "Dose", "剂量", "劑量"),
+            ["Grid.Comment"] = new ExtraPack("Bem.", "Comm.", "Com.", "Com.", "备注", "備註"),
+            ["Grid.Acquired"] = new ExtraPack("Erf.", "Acq.", "Adq.", "Acq.", "采集", "採集"),
+            ["Grid.Dil"] = new ExtraPack("Verd", "Dil", "Dil", "Dil", "稀释", "稀釋"),
+            ["Grid.DilExp"] = new ExtraPack("Verd exp", "Dil exp", "Dil exp", "Dil exp", "稀释指数", "稀釋指數"),
+            ["Grid.Pos"] = new ExtraPack("Pos", "Pos", "Pos", "Pos", "位置", "位置"),
+            ["Grid.AcqKey"] = new ExtraPack("AcqKey", "AcqKey", "AcqKey", "AcqKey", "AcqKey", "AcqKey"),
+            ["Grid.AcqMth"] = new ExtraPack("Acq mth", "Acq mth", "Acq mth", "Acq mth", "采集方法", "採集方法"),
+            ["Grid.Instr"] = new ExtraPack("Instr", "Instr", "Instr", "Instr", "仪器", "儀器"),
+            ["Grid.Serial"] = new ExtraPack("Serie", "Série", "Serie", "Serie", "序列号", "序號"),
+            ["Grid.Method"] = new ExtraPack("Methode", "Méthode", "Método", "Metodo", "方法", "方法"),
+            ["Grid.Path"] = new ExtraPack("Pfad", "Chemin", "Ruta", "Percorso", "路径", "路徑"),
+            ["Grid.Provider"] = new ExtraPack("Anbiet.", "Fournis.", "Prov.", "Forn.", "提供方", "提供方"),
+            ["Grid.File"] = new ExtraPack("Datei", "Fichier", "Archivo", "File", "文件", "檔案"),
+            ["Grid.Folder"] = new ExtraPack("Ordner", "Dossier", "Carpeta", "Cartella", "文件夹", "資料夾"),
+            ["Grid.Error"] = new ExtraPack("Fehler", "Erreur", "Error", "Errore", "错误", "錯誤"),
+            ["Grid.Analyte"] = new ExtraPack("Analyt", "Analyte", "Analito", "Analita", "分析物", "分析物"),
+            ["Grid.ACmt"] = new ExtraPack("A bem", "A cmt", "A com", "A com", "A备注", "A備註"),
+            ["Grid.Groups"] = new ExtraPack("Gruppen", "Groupes", "Grupos", "Gruppi", "组", "群組"),
+            ["Grid.Quant"] = new ExtraPack("Quant", "Quant", "Quant", "Quant", "Quant", "Quant"),
+            ["Grid.Signal"] = new ExtraPack("Signal", "Signal", "Señal", "Segnale", "信号", "訊號"),
+            ["Grid.ISTD"] = new ExtraPack("ISTD", "ISTD", "ISTD", "ISTD", "ISTD", "ISTD"),
+            ["Grid.LimitGroup"] = new ExtraPack("Matrix", "Matrice", "Matriz", "Matrice", "基质", "基質"),
+            ["Grid.Amount"] = new ExtraPack("Menge", "Qté", "Cant.", "Qtà", "数量", "數量"),
+            ["Grid.Bkt"] = new ExtraPack("Bkt", "Bkt", "Bkt", "Bkt", "Bracket", "Bracket"),
+            ["Grid.Operator"] = new ExtraPack("Operator", "Opérat.", "Operador", "Oper.", "操作者", "操作者"),
+            ["Grid.Status"] = new ExtraPack("Status", "État", "Estado", "Stato", "状态", "狀態"),
+            ["Grid.InBatch"] = new ExtraPack("In batch", "Dans lot", "En lote", "In batch", "在批次", "在批次"),
+            ["Grid.Summary"] = new ExtraPack("Zusf.", "Résumé", "Resumen", "Riep.", "摘要", "摘要"),
+            ["Grid.PeakSel"] = new ExtraPack("Peak sel", "Pic sél", "Pico sel", "Picco sel", "峰选", "峰選"),
+            ["Grid.PeakRej"] = new ExtraPack("Peak abg", "Pic rej", "Pico rec", "Picco rifi", "峰拒", "峰拒"),
+            ["Grid.PeakSrc"] = new ExtraPack("Peak src", "Pic src", "Pico orig", "Picco orig", "峰源", "峰源"),
+            ["Grid.ResultSel"] = new ExtraPack("Res sel", "Rés sél", "Res sel", "Ris sel", "结果选", "結果選"),
+            ["Grid.ResultRej"] = new ExtraPack("Res abg", "Rés rej", "Res rec", "Ris rifi", "结果拒", "結果拒"),
+            ["Grid.ResultSrc"] = new ExtraPack("Res src", "Rés src", "Res orig", "Ris orig", "结果源", "結果源"),
+            ["Grid.KeySel"] = new ExtraPack("Key sel", "Clé sél", "Clave sel", "Chiave sel", "键选", "鍵選"),
+            ["Grid.KeyRej"] = new ExtraPack("Key abg", "Clé rej", "Clave rec", "Chiave rifi", "键拒", "鍵拒"),
+            ["Grid.KeySrc"] = new ExtraPack("Key src", "Clé src", "Clave orig", "Chiave orig", "键源", "鍵源"),
+            ["Grid.SampleRej"] = new ExtraPack("Smp abg", "Smp rej", "Smp rec", "Smp rifi", "Smp拒", "Smp拒"),
+            ["Grid.ResultApp"] = new ExtraPack("Res gut", "Rés app", "Res apr", "Ris appr", "结果准", "結果准"),
+            ["Grid.SampleApp"] = new ExtraPack("Smp gut", "Smp app", "Smp apr", "Smp appr", "Smp准", "Smp准"),
+            ["Grid.ResultInj"] = new ExtraPack("Res inj", "Rés inj", "Res iny", "Ris inj", "结果进样", "結果進樣"),
+            ["Grid.SampleInj"] = new ExtraPack("Smp inj", "Smp inj", "Smp iny", "Smp inj", "Smp进样", "Smp進樣"),
+            ["Grid.RReason"] = new ExtraPack("R grund", "R motif", "R motivo", "R motivo", "R原因", "R原因"),
+            ["Grid.SReason"] = new ExtraPack("S grund", "S motif", "S motivo", "S motivo", "S原因", "S原因"),
+            ["Grid.InjRsn"] = new ExtraPack("Inj grnd", "Inj mot", "Iny mot", "Inj mot", "进样原因", "進樣原因"),
+            ["Grid.QVal"] = new ExtraPack("Q wert", "Q val", "Q val", "Q val", "Q值", "Q值"),
+            ["Grid.IDPass"] = new ExtraPack("ID ok", "ID ok", "ID ok", "ID ok", "ID通过", "ID通過"),
+            ["Grid.Overlay"] = new ExtraPack("Overlay", "Overlay", "Overlay", "Overlay", "叠加", "疊加"),
+            ["Grid.Licensed"] = new ExtraPack("Lizenz", "Licence", "Licencia", "Licenza", "已授权", "已授權"),
+            ["Grid.Approved"] = new ExtraPack("Genehm.", "Approuvé", "Aprob.", "Approv.", "已批准", "已核准"),
+            ["Grid.RInjDil"] = new ExtraPack("R inj verd", "R inj dil", "R iny dil", "R inj dil", "R进样稀", "R進樣稀"),
+            ["Grid.SInjDil"] = new ExtraPack("S inj verd", "S inj dil", "S iny dil", "S inj dil", "S进样稀", "S進樣稀"),
+            ["Grid.ManInt"] = new ExtraPack("Man int", "Int man", "Int man", "Int man", "手动积分", "手動積分"),
+            ["Grid.ManSel"] = new ExtraPack("Man sel", "Sél man", "Sel man", "Sel man", "手动选", "手動選"),
+            ["Grid.AutoSel"] = new ExtraPack("Auto sel", "Auto sél", "Auto sel", "Auto sel", "自动选", "自動選"),
+            ["Grid.RTMth"] = new ExtraPack("RT mth", "RT mth", "RT mth", "RT mth", "RT方法", "RT方法"),
+            ["Grid.RTExp"] = new ExtraPack("RT erw", "RT att", "RT esp", "RT att", "RT预期", "RT預期"),
+            ["Grid.RTCorr"] = new ExtraPack("RT korr", "RT corr", "RT corr", "RT corr", "RT校正", "RT校正"),
+            ["Grid.RT"] = new ExtraPack("RT", "RT", "RT", "RT", "RT", "RT"),
+            ["Grid.RTAvg"] = new ExtraPack("RT mit", "RT moy", "RT med", "RT med", "RT平均", "RT平均"),
+            ["Grid.DRT"] = new ExtraPack("dRT", "dRT", "dRT", "dRT", "dRT", "dRT"),
+            ["Grid.AbsDRT"] = new ExtraPack("|dRT|", "|dRT|", "|dRT|", "|dRT|", "|dRT|", "|dRT|"),
+            ["Grid.RTBeg"] = new ExtraPack("RT beg", "RT déb", "RT ini", "RT ini", "RT始", "RT始"),
+            ["Grid.RTEnd"] = new ExtraPack("RT end", "RT fin", "RT fin", "RT fin", "RT终", "RT終"),
+            ["Grid.YBeg"] = new ExtraPack("Y beg", "Y déb", "Y ini", "Y ini", "Y始", "Y始"),
+            ["Grid.YEnd"] = new ExtraPack("Y end", "Y fin", "Y fin", "Y fin", "Y终", "Y終"),
+            ["Grid.SigBeg"] = new ExtraPack("Sig beg", "Sig déb", "Sig ini", "Sig ini", "信号始", "訊號始"),
+            ["Grid.SigEnd"] = new ExtraPack("Sig end", "Sig fin", "Sig fin", "Sig fin", "信号终", "訊號終"),
+            ["Grid.SigMax"] = new ExtraPack("Sig max", "Sig max", "Sig máx", "Sig max", "信号最大", "訊號最大"),
+            ["Grid.Area"] = new ExtraPack("Fläche", "Aire", "Área", "Area", "面积", "面積"),
+            ["Grid.Height"] = new ExtraPack("Höhe", "Hauteur", "Altura", "Altezza", "高度", "高度"),
+            ["Grid.Rsp"] = new ExtraPack("Resp", "Réponse", "Resp", "Risposta", "响应", "回應"),
+            ["Grid.Conc"] = new ExtraPack("Conc", "Conc", "Conc", "Conc", "Conc", "Conc"),
+            ["Grid.FConc"] = new ExtraPack("EConc", "CFin", "CFin", "CFin", "终Conc", "終Conc"),
+            ["Grid.Acc"] = new ExtraPack("Genau", "Exact", "Exact", "Accur.", "准确度", "準確度"),
+            ["Grid.FW50"] = new ExtraPack("FW50", "FW50", "FW50", "FW50", "FW50", "FW50"),
+            ["Grid.FW5"] = new ExtraPack("FW5", "FW5", "FW5", "FW5", "FW5", "FW5"),
+            ["Grid.Sym"] = new ExtraPack("Sym", "Sym", "Sim", "Sim", "对称", "對稱"),
+            ["Grid.QualN"] = new ExtraPack("Qual n", "Qual n", "Qual n", "Qual n", "Qual数", "Qual數"),
+            ["Grid.QPass"] = new ExtraPack("Q ok", "Q ok", "Q ok", "Q ok", "Q通过", "Q通過"),
+            ["Grid.QFail"] = new ExtraPack("Q fehl", "Q éch", "Q fall", "Q fall", "Q失败", "Q失敗"),
+            ["Grid.R"] = new ExtraPack("R", "R", "R", "R", "R", "R"),
+            ["Grid.R2"] = new ExtraPack("R²", "R²", "R²", "R²", "R²", "R²"),
+            ["Grid.Formula"] = new ExtraPack("Formel", "Formule", "Fórmula", "Formula", "公式", "公式"),
+            ["Grid.CMin"] = new ExtraPack("C min", "C min", "C mín", "C min", "C最小", "C最小"),
+            ["Grid.CLow"] = new ExtraPack("C nied", "C bas", "C baja", "C bassa", "C低", "C低"),
+            ["Grid.CHigh"] = new ExtraPack("C hoch", "C haut", "C alta", "C alta", "C高", "C高"),
+            ["Grid.CMax"] = new ExtraPack("C max", "C max", "C máx", "C max", "C最大", "C最大"),
+            ["Grid.ConcPlus"] = new ExtraPack("Conc+", "Conc+", "Conc+", "Conc+", "Conc+", "Conc+"),
+            ["Grid.ISTDRsp"] = new ExtraPack("ISTD rsp", "ISTD rsp", "ISTD rsp", "ISTD rsp", "ISTD rsp", "ISTD rsp"),
+            ["Grid.ISTDConc"] =
+                new ExtraPack("ISTD conc", "ISTD conc", "ISTD conc", "ISTD conc", "ISTD conc", "ISTD conc"),
+            ["Grid.ISTDDPct"] =
+                new ExtraPack("ISTD a%", "ISTD é%", "ISTD d%", "ISTD sc%", "ISTD偏%", "ISTD偏%"),
+            ["Grid.ISTDDose"] =
+                new ExtraPack("ISTD dosis", "ISTD dose", "ISTD dosis", "ISTD dose", "ISTD剂量", "ISTD劑量"),
+            ["Grid.Mass1"] = new ExtraPack("Masse 1", "Masse 1", "Masa 1", "Massa 1", "质量 1", "質量 1"),
+            ["Grid.Mass2"] = new ExtraPack("Masse 2", "Masse 2", "Masa 2", "Massa 2", "质量 2", "質量 2"),
+            ["Grid.CE"] = new ExtraPack("CE", "CE", "CE", "CE", "CE", "CE"),
+            ["Grid.FragV"] = new ExtraPack("Frag V", "Frag V", "Frag V", "Frag V", "碎裂V", "碎裂V"),
+            ["Grid.Polarity"] = new ExtraPack("Polarit.", "Polarité", "Polarid.", "Polarità", "极性", "極性"),
+            ["Grid.SigName"] = new ExtraPack("SigName", "NomSig", "NomSig", "NomeSig", "信号名", "訊號名"),
+            ["Grid.Title"] = new ExtraPack("Titel", "Titre", "Título", "Titolo", "标题", "標題"),
+            ["Grid.TIC"] = new ExtraPack("TIC", "TIC", "TIC", "TIC", "TIC", "TIC"),
+            ["Grid.CFlag"] = new ExtraPack("C flag", "C ind", "C ind", "C ind", "C标志", "C旗標"),
+            ["Grid.UYFlag"] = new ExtraPack("UY flag", "UY ind", "UY ind", "UY ind", "UY标志", "UY旗標"),
+            ["Grid.COFlag"] = new ExtraPack("CO flag", "CO ind", "CO ind", "CO ind", "CO标志", "CO旗標"),
+            ["Grid.PctDev"] = new ExtraPack("%Abw", "%Éc", "%Desv", "%Dev", "%偏差", "%偏差"),
+            ["Grid.AbsPctDev"] = new ExtraPack("|%Abw|", "|%Éc|", "|%Desv|", "|%Dev|", "|%偏差|", "|%偏差|"),
+            ["Grid.Coeff0"] = new ExtraPack("Koeff 0", "Coeff 0", "Coef 0", "Coeff 0", "系数 0", "係數 0"),
+            ["Grid.Coeff1"] = new ExtraPack("Koeff 1", "Coeff 1", "Coef 1", "Coeff 1", "系数 1", "係數 1"),
+            ["Grid.Coeff2"] = new ExtraPack("Koeff 2", "Coeff 2", "Coef 2", "Coeff 2", "系数 2", "係數 2"),
+            ["Grid.YMax"] = new ExtraPack("Y max", "Y max", "Y máx", "Y max", "Y最大", "Y最大"),
+            ["Grid.PctMRR"] = new ExtraPack("%MRR", "%MRR", "%MRR", "%MRR", "%MRR", "%MRR"),
+            ["Grid.MRRDose"] = new ExtraPack("MRR dosis", "MRR dose", "MRR dosis", "MRR dose", "MRR剂量", "MRR劑量"),
+            ["Grid.UnexpY"] = new ExtraPack("Unverw Y", "Y inatt", "Y inesp", "Y inatt", "意外Y", "非預期Y"),
+            ["Grid.UnexpRT"] =
+                new ExtraPack("Unverw RT", "RT inatt", "RT inesp", "RT inatt", "意外RT", "非預期RT"),
+            ["Grid.PrevRsp"] =
+                new ExtraPack("Vorh rsp", "Préc rsp", "Ant rsp", "Prec rsp", "先前rsp", "先前回應"),
+            ["Grid.Use"] = new ExtraPack("Verw", "Utiliser", "Usar", "Usa", "使用", "使用"),
+            ["Grid.CalType"] = new ExtraPack("Kal typ", "Étal typ", "Cal tipo", "Cal tipo", "校准类型", "校正類型"),
+            ["Grid.ResidPct"] = new ExtraPack("Resid %", "Résid %", "Resid %", "Resid %", "残差%", "殘差%"),
+            ["Grid.AccPct"] = new ExtraPack("Genau %", "Exact %", "Exact %", "Accur. %", "准确%", "準確%"),
+            ["Grid.ActConc"] = new ExtraPack("Ist conc", "Conc ré", "Conc real", "Conc reale", "实际Conc", "實際Conc"),
+            ["Grid.Sel"] = new ExtraPack("Sel", "Sél", "Sel", "Sel", "选", "選"),
+            ["Grid.Rej"] = new ExtraPack("Abg", "Rej", "Rec", "Rifi", "拒", "拒"),
+            ["Grid.Action"] = new ExtraPack("Aktion", "Action", "Acción", "Azione", "操作", "動作"),
+            ["Grid.Analytes"] = new ExtraPack("Analyten", "Analytes", "Analitos", "Analiti", "分析物", "分析物"),
+            ["Grid.Results"] = new ExtraPack("Ergebn.", "Résultats", "Result.", "Risult.", "结果", "結果"),
+            ["Grid.Signals"] = new ExtraPack("Signale", "Signaux", "Señales", "Segnali", "信号", "訊號"),
+            ["Grid.Peaks"] = new ExtraPack("Peaks", "Pics", "Picos", "Picchi", "峰", "峰"),
+            ["Grid.Info"] = new ExtraPack("Info", "Info", "Info", "Info", "信息", "資訊"),
+            ["Grid.Volume"] = new ExtraPack("Volumen", "Volume", "Volumen", "Volume", "体积", "體積"),
+            ["Grid.Copy"] = new ExtraPack("Kopie", "Copie", "Copia", "Copia", "副本", "複本"),
+            ["Grid.Convert"] = new ExtraPack("Umwand", "Convert", "Convert", "Convert", "转换", "轉換"),
+            ["Grid.FileTime"] =
+                new ExtraPack("Dateizeit", "Heure fich", "Hora arch", "Ora file", "文件时间", "檔案時間"),
+            ["Grid.Prev"] = new ExtraPack("Vorh", "Préc", "Ant", "Prec", "上一个", "上一個"),
+            ["Grid.Version"] = new ExtraPack("Version", "Version", "Versión", "Versione", "版本", "版本"),
+            ["Grid.User"] = new ExtraPack("Benutz", "Utilis.", "Usuario", "Utente", "用户", "使用者"),
+            ["Grid.Saved"] = new ExtraPack("Gespeich.", "Enreg.", "Guardado", "Salvato", "已保存", "已儲存"),
+            ["Grid.Created"] = new ExtraPack("Erstellt", "Créé", "Creado", "Creato", "已创建", "已建立"),
+            ["Grid.Batch"] = new ExtraPack("Batch", "Lot", "Lote", "Batch", "批次", "批次"),
+            ["Grid.Name"] = new ExtraPack("Name", "Nom", "Nombre", "Nome", "名称", "名稱"),
+            ["Grid.Qual"] = new ExtraPack("Qual", "Qual", "Qual", "Qual", "Qual", "Qual"),
+            ["Grid.Source"] = new ExtraPack("Quelle", "Source", "Origen", "Origine", "来源", "來源"),
+            ["Grid.Regex"] = new ExtraPack("Regex", "Regex", "Regex", "Regex", "Regex", "Regex"),
+            ["Grid.Color"] = new ExtraPack("Farbe", "Couleur", "Color", "Colore", "颜色", "色彩"),
+            ["Grid.Field"] = new ExtraPack("Feld", "Champ", "Campo", "Campo", "字段", "欄位"),
+            ["Grid.Group"] = new ExtraPack("Gruppe", "Groupe", "Grupo", "Gruppo", "组", "群組"),
+            ["Grid.Points"] = new ExtraPack("Punkte", "Points", "Puntos", "Punti", "点", "點"),
+            ["Grid.Modified"] = new ExtraPack("Geänd.", "Modifié", "Modif.", "Modif.", "已修改", "已修改"),
+            ["Grid.DataRT"] = new ExtraPack("Data RT", "Data RT", "Data RT", "Data RT", "数据RT", "資料RT"),
+            ["Grid.BegRT"] = new ExtraPack("Beg RT", "Déb RT", "Ini RT", "Ini RT", "始RT", "始RT"),
+            ["Grid.EndRT"] = new ExtraPack("End RT", "Fin RT", "Fin RT", "Fin RT", "终RT", "終RT"),
+            ["Grid.BegOff"] = new ExtraPack("Beg off", "Déb décal", "Ini desp", "Ini off", "始偏移", "始偏移"),
+            ["Grid.EndOff"] = new ExtraPack("End off", "Fin décal", "Fin desp", "Fin off", "终偏移", "終偏移"),
+            ["Grid.DataQPct"] =
+                new ExtraPack("Data Q%", "Data Q%", "Data Q%", "Data Q%", "数据Q%", "資料Q%"),
+            ["Grid.MthQPct"] = new ExtraPack("Mth Q%", "Mth Q%", "Mth Q%", "Mth Q%", "方法Q%", "方法Q%"),
+            ["Grid.TolPct"] = new ExtraPack("Tol %", "Tol %", "Tol %", "Tol %", "容差%", "容差%"),
+            ["Grid.Analysis"] = new ExtraPack("Analyse", "Analyse", "Análisis", "Analisi", "分析", "分析"),
+            ["Grid.CalMode"] =
+                new ExtraPack("Kal modus", "Mode étal", "Modo cal", "Modo cal", "校准模式", "校正模式"),
+            ["Grid.MethodFile"] =
+                new ExtraPack("Mth datei", "Fich mth", "Arch mth", "File mth", "方法文件", "方法檔"),
+            ["Grid.MthUse"] =
+                new ExtraPack("Mth verw", "Mth util", "Mth uso", "Mth uso", "方法用途", "方法用途"),
+            ["Grid.DataSrc"] =
+                new ExtraPack("Data src", "Src data", "Orig data", "Orig dati", "数据源", "資料源"),
+            ["Grid.COFact"] = new ExtraPack("CO fact", "CO fact", "CO fact", "CO fact", "CO因子", "CO因子"),
+            ["Grid.Curve"] = new ExtraPack("Kurve", "Courbe", "Curva", "Curva", "曲线", "曲線"),
+            ["Grid.Q"] = new ExtraPack("Q", "Q", "Q", "Q", "Q", "Q"),
+            ["Grid.Identify"] =
+                new ExtraPack("Identif.", "Identif.", "Identif.", "Identif.", "鉴定", "鑑定"),
+            ["Grid.QConf"] = new ExtraPack("Q best", "Q conf", "Q conf", "Q conf", "Q确认", "Q確認"),
+            ["Grid.GenQ"] = new ExtraPack("Allg Q", "Q gén", "Q gen", "Q gen", "常规Q", "一般Q"),
+            ["Grid.EffQ"] = new ExtraPack("Eff Q", "Q eff", "Q ef", "Q eff", "有效Q", "有效Q"),
+            ["Grid.MaxCalY"] =
+                new ExtraPack("Max kal Y", "Max étal Y", "Máx cal Y", "Max cal Y", "最大校准Y", "最大校正Y"),
+            ["Grid.AreaPct"] =
+                new ExtraPack("Fläche %", "Aire %", "Área %", "Area %", "面积%", "面積%"),
+            ["Grid.AreaDose"] =
+                new ExtraPack("Fläche dosis", "Aire dose", "Área dosis", "Area dose", "面积剂量", "面積劑量"),
+            ["Grid.Borrow"] = new ExtraPack("Leihen", "Emprunt", "Préstamo", "Prestito", "借用", "借用"),
+            ["Grid.UseCE"] = new ExtraPack("Verw CE", "Util CE", "Usar CE", "Usa CE", "使用CE", "使用CE"),
+            ["Grid.UseFrag"] =
+                new ExtraPack("Verw frag", "Util frag", "Usar frag", "Usa frag", "使用碎裂", "使用碎裂"),
+            ["Grid.Calibrated"] =
+                new ExtraPack("Gekal.", "Étalonné", "Calibr.", "Calib.", "已校准", "已校正"),
+            ["Grid.CalBy"] = new ExtraPack("Kal durch", "Étal par", "Cal por", "Cal da", "校准者", "校正者"),
+            ["Grid.CalVer"] = new ExtraPack("Kal vers", "Étal ver", "Cal ver", "Cal ver", "校准版本", "校正版本"),
+            ["Grid.Doses"] = new ExtraPack("Dosen", "Doses", "Dosis", "Doses", "剂量", "劑量"),
+            ["Grid.AcqKeys"] = new ExtraPack("AcqKeys", "AcqKeys", "AcqKeys", "AcqKeys", "AcqKeys", "AcqKeys"),
+            ["Grid.QntKeys"] = new ExtraPack("QntKeys", "QntKeys", "QntKeys", "QntKeys", "QntKeys", "QntKeys"),
+            ["Grid.Order"] = new ExtraPack("Reihenf.", "Ordre", "Orden", "Ordine", "顺序", "順序"),
+            ["Grid.Channel"] = new ExtraPack("Kanal", "Canal", "Canal", "Canale", "通道", "通道"),
+            ["Grid.GenTol"] = new ExtraPack("Allg tol", "Tol gén", "Tol gen", "Tol gen", "常规容差", "一般容差"),
+            ["Grid.EffTol"] = new ExtraPack("Eff tol", "Tol eff", "Tol ef", "Tol eff", "有效容差", "有效容差"),
+            ["Grid.Samples"] = new ExtraPack("Samples", "Samples", "Samples", "Samples", "Samples", "Samples"),
+            ["Grid.Default"] = new ExtraPack("Standard", "Défaut", "Predet.", "Predef.", "默认", "預設"),
+            ["Grid.CorrWin"] = new ExtraPack("Korr fen", "Fen corr", "Ven corr", "Fin corr", "相关窗", "相關窗"),
+            ["Grid.TimeWin"] =
+                new ExtraPack("Zeit fen", "Fen temps", "Ven tiempo", "Fin temp", "时间窗", "時間窗"),
+            ["Grid.TimeRef"] = new ExtraPack("Zeit ref", "Réf temps", "Ref tiempo", "Rif temp", "时间参考", "時間參考"),
+            ["Grid.ByHt"] = new ExtraPack("Nach hö", "Par haut", "Por alt", "Per alt", "按高度", "依高度"),
+            ["Grid.Units"] = new ExtraPack("Einheit", "Unités", "Unidades", "Unità", "单位", "單位"),
+            ["Grid.SumGroup"] = new ExtraPack("Summgr.", "Gr somme", "Gr suma", "Gr somma", "加和组", "加總群組"),
+            ["Grid.AltNames"] = new ExtraPack("Alt namen", "Noms alt", "Nomb alt", "Nomi alt", "别名", "別名"),
+            ["Grid.Detector"] = new ExtraPack("Detektor", "Détecteur", "Detector", "Rilevatore", "检测器", "偵測器"),
+            ["Grid.Code"] = new ExtraPack("Code", "Code", "Código", "Codice", "代码", "代碼"),
+            ["Grid.Quants"] = new ExtraPack("Quants", "Quants", "Quants", "Quants", "Quants", "Quants"),
+            ["Grid.ConcMax"] = new ExtraPack("Conc max", "Conc max", "Conc máx", "Conc max", "Conc上限", "Conc上限"),
+            ["Grid.CMaxVal"] =
+                new ExtraPack("C max wrd", "C max val", "C máx val", "C max val", "C上限值", "C上限值"),
+            ["Grid.GenArea"] = new ExtraPack("Allg fl", "Aire gén", "Área gen", "Area gen", "常规面积", "一般面積"),
+            ["Grid.AreaThr"] =
+                new ExtraPack("Fl schw", "Seuil aire", "Umbr área", "Soglia area", "面积阈", "面積閾"),
+            ["Grid.EffArea"] = new ExtraPack("Eff fl", "Aire eff", "Área ef", "Area eff", "有效面积", "有效面積"),
+            ["Grid.MSMS"] = new ExtraPack("MSMS", "MSMS", "MSMS", "MSMS", "MSMS", "MSMS"),
+            ["Grid.M1Beg"] = new ExtraPack("M1 beg", "M1 déb", "M1 ini", "M1 ini", "M1始", "M1始"),
+            ["Grid.M1End"] = new ExtraPack("M1 end", "M1 fin", "M1 fin", "M1 fin", "M1终", "M1終"),
+            ["Grid.M2Beg"] = new ExtraPack("M2 beg", "M2 déb", "M2 ini", "M2 ini", "M2始", "M2始"),
+            ["Grid.M2End"] = new ExtraPack("M2 end", "M2 fin", "M2 fin", "M2 fin", "M2终", "M2終"),
+            ["Grid.Integrator"] =
+                new ExtraPack("Integrator", "Intégrat.", "Integrador", "Integrat.", "积分器", "積分器"),
+            ["Grid.SGOrder"] =
+                new ExtraPack("SG ord", "SG ordre", "SG orden", "SG ord", "SG阶", "SG階"),
+            ["Grid.SGLength"] =
+                new ExtraPack("SG länge", "SG long", "SG long", "SG lung", "SG长", "SG長"),
+            ["Grid.KeyPins"] = new ExtraPack("Key pins", "Épingles", "Pines", "Perni", "键钉", "鍵釘"),
+            ["Grid.UYLim"] = new ExtraPack("UY lim", "UY lim", "UY lim", "UY lim", "UY限", "UY限"),
+            ["Grid.RelTol"] =
+                new ExtraPack("Rel tol", "Tol rel", "Tol rel", "Tol rel", "相对容差", "相對容差"),
+            ["Grid.HasData"] =
+                new ExtraPack("Hat data", "A données", "Tiene data", "Ha dati", "有数据", "有資料"),
+            ["Grid.IntSet"] =
+                new ExtraPack("Int einst", "Param int", "Conf int", "Conf int", "积分设置", "積分設定"),
+            ["Grid.CalPts"] = new ExtraPack("Kal pnk", "Pts étal", "Pts cal", "Pt cal", "校准点", "校正點"),
+            ["Grid.Brackets"] =
+                new ExtraPack("Brackets", "Brackets", "Brackets", "Brackets", "Brackets", "Brackets"),
+            ["Grid.AType"] = new ExtraPack("A typ", "Type A", "Tipo A", "Tipo A", "分析物类型", "分析物類型"),
+            ["Grid.SType"] = new ExtraPack("S typ", "Type S", "Tipo S", "Tipo S", "Sample类型", "Sample類型"),
+            ["Grid.DefDose"] =
+                new ExtraPack("Std dosis", "Dose déf", "Dosis pred", "Dose predef", "默认剂量", "預設劑量"),
+            ["Grid.Role"] = new ExtraPack("Rolle", "Rôle", "Rol", "Ruolo", "角色", "角色"),
+            ["Grid.Layout"] = new ExtraPack("Layout", "Dispos.", "Diseño", "Dispos.", "布局", "版面"),
+            ["Grid.AutoSaved"] =
+                new ExtraPack("Auto-gesp.", "Auto-enr.", "Auto-guard", "Auto-salv", "自动保存", "自動儲存"),
+            ["Grid.LongHdr"] = new ExtraPack("Lange kpt", "Ent. long", "Enc. largo", "Int. lungo", "长表头", "長標題"),
+            ["Grid.ShortHdr"] = new ExtraPack("Kurze kpt", "Ent. court", "Enc. corto", "Int. corto", "短表头", "短標題"),
+            ["Grid.Location"] = new ExtraPack("Ort", "Emplac.", "Ubicación", "Posiz.", "位置", "位置"),
+            ["Grid.MethodName"] =
+                new ExtraPack("Mth name", "Nom mth", "Nomb mth", "Nome mth", "方法名", "方法名"),
+            ["Grid.MethodPath"] =
+                new ExtraPack("Mth pfad", "Chemin mth", "Ruta mth", "Perc mth", "方法路径", "方法路徑"),
+            ["Grid.Dilution"] = new ExtraPack("Verdünnung", "Dilution", "Dilución", "Dilution", "稀释", "稀釋"),
+            ["Grid.DilutionExponent"] =
+                new ExtraPack("Verd exp", "Dil exp", "Dil exp", "Dil exp", "稀释指数", "稀釋指數"),
+            ["Grid.Position"] =
+                new ExtraPack("Position", "Position", "Posición", "Posizione", "位置", "位置"),
+            ["Grid.Bracket"] = new ExtraPack("Bracket", "Bracket", "Bracket", "Bracket", "Bracket", "Bracket"),
+            ["Grid.Width"] = new ExtraPack("Breite", "Largeur", "Ancho", "Larghezza", "宽度", "寬度"),
+            ["Grid.Fill"] = new ExtraPack("Füll", "Rempl.", "Relleno", "Riemp.", "填充", "填滿"),
+            ["Grid.Format"] = new ExtraPack("Format", "Format", "Formato", "Formato", "格式", "格式"),
+            ["Grid.Description"] =
+                new ExtraPack("Beschr.", "Descript.", "Descr.", "Descr.", "说明", "描述"),
+            ["Grid.Alt"] = new ExtraPack("Alt", "Alt", "Alt", "Alt", "备用", "替代"),
+            ["Grid.AltTitle"] = new ExtraPack("Alt titel", "Titre alt", "Tít alt", "Tit alt", "备用标题", "替代標題"),
+            ["Grid.Value"] = new ExtraPack("Wert", "Valeur", "Valor", "Valore", "值", "值"),
+            ["Grid.Indicator"] =
+                new ExtraPack("Indikator", "Indicateur", "Indicador", "Indicatore", "指示器", "指示器"),
+            ["Grid.Wrap"] = new ExtraPack("Umbruch", "Retour", "Ajuste", "A capo", "换行", "換行"),
+            ["Grid.Edit"] = new ExtraPack("Bearb", "Modif.", "Editable", "Modif.", "可编辑", "可編輯"),
+            ["Grid.LB"] = new ExtraPack("ZA", "SL", "SL", "SL", "换行", "換行"),
+            ["Grid.Res"] = new ExtraPack("Res", "Rés", "Res", "Res", "残差", "殘差"),
+            ["Grid.IS"] = new ExtraPack("IS", "IS", "IS", "IS", "IS", "IS"),
+            ["Grid.Coe"] = new ExtraPack("Coe", "Coe", "Coe", "Coe", "共流出", "共流出"),
+            ["Grid.COFactor"] =
+                new ExtraPack("COFactor", "COFactor", "COFactor", "COFactor", "COFactor", "COFactor"),
+            ["Grid.ExtraY"] = new ExtraPack("Extra Y", "Extra Y", "Extra Y", "Extra Y", "Extra Y", "Extra Y"),
+            ["Grid.ISTDRespPct"] = new ExtraPack("ISTD rsp %", "ISTD rsp %", "ISTD rsp %", "ISTD rsp %",
+                "ISTD rsp %", "ISTD rsp %"),
+            ["Grid.Key"] = new ExtraPack("Schlüssel", "Clé", "Clave", "Chiave", "键", "鍵"),
+            ["Grid.Property"] = new ExtraPack("Eigensch.", "Propriété", "Propiedad", "Proprietà", "属性", "屬性"),
+            ["Grid.ActRT"] = new ExtraPack("Ist RT", "RT réel", "RT real", "RT reale", "实际RT", "實際RT"),
+            ["Grid.AvgRT"] = new ExtraPack("Mit RT", "RT moy", "RT med", "RT med", "平均RT", "平均RT"),
+            ["Grid.ExpRT"] = new ExtraPack("Erw RT", "RT att", "RT esp", "RT att", "预期RT", "預期RT"),
+            ["Grid.MRT"] = new ExtraPack("MRT", "MRT", "MRT", "MRT", "MRT", "MRT"),
+            ["Grid.AC"] = new ExtraPack("AK", "CA", "CA", "CA", "分析物备注", "分析物備註"),
+            ["Grid.UseHght"] = new ExtraPack("Verw hö", "Util haut", "Usar alt", "Usa alt", "按高度", "依高度"),
+            ["Grid.QConfirm"] = new ExtraPack("Q best", "Q conf", "Q conf", "Q conf", "Q确认", "Q確認"),
+            ["Grid.UnexpYLim"] =
+                new ExtraPack("Unverw Y lim", "Y inatt lim", "Y inesp lim", "Y inatt lim", "意外Y限", "非預期Y限"),
+            ["Grid.General"] = new ExtraPack("Allgemein", "Général", "General", "Generale", "常规", "一般"),
+            ["Grid.Tolerance"] = new ExtraPack("Toleranz", "Tolérance", "Tolerancia", "Tolleranza", "容差", "容差"),
+            ["Grid.Range"] = new ExtraPack("Bereich", "Plage", "Intervalo", "Intervallo", "范围", "範圍"),
+            ["Grid.Fit"] = new ExtraPack("Fit", "Ajust.", "Ajuste", "Adatt.", "拟合", "擬合"),
+            ["Grid.Origin"] = new ExtraPack("Ursprung", "Origine", "Origen", "Origine", "原点", "原點"),
+            ["Grid.Weight"] = new ExtraPack("Gewicht", "Poids", "Peso", "Peso", "权重", "權重"),
+            ["Grid.Pol"] = new ExtraPack("Pol", "Pol", "Pol", "Pol", "极性", "極性"),
+            ["Grid.FV"] = new ExtraPack("FV", "FV", "FV", "FV", "FV", "FV"),
+            ["Grid.ConcAbove"] =
+                new ExtraPack("Conc oben", "Conc dessus", "Conc arriba", "Conc sopra", "Conc上", "Conc上"),
+            ["Grid.ConcHigh"] =
+                new ExtraPack("Conc hoch", "Conc haut", "Conc alta", "Conc alta", "Conc高", "Conc高"),
+            ["Grid.ConcLow"] =
+                new ExtraPack("Conc nied", "Conc bas", "Conc baja", "Conc bassa", "Conc低", "Conc低"),
+            ["Grid.ConcLower"] =
+                new ExtraPack("Conc niedr", "Conc inf", "Conc inf", "Conc inf", "Conc更低", "Conc更低"),
+            ["Grid.RelPath"] = new ExtraPack("Rel pfad", "Chemin rel", "Ruta rel", "Perc rel", "相对路径", "相對路徑"),
+            ["Grid.DataProvider"] =
+                new ExtraPack("Dataprov.", "Fourn. data", "Prov. datos", "Forn. dati", "数据提供方", "資料提供方"),
+            ["Grid.AcqMeth"] =
+                new ExtraPack("Acq mth", "Acq mth", "Acq mth", "Acq mth", "采集方法", "採集方法"),
+            ["Grid.TotalSignal"] =
+                new ExtraPack("Ges.signal", "Sig. total", "Señal tot.", "Sig. tot.", "总信号", "總訊號"),
+            ["Grid.CalCurve"] = new ExtraPack("Kal kurve", "Courbe étal", "Curva cal", "Curva cal", "校准曲线",
+                "校正曲線"),
+            ["Grid.ISConc"] =
+                new ExtraPack("ISConc", "ISConc", "ISConc", "ISConc", "ISConc", "ISConc"),
+            ["Grid.ISResp"] = new ExtraPack("ISResp", "ISResp", "ISResp", "ISResp", "ISResp", "ISResp"),
+            ["Grid.ISRespDPct"] =
+                new ExtraPack("ISResp a%", "ISResp é%", "ISResp d%", "ISResp sc%", "ISResp偏%", "ISResp偏%"),
+            ["Grid.ISTDChrom"] = new ExtraPack("ISTD chrom", "ISTD chrom", "ISTD chrom", "ISTD chrom",
+                "ISTD色谱", "ISTD層析"),
+            ["Grid.QualifierChrom"] = new ExtraPack("Qual chrom", "Qual chrom", "Qual chrom", "Qual chrom",
+                "Qual色谱", "Qual層析"),
+            ["Grid.QuantChrom"] = new ExtraPack("Quant chrom", "Quant chrom", "Quant chrom", "Quant chrom",
+                "Quant色谱", "Quant層析"),
+            ["Grid.SelQt"] = new ExtraPack("SelQt", "SelQt", "SelQt", "SelQt", "SelQt", "SelQt"),
+            ["Grid.QC"] = new ExtraPack("QC", "QC", "QC", "QC", "QC", "QC"),
+            ["Grid.QF"] = new ExtraPack("QF", "QF", "QF", "QF", "QF", "QF"),
+            ["Grid.QP"] = new ExtraPack("QP", "QP", "QP", "QP", "QP", "QP"),
+            ["Grid.ConcPos"] = new ExtraPack("ConcPos", "ConcPos", "ConcPos", "ConcPos", "ConcPos", "ConcPos"),
+            ["Grid.MI"] = new ExtraPack("MI", "MI", "MI", "MI", "手动积分", "手動積分"),
+            ["Grid.MaxS"] = new ExtraPack("MaxS", "MaxS", "MaxS", "MaxS", "MaxS", "MaxS"),
+            ["Grid.BegS"] = new ExtraPack("BegS", "DebS", "IniS", "IniS", "BegS", "BegS"),
+            ["Grid.BegX"] = new ExtraPack("BegX", "DebX", "IniX", "IniX", "BegX", "BegX"),
+            ["Grid.EndS"] = new ExtraPack("EndS", "FinS", "FinS", "FinS", "EndS", "EndS"),
+            ["Grid.EndX"] = new ExtraPack("EndX", "FinX", "FinX", "FinX", "EndX", "EndX"),
+            ["Grid.EndB"] = new ExtraPack("EndB", "FinB", "FinB", "FinB", "EndB", "EndB"),
+            ["Grid.BegB"] = new ExtraPack("BegB", "DebB", "IniB", "IniB", "BegB", "BegB"),
+            ["Grid.MRRD"] = new ExtraPack("MRRD", "MRRD", "MRRD", "MRRD", "MRRD", "MRRD"),
+            ["Grid.RRejRsn"] = new ExtraPack("R abg rdn", "R rej mot", "R rec mot", "R rifi mot",
+                "R拒原因", "R拒原因"),
+            ["Grid.SRejRsn"] = new ExtraPack("S abg rdn", "S rej mot", "S rec mot", "S rifi mot",
+                "S拒原因", "S拒原因"),
+            ["Grid.SInjRsn"] = new ExtraPack("S inj rdn", "S inj mot", "S iny mot", "S inj mot",
+                "S进样原因", "S進樣原因"),
+            ["Grid.Qn"] = new ExtraPack("Qn", "Qn", "Qn", "Qn", "Qn", "Qn"),
+            ["Grid.Resp"] = new ExtraPack("Resp", "Réponse", "Resp", "Risposta", "响应", "回應"),
+            ["Grid.SuperCell"] =
+                new ExtraPack("SuperCell", "SuperCell", "SuperCell", "SuperCell", "SuperCell", "SuperCell"),
+            ["Grid.ISTDAcqKey"] = new ExtraPack("ISTD AcqKey", "ISTD AcqKey", "ISTD AcqKey", "ISTD AcqKey",
+                "ISTD AcqKey", "ISTD AcqKey"),
+            ["Grid.ISTDAvgRT"] = new ExtraPack("ISTD mit RT", "ISTD RT moy", "ISTD RT med", "ISTD RT med",
+                "ISTD平均RT", "ISTD平均RT"),
+            ["Grid.ISTDBegOff"] =
+                new ExtraPack("ISTD BegOff", "ISTD DebOff", "ISTD IniOff", "ISTD IniOff", "ISTD始偏移",
+                    "ISTD始偏移"),
+            ["Grid.ISTDAC"] =
+                new ExtraPack("ISTD AK", "ISTD CA", "ISTD CA", "ISTD CA", "ISTD备注", "ISTD備註"),
+            ["Grid.ISTDCorrWin"] = new ExtraPack("ISTD KorrFen", "ISTD FenCorr", "ISTD VenCorr",
+                "ISTD FinCorr", "ISTD相关窗", "ISTD相關窗"),
+            ["Grid.ISTDEndOff"] =
+                new ExtraPack("ISTD EndOff", "ISTD FinOff", "ISTD FinOff", "ISTD FinOff", "ISTD终偏移",
+                    "ISTD終偏移"),
+            ["Grid.ISTDGroups"] = new ExtraPack("ISTD gruppen", "Groupes ISTD", "Grupos ISTD", "Gruppi ISTD",
+                "ISTD组", "ISTD群組"),
+            ["Grid.ISTDMethodRT"] = new ExtraPack("ISTD mth RT", "ISTD mth RT", "ISTD mth RT", "ISTD mth RT",
+                "ISTD方法RT", "ISTD方法RT"),
+            ["Grid.ISTDQuants"] = new ExtraPack("ISTD Quants", "ISTD Quants", "ISTD Quants", "ISTD Quants",
+                "ISTD Quants", "ISTD Quants"),
+            ["Grid.ISTDTimeRef"] = new ExtraPack("ISTD ZeitRef", "ISTD RéfTps", "ISTD RefTiempo",
+                "ISTD RifTemp", "ISTD时间参考", "ISTD時間參考"),
+            ["Grid.ISTDTimeWin"] = new ExtraPack("ISTD ZeitFen", "ISTD FenTps", "ISTD VenTiempo",
+                "ISTD FinTemp", "ISTD时间窗", "ISTD時間窗"),
+            ["Grid.ISTDType"] = new ExtraPack("ISTD Type", "ISTD Type", "ISTD Tipo", "ISTD Tipo",
+                "ISTD类型", "ISTD類型"),
+            ["Grid.ISTDUnits"] = new ExtraPack("ISTD Einh.", "Unités ISTD", "Unid. ISTD", "Unità ISTD",
+                "ISTD单位", "ISTD單位"),
+            ["Grid.ISTDUseHeight"] = new ExtraPack("ISTD verw hö", "ISTD util ht", "ISTD usar alt",
+                "ISTD usa alt", "ISTD按高度", "ISTD依高度"),
+            ["Grid.ISTDCOFactor"] = new ExtraPack("ISTD COFactor", "ISTD COFactor", "ISTD COFactor",
+                "ISTD COFactor", "ISTD COFactor", "ISTD COFactor"),
+            ["Grid.Category"] =
+                new ExtraPack("Kategorie", "Catégorie", "Categoría", "Categoria", "类别", "類別"),
+            ["Grid.Update"] = new ExtraPack("Aktualis.", "Màj", "Actualizar", "Agg.", "更新", "更新"),
+            ["Grid.MethodRT"] =
+                new ExtraPack("Mth RT", "Mth RT", "Mth RT", "Mth RT", "方法RT", "方法RT"),
+            ["Grid.MethodPct"] =
+                new ExtraPack("Mth %", "Mth %", "Mth %", "Mth %", "方法%", "方法%"),
+            ["Grid.AvgPct"] =
+                new ExtraPack("Mit %", "Moy %", "Med %", "Med %", "平均%", "平均%"),
+            ["Grid.ΔRT"] =
+                new ExtraPack("Δ RT", "Δ RT", "Δ RT", "Δ RT", "Δ RT", "Δ RT"),
+            ["Grid.ΔPct"] =
+                new ExtraPack("Δ %", "Δ %", "Δ %", "Δ %", "Δ %", "Δ %")
+        };
+        // AddQnPacks receives the map only after the initializer has inserted every literal entry,
+        // so it works against the full set of keys above. Keep this call after the initializer,
+        // and check any key it contributes against the list above.
+        AddQnPacks(map, false);
+        // Every call builds and returns a new Dictionary, so a caller that adds or changes entries
+        // affects only its own instance. Reading an unlisted key through the indexer throws
+        // KeyNotFoundException, and a null key throws ArgumentNullException. Callers that may ask
+        // for keys not listed here need TryGetValue.
+        return map;
+    }
+}

@@ -1,0 +1,6 @@
+namespace Fast.Grid.Viewers;
+
+/// <summary>
+/// Equality and hashing follow Color; a default instance holds default(FastColor).
+/// </summary>
+public readonly record struct ColorSwatchCell(FastColor Color);
