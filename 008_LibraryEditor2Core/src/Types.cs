@@ -18,13 +18,3 @@ public enum Field
     BP, MP, Company, Info, Full, Cond,
     Dirty,
 }
-
-/// <summary>A reversible document change.</summary>
-public interface IUndoStep
-{
-    string Label { get; }
-    bool Structural { get; }
-    bool IsEmpty { get; }
-    void Undo();
-    void Redo();
-}
