@@ -95,7 +95,7 @@ public abstract class ChartBase : IChart, IChartRenderContext, IInteractiveChart
     public void ResetZoom() => Viewport.Reset();
 
     /// <summary>Full-data extent (used for Home and the scrollbar model).</summary>
-    protected virtual (double xMin, double xMax, double yMin, double yMax) ComputeFullRange()
+    protected virtual (double x0, double x1, double y0, double y1) ComputeFullRange()
     {
         // The bounds start inverted so that any real sample replaces them. If no series has
         // points, they stay inverted and the fallback below applies.

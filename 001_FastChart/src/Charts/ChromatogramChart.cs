@@ -204,7 +204,7 @@ public abstract class ChromatogramChart : ChartBase
     /// signals and peak apexes inside that X window, plus padding, label headroom and the threshold
     /// line.
     /// </summary>
-    protected override (double xMin, double xMax, double yMin, double yMax) ComputeFullRange()
+    protected override (double x0, double x1, double y0, double y1) ComputeFullRange()
     {
         double xMin = double.MaxValue, xMax = double.MinValue;
         foreach (var s in Series)
@@ -220,7 +220,7 @@ public abstract class ChromatogramChart : ChartBase
 
         // The fixed X range overrides the data extent before Y is scanned, so only samples inside
         // the fixed window shape the Y span.
-        if (FixedXRange is { } fx) { xMin = fx.Min; xMax = fx.Max; }
+        if (FixedXRange is { } fx) { xMin = fx.min; xMax = fx.max; }
 
         double yMin = double.MaxValue, yMax = double.MinValue;
         foreach (var s in Series)
@@ -257,7 +257,7 @@ public abstract class ChromatogramChart : ChartBase
         // already contains it; it is applied again at the end because padding and FixedYRange can
         // move the limits.
         IncludeAreaThresholdInYRange(ref yMin, ref yMax);
-        if (FixedYRange is { } fy) { yMin = fy.Min; yMax = fy.Max; }
+        if (FixedYRange is { } fy) { yMin = fy.min; yMax = fy.max; }
         else
         {
             // Normal views end slightly above the apex. The accepted-peak zoom stops
@@ -1483,12 +1483,12 @@ public abstract class ChromatogramChart : ChartBase
             (26f, -34f), (-26f, -34f), (0f, -34f), (0f, 30f)
         };
 
-        foreach (var (peak, s, apexX, apexY, px, py, _) in peaks)
+        foreach (var (peak, s, apexX, apexY, px, py, area) in peaks)
         {
             // A host-set label wins; otherwise text is built from PeakLabelFields. Peaks with
             // blank text get no label and block nothing.
             string text = string.IsNullOrWhiteSpace(peak.Label)
-                ? PeakMetrics.BuildLabel(PeakLabelFields, s.Name, apexX, apexY, Localization)
+                ? PeakMetrics.BuildLabel(PeakLabelFields, s.Name, apexX, apexY, area, Localization)
                 : peak.Label;
             if (string.IsNullOrWhiteSpace(text)) continue;
 

@@ -59,7 +59,7 @@ public sealed class SampleChromatogramChart : ChromatogramChart
         return base.PlotCursorHint(p);
     }
 
-    protected override (double X0, double X1, double Y0, double Y1) ComputeFullRange()
+    protected override (double x0, double x1, double y0, double y1) ComputeFullRange()
     {
         var (x0, x1, y0, y1) = base.ComputeFullRange();
         // A fixed X range or a disabled option keeps the base extent unchanged.

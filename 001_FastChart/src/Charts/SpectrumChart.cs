@@ -200,13 +200,13 @@ public sealed partial class SpectrumChart : ChartBase
             && scale != 0 && stick.Mz >= ViewXMin && stick.Mz <= ViewXMax;
 
     /// <summary>
-    /// Outside percent mode the y range assumes 100 as the top. In percent mode the larger of the
-    /// two base peaks sets the top.
+    /// In percent mode both stick sets are scaled to a base peak of 100, which is the top. Outside
+    /// it the sticks are drawn as given, so the larger of the two base peaks sets the top.
     /// </summary>
     private double MaxPercent(ReadOnlySpan<SpectrumStick> sticks, ReadOnlySpan<SpectrumStick> reference)
         => Abundance == SpectrumAbundance.Percent
-            ? Math.Max(SpectrumLayout.BasePeak(sticks), SpectrumLayout.BasePeak(reference))
-            : 100;
+            ? SpectrumLayout.FullScale
+            : Math.Max(SpectrumLayout.BasePeak(sticks), SpectrumLayout.BasePeak(reference));
 
     /// <summary>
     /// The pass order sets the draw order. Overlay sticks come first and quant or total sticks come

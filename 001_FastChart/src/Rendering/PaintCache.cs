@@ -39,7 +39,7 @@ internal static class PaintCache
     }
 
     /// <summary>Stroke paint with width and dash effect applied (antialiased).</summary>
-    public static SKPaint Stroke(SKColor color, float width, bool dashed = false)
+    public static SKPaint Stroke(SKColor color, float width = 1f, bool dashed = false)
     {
         return Stroke(color, width, dashed ? Dash : null);
     }
