@@ -20,19 +20,20 @@ public sealed class HeckbertTickProvider : IAxisTickProvider
     public (IReadOnlyList<(double Value, string Label)> Ticks, int? Exponent) GetTicks(
         double min, double max, int maxTicks, ChartLocalization localization)
     {
-        var ticks = new List<(double, string)>();
-        foreach (var (v, decimals) in NiceTicks(min, max, maxTicks))
-            ticks.Add((v, localization.AxisNumber(v, decimals)));
+        var (values, step) = NiceTicks(min, max, maxTicks);
+        var ticks = new List<(double, string)>(values.Count);
+        foreach (var v in values)
+            ticks.Add((v, localization.AxisNumber(v, Decimals(step))));
         return (ticks, null);
     }
 
-    /// <summary>Tick values inside [min, max] and the decimals their step needs.</summary>
-    internal static IEnumerable<(double Value, int Decimals)> NiceTicks(double min, double max, int maxTicks)
+    /// <summary>Tick values inside [min, max] and their step; none for an empty or non-finite range.</summary>
+    internal static (List<double> Values, double Step) NiceTicks(double min, double max, int maxTicks)
     {
-        if (!double.IsFinite(min) || !double.IsFinite(max) || max <= min) yield break;
+        var values = new List<double>();
+        if (!double.IsFinite(min) || !double.IsFinite(max) || max <= min) return (values, 1);
         double range = Nice(max - min, round: false);
         double step = Nice(range / Math.Max(1, maxTicks - 1), round: true);
-        int decimals = Math.Max(0, -(int)Math.Floor(Math.Log10(step)));
         // Steps run from an integer multiple, so ticks land on round values; the small slack keeps
         // a tick that sits on an edge despite rounding.
         double slack = step * 1e-9;
@@ -40,9 +41,13 @@ public sealed class HeckbertTickProvider : IAxisTickProvider
         {
             double v = k * step;
             // Rounding noise around zero would print "-0".
-            yield return (Math.Abs(v) < slack ? 0 : v, decimals);
+            values.Add(Math.Abs(v) < slack ? 0 : v);
         }
+        return (values, step);
     }
+
+    /// <summary>Decimals a tick step needs: 0.05 → 2, 5 → 0.</summary>
+    internal static int Decimals(double step) => Math.Max(0, -(int)Math.Floor(Math.Log10(step) + 1e-9));
 
     static double Nice(double x, bool round)
     {
@@ -66,14 +71,14 @@ public sealed class ScientificMantissaTickProvider : IAxisTickProvider
     public (IReadOnlyList<(double Value, string Label)> Ticks, int? Exponent) GetTicks(
         double min, double max, int maxTicks, ChartLocalization localization)
     {
-        var nice = HeckbertTickProvider.NiceTicks(min, max, maxTicks).ToList();
+        var (values, step) = HeckbertTickProvider.NiceTicks(min, max, maxTicks);
         double top = Math.Max(Math.Abs(min), Math.Abs(max));
         int exp = top > 0 && double.IsFinite(top) ? (int)Math.Floor(Math.Log10(top)) : 0;
         if (exp > -3 && exp < 3) exp = 0;
         double scale = Math.Pow(10, exp);
-        var ticks = new List<(double, string)>(nice.Count);
-        foreach (var (v, decimals) in nice)
-            ticks.Add((v, localization.Number(v / scale, Math.Max(0, decimals + exp))));
+        var ticks = new List<(double, string)>(values.Count);
+        foreach (var v in values)
+            ticks.Add((v, localization.Number(v / scale, HeckbertTickProvider.Decimals(step / scale))));
         return (ticks, exp);
     }
 }

@@ -1,0 +1,184 @@
+using Fast.Chart;
+using Fast.Chart.Axes;
+using Fast.Chart.Charts;
+using Fast.Chart.Core;
+using SkiaSharp;
+using static LibraryEditor2.Tests.Chart.ChartPixels;
+
+namespace LibraryEditor2.Tests.Chart;
+
+/// <summary>The rules and branches the chart jobs rest on.</summary>
+[Collection("Chart")]
+public class ChartRuleTests
+{
+    [Fact]
+    public void Spectrum_percent_mode_tops_at_108_and_raw_mode_follows_the_base_peak()
+    {
+        // Library spectra are normalised to 999; in percent mode they are drawn up to 100.
+        var percent = new SpectrumChart().AddSticks([50, 60], [999, 400]);
+        percent.Viewport.EnsureView();
+        Assert.Equal((0d, 108d), (percent.ViewYMin, percent.ViewYMax));
+
+        var raw = new SpectrumChart { Abundance = SpectrumAbundance.Raw }.AddSticks([50, 60], [999, 400]);
+        raw.Viewport.EnsureView();
+        Assert.Equal(1007, raw.ViewYMax);
+
+        var mirrored = new SpectrumChart().AddSticks([50], [999]).AddReferenceSticks([70], [5]);
+        mirrored.Viewport.EnsureView();
+        Assert.Equal((-108d, 108d), (mirrored.ViewYMin, mirrored.ViewYMax));
+    }
+
+    [Fact]
+    public void Clicking_a_stick_picks_it_from_the_half_under_the_pointer_and_a_drag_picks_nothing()
+    {
+        var chart = new SpectrumChart().AddSticks([50, 100], [500, 999]).AddReferenceSticks([100], [999]);
+        var clicked = new List<SpectrumStick>();
+        chart.StickClicked += clicked.Add;
+        Render(chart).Dispose();
+
+        void Click(SKPoint down, SKPoint up)
+        {
+            chart.OnPointerDown(down, ChartPointerButton.Left, false);
+            chart.OnPointerMove(up);
+            chart.OnPointerUp(up, ChartPointerButton.Left);
+        }
+        var top = new SKPoint(chart.XToPx(100) + 2, chart.YToPx(50));
+        var bottom = new SKPoint(chart.XToPx(100) + 2, chart.YToPx(-50));
+        Click(top, top);
+        Click(bottom, bottom);
+        Click(top, new SKPoint(top.X + 20, top.Y));
+        Assert.Equal(2, clicked.Count);
+        Assert.Equal(chart.Sticks[1], clicked[0]);
+        Assert.Equal(chart.ReferenceSticks[0], clicked[1]);
+    }
+
+    [Fact]
+    public void Spectrum_labels_the_tallest_sticks_and_skips_overlapping_labels()
+    {
+        SpectrumChart Make(int labels) => new SpectrumChart { MzLabelCount = labels }
+            .AddSticks([100, 100.3, 200], [999, 900, 500]);
+        var none = Make(0);
+        using var bare = Render(none);
+        var one = Make(1);
+        using var first = Render(one);
+        var all = Make(12);
+        using var every = Render(all);
+
+        SKRect Above(SpectrumChart c, double mz, double pct)
+            => new(c.XToPx(mz) - 12, c.YToPx(pct) - 16, c.XToPx(mz) + 12, c.YToPx(pct) - 1);
+        Assert.Equal(0, InkIn(bare, Above(none, 100, 100)));
+        Assert.True(InkIn(first, Above(one, 100, 100)) > 5);
+        Assert.Equal(0, InkIn(first, Above(one, 200, 50)));
+        Assert.True(InkIn(every, Above(all, 200, 50)) > 5);
+        // 100.3 is too close to the base peak for a second label: the ink above them is one label's.
+        Assert.Equal(InkIn(first, Above(one, 100, 100)), InkIn(every, Above(all, 100, 100)));
+    }
+
+    [Fact]
+    public void Tick_providers_pick_nice_steps_and_share_one_exponent()
+    {
+        var loc = new ChartLocalization();
+        var (plain, plainExp) = HeckbertTickProvider.Instance.GetTicks(0.3, 9.7, 6, loc);
+        Assert.Equal([2, 4, 6, 8], plain.Select(t => t.Value));
+        Assert.Null(plainExp);
+
+        var (sci, exp) = ScientificMantissaTickProvider.Instance.GetTicks(0, 2e6, 6, loc);
+        Assert.Equal(6, exp);
+        Assert.Equal(loc.Number(0.5, 1), sci[1].Label);
+        Assert.Equal(2e6, sci[^1].Value);
+
+        var (_, small) = ScientificMantissaTickProvider.Instance.GetTicks(0, 120, 6, loc);
+        Assert.Equal(0, small);
+        Assert.Empty(HeckbertTickProvider.Instance.GetTicks(5, 5, 6, loc).Ticks);
+    }
+
+    [Fact]
+    public void Scientific_y_axis_reserves_its_labels_and_draws_the_exponent_marker()
+    {
+        var chart = new XyChart { ShowLegend = false };
+        chart.YAxis.LabelStyle = AxisLabelStyle.ScientificMantissa;
+        chart.Series.Add(new ChartSeries { X = [0, 1], Y = [0, 2e6] });
+        using var bmp = Render(chart);
+        var plot = Plot(chart);
+        // Labels and ticks left of the plot; the ×10⁶ marker in the plot's top left corner.
+        Assert.True(InkIn(bmp, new SKRect(0, plot.Top, plot.Left - 1, plot.Bottom)) > 20);
+        Assert.True(InkIn(bmp, new SKRect(plot.Left + 2, plot.Top + 2, plot.Left + 40, plot.Top + 20)) > 5);
+    }
+
+    [Fact]
+    public void Viewport_reports_silent_drag_changes_once_and_resets_single_axes()
+    {
+        var v = new ChartViewport { FullRangeProvider = () => new ChartRange(0, 10, 0, 100) };
+        int changes = 0;
+        v.Changed += () => changes++;
+        v.EnsureView();
+
+        v.BeginPointerGesture();
+        v.SetXSilent(2, 4);
+        v.SetXSilent(3, 5);
+        Assert.Equal(0, changes);
+        v.NotifyChanged();
+        Assert.Equal((1, ChartViewAxes.X), (changes, v.LastChangedAxes));
+        Assert.False(v.HasSilentChanges);
+
+        v.SetYSilent(10, 20);
+        v.NotifyChanged();
+        v.Reset(ChartViewAxes.X);
+        Assert.Equal((0d, 10d, 10d, 20d), (v.XMin, v.XMax, v.YMin, v.YMax));
+        Assert.True(v.IsZoomed);
+        v.Reset();
+        Assert.False(v.IsZoomed);
+        Assert.Equal(100, v.YMax);
+    }
+
+    [Fact]
+    public void Peak_area_integrates_above_the_baseline_with_interpolated_ends()
+    {
+        double[] x = [0, 1, 2, 3, 4], y = [0, 1, 2, 1, 0];
+        Assert.Equal(4, PeakMetrics.Area(x, y, 0, 4, 0, 0), 9);
+        Assert.Equal(2, PeakMetrics.Area(x, y, 0, 4, 0.5, 0.5), 9);
+        Assert.Equal(3.75, PeakMetrics.Area(x, y, 0.5, 3.5, 0, 0), 9);
+        Assert.Equal(0, PeakMetrics.Area(x, y, 3, 3, 0, 0));
+    }
+
+    [Theory]
+    [InlineData(true, false, false, true, 0.001, IntegrationGesture.Split)]
+    [InlineData(true, false, false, true, 5, IntegrationGesture.Baseline)]
+    [InlineData(false, false, true, true, 0.001, IntegrationGesture.None)]
+    [InlineData(false, true, true, true, 5, IntegrationGesture.Box)]
+    [InlineData(false, false, true, true, 5, IntegrationGesture.TimeRange)]
+    [InlineData(false, false, false, true, 5, IntegrationGesture.Baseline)]
+    public void Integration_gestures_follow_modifiers_mode_and_drag_width(
+        bool ctrl, bool shift, bool range, bool ctrlStartsBaseline, double span, IntegrationGesture expected)
+        => Assert.Equal(expected, IntegrationGestures.Classify(ctrl, shift, range, ctrlStartsBaseline, span, 10));
+
+    [Fact]
+    public void Point_labels_stay_inside_the_plot_and_apart()
+    {
+        PointLabelRequest[] points = [new(100, 100, 40, 12), new(104, 102, 40, 12), new(2, 2, 40, 12)];
+        var plot = SKRect.Create(0, 0, 400, 200);
+        var placed = PointLabelLayout.Place(points, plot, [], _ => false);
+        Assert.Equal(3, placed.Length);
+        foreach (var p in placed)
+            Assert.True(plot.Contains(p.Box));
+        Assert.False(placed[0].Box.IntersectsWith(placed[1].Box));
+    }
+
+    [Fact]
+    public void Chrome_overrides_win_over_the_theme_until_cleared()
+    {
+        var chart = new SpectrumChart { StickWidth = 3 }.AddSticks([50], [999]);
+        try
+        {
+            ChartChromeOverrides.QuantTrace = SKColors.Lime;
+            using var bmp = Render(chart);
+            Assert.True(HasColorNear(bmp, chart.XToPx(50), chart.YToPx(60), SKColors.Lime));
+        }
+        finally
+        {
+            ChartChromeOverrides.Clear();
+        }
+        using var after = Render(chart);
+        Assert.False(HasColorNear(after, chart.XToPx(50), chart.YToPx(60), SKColors.Lime));
+    }
+}
