@@ -7,7 +7,7 @@ using static LibraryEditor2.Tests.Chart.ChartPixels;
 namespace LibraryEditor2.Tests.Chart;
 
 /// <summary>One test per chart job, each drawn through ChartBase.Draw and checked by pixels.</summary>
-[Collection("Chart")]
+[Collection("Fast singletons")]
 public class ChartJobTests
 {
     [Fact]

@@ -8,7 +8,7 @@ using static LibraryEditor2.Tests.Chart.ChartPixels;
 namespace LibraryEditor2.Tests.Chart;
 
 /// <summary>The rules and branches the chart jobs rest on.</summary>
-[Collection("Chart")]
+[Collection("Fast singletons")]
 public class ChartRuleTests
 {
     [Fact]
