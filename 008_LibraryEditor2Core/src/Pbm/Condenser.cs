@@ -156,7 +156,7 @@ public static class Condenser
     /// Responses are scaled to the base peak on a 0..10000 scale before the log-grid threshold
     /// test; 0 when no peak reaches it.
     /// </summary>
-    private static ushort LowMassOf((int Mass, double Resp)[] nominal, double max)
+    internal static ushort LowMassOf((int Mass, double Resp)[] nominal, double max)
     {
         foreach (var p in nominal)
             if (RawResp(p.Resp / max * 10000) >= LowMassThreshold) return (ushort)p.Mass;
