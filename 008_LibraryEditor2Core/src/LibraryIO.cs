@@ -105,7 +105,7 @@ public static class LibraryIO
             w.WriteLine("##JCAMPDX=Revision 4.10");
             w.WriteLine("##DATA TYPE=MASS SPECTRUM");
             w.WriteLine("##SAMPLE DESCRIPTION=" + c.MiscInfo);
-            w.WriteLine("##NAMES=" + c.Company);
+            w.WriteLine("##ORIGIN=" + c.Company);
             w.WriteLine("##CAS NAME=" + c.Name);
             w.WriteLine("##MOLFORM=" + c.Formula);
             w.WriteLine("##CAS REGISTRY NO=" + c.CasNumber);
@@ -122,6 +122,7 @@ public static class LibraryIO
             w.WriteLine("##NPOINTS=" + c.Full.Length);
             w.WriteLine("##XYDATA=(XY..XY)");
             foreach (var q in c.Full) w.WriteLine(q.Mass.ToString("0.0", Inv) + " " + q.Resp.ToString("0", Inv));
+            w.WriteLine("##END=");
         });
     }
 
