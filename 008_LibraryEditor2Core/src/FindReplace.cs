@@ -13,7 +13,7 @@ public readonly record struct FindHit(int Row, Field Field, int Start, int Lengt
 public static class FindReplace
 {
     /// <summary>Time one match may take before it throws RegexMatchTimeoutException.</summary>
-    public static readonly TimeSpan MatchTimeout = TimeSpan.FromSeconds(2);
+    static readonly TimeSpan MatchTimeout = TimeSpan.FromSeconds(2);
 
     /// <summary>The pattern of <paramref name="o"/>: null without an error for an empty find
     /// text, null with the reason for a bad pattern.</summary>

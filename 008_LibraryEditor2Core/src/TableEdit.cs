@@ -191,7 +191,7 @@ public static class TableEdit
     };
 
     /// <summary>Why <paramref name="s"/> can't be stored in <paramref name="f"/>, or null when it can.</summary>
-    public static string? Invalid(Field f, string s) =>
+    internal static string? Invalid(Field f, string s) =>
         !IsEditable(f) ? $"{Captions[(int)f]} is read-only"
         : IsNumber(f) && s.Trim().Length > 0 && !double.TryParse(s, NumberStyles.Float, Inv, out _) ? $"{Captions[(int)f]}: '{s}' is not a number"
         : f == Field.On && ParseOn(s) is null ? $"On: '{s}' is not true/false or 1/0"

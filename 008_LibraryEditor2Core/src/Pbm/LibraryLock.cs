@@ -9,10 +9,10 @@ public sealed class LibraryLock
     /// <summary>A lock older than this counts as abandoned.</summary>
     public static TimeSpan StaleAfter { get; } = TimeSpan.FromHours(24);
 
-    public string Owner { get; }
-    public DateTime SinceUtc { get; }
+    private readonly string _owner;
+    private readonly DateTime _sinceUtc;
 
-    private LibraryLock(string owner, DateTime sinceUtc) { Owner = owner; SinceUtc = sinceUtc; }
+    private LibraryLock(string owner, DateTime sinceUtc) { _owner = owner; _sinceUtc = sinceUtc; }
 
     /// <summary>The lock of <paramref name="dir"/>, or null when it has no lock.txt.</summary>
     public static LibraryLock? Read(string dir)
@@ -24,12 +24,12 @@ public sealed class LibraryLock
     /// <summary>The lock this installation writes.</summary>
     public static LibraryLock Current() => new($"{Environment.UserName}@{Environment.MachineName}", DateTime.UtcNow);
 
-    public bool IsStale => DateTime.UtcNow - SinceUtc > StaleAfter;
+    public bool IsStale => DateTime.UtcNow - _sinceUtc > StaleAfter;
 
-    public bool IsMine => string.Equals(Owner, Current().Owner, StringComparison.OrdinalIgnoreCase);
+    public bool IsMine => string.Equals(_owner, Current()._owner, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>Who holds the lock, as written to lock.txt.</summary>
-    public string Describe() => Owner;
+    public string Describe() => _owner;
 
-    public override string ToString() => Owner;
+    public override string ToString() => _owner;
 }
