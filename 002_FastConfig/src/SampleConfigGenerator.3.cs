@@ -1,5 +1,3 @@
-using Fast.Core;
-
 namespace Fast.Config;
 
 public static partial class SampleConfigGenerator {

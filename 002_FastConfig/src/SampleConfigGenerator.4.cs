@@ -14,7 +14,7 @@ public static partial class SampleConfigGenerator
     /// <c>Caption.GridKey</c> of the English short; captions without a key, and
     /// repeated keys, are skipped.
     /// </summary>
-    private static (string LongKey, string EnTitle, string NlTitle,
+    private static (string Key, string EnTitle, string NlTitle,
                     string EnShort, string NlShort,
                     string EnShortTitle, string NlShortTitle)[] GridHeaderRows()
     {
@@ -470,35 +470,6 @@ public static partial class SampleConfigGenerator
     //    identity.
     private static readonly string[] ExtraLanguageCodes =
         { "de-DE", "fr-FR", "es-ES", "it-IT", "zh-Hans", "zh-Hant" };
-
-    private readonly partial struct ExtraPack : IEquatable<ExtraPack>
-    {
-        /// <summary>
-        /// The field order de, fr, es, it, zhHans, zhHant matches ExtraLanguageCodes. Keep both
-        /// lists in step when a language is added or reordered.
-        /// </summary>
-        private readonly string de;
-        private readonly string fr;
-        private readonly string es;
-        private readonly string it;
-        private readonly string zhHans;
-        private readonly string zhHant;
-
-        /// <summary>
-        /// All six parameters are strings taken by position, so swapping two arguments files a
-        /// translation under the wrong language with no compile error.
-        /// </summary>
-        public ExtraPack(string De, string Fr, string Es, string It,
-            string ZhHans, string ZhHant)
-        {
-            de = De;
-            fr = Fr;
-            es = Es;
-            it = It;
-            zhHans = ZhHans;
-            zhHant = ZhHant;
-        }
-    }
 
     /// <summary>
     /// This is built once during type initialisation. An exception thrown from BuildExtra surfaces

@@ -397,6 +397,110 @@ public static partial class SampleConfigGenerator
         cell.Style.Font.FontColor = fast.Luminance * 255 > 140 ? XLColor.Black : XLColor.White;
     }
 
+    /// <summary>
+    /// Writes <c>Layouts.xlsx</c>: one column per layout profile, one row per metric that
+    /// ThemePalette reads (the key is the metric's name). Values are written as text, so they read
+    /// back the same under every culture.
+    /// </summary>
+    public static void GenerateLayouts(string path)
+    {
+        string[] names = ["Compact", "Comfortable"];
+        (string Key, string[] Values)[] rows =
+        [
+            ("FontFamily", ["Segoe UI", "Segoe UI"]),
+            ("FontSize", ["12", "13"]),
+            ("HeaderFontSize", ["12", "13"]),
+            ("DefaultRowHeight", ["22", "26"]),
+            ("HeaderRowHeight", ["24", "28"]),
+            ("MinRowHeight", ["20", "22"]),
+            ("RowHeaderWidth", ["40", "44"]),
+            ("CellPaddingX", ["4", "6"]),
+            ("CellPaddingY", ["2", "3"]),
+        ];
+        using var workbook = new XLWorkbook();
+        var sheet = workbook.Worksheets.Add("Layouts");
+        sheet.Cell(1, 1).Value = "Key";
+        for (var i = 0; i < names.Length; i++)
+        {
+            sheet.Cell(1, i + 2).Value = names[i];
+        }
+
+        for (var row = 0; row < rows.Length; row++)
+        {
+            sheet.Cell(row + 2, 1).Value = rows[row].Key;
+            for (var col = 0; col < names.Length; col++)
+            {
+                sheet.Cell(row + 2, col + 2).Value = rows[row].Values[col];
+            }
+        }
+
+        sheet.Row(1).Style.Font.Bold = true;
+        sheet.Column(1).Width = 24;
+        workbook.SaveAs(path);
+    }
+
+    /// <summary>
+    /// The long (title) captions of the six foreign packs, keyed like <c>Languages.xlsx</c>. Their
+    /// translations are not part of this source, so the map starts empty and every foreign title
+    /// falls back to English.
+    /// </summary>
+    private static Dictionary<string, ExtraPack> BuildExtra() => new(StringComparer.Ordinal);
+
+    /// <summary>
+    /// Adds the per-qualifier short captions Grid.Q1 … Grid.Q12CoeR (see GridHeaderRows). They are
+    /// codes, so every language shows them as English does. An existing key is kept unless
+    /// <paramref name="overwrite"/> is set.
+    /// </summary>
+    private static void AddQnPacks(Dictionary<string, ExtraPack> map, bool overwrite)
+    {
+        string[] suffixes = ["", "Exp", "Act", "Diff", "Res", "Rev", "Coe", "CoeR"];
+        for (var k = 1; k <= 12; k++)
+        {
+            foreach (var suffix in suffixes)
+            {
+                var code = $"Q{k}{suffix}";
+                var key = "Grid." + code;
+                if (overwrite || !map.ContainsKey(key))
+                {
+                    map[key] = new ExtraPack(code, code, code, code, code, code);
+                }
+            }
+        }
+    }
+
+    /// <summary>The foreign title of <paramref name="key"/> in <paramref name="code"/>, or the English text.</summary>
+    private static string ExtraTitle(string key, string code, string englishFallback) =>
+        Extra.TryGetValue(key, out var pack) && Caption.NonBlank(PackText(pack, code)) is { } text
+            ? text
+            : englishFallback;
+
+    /// <summary>
+    /// The foreign short caption: the short-alias seed first, then the foreign title abbreviated
+    /// as chrome rows are, then the English short.
+    /// </summary>
+    private static string ExtraShort(string key, string code, string englishShortFallback)
+    {
+        if (ExtraShorts.TryGetValue(key, out var shortPack) && Caption.NonBlank(PackText(shortPack, code)) is { } text)
+        {
+            return text;
+        }
+
+        return Extra.TryGetValue(key, out var pack) && Caption.NonBlank(PackText(pack, code)) is { } title
+            ? Caption.Abbreviate(title, 10)
+            : englishShortFallback;
+    }
+
+    private static string? PackText(ExtraPack pack, string code) => code switch
+    {
+        "de-DE" => pack.De,
+        "fr-FR" => pack.Fr,
+        "es-ES" => pack.Es,
+        "it-IT" => pack.It,
+        "zh-Hans" => pack.ZhHans,
+        "zh-Hant" => pack.ZhHant,
+        _ => null,
+    };
+
     public static void GenerateLanguages(string path)
     {
         using var workbook = new XLWorkbook();
