@@ -1,0 +1,29 @@
+using Fast;
+
+namespace LibraryEditor2.Tests.FastCore;
+
+public class LanguageTextTests
+{
+    private sealed class OneText(string key, string text) : ILanguageProvider
+    {
+        public event Action? LanguageChanged { add { } remove { } }
+        public IReadOnlyList<string> LanguageCodes => ["en-US"];
+        public string CurrentLanguage => "en-US";
+        public void SetLanguage(string code) { }
+        public string Translate(string k, LocalizedField field = LocalizedField.Title) => k == key ? text : k;
+        public bool TryGetText(string k, out LocalizedText t) { t = new(Translate(k), k, k); return k == key; }
+    }
+
+    [Fact]
+    public void Untranslated_or_missing_text_gives_the_callers_fallback()
+    {
+        Assert.Equal("Fallback", LanguageText.OrFallback(null, "Dialog.X", "Fallback"));
+        Assert.Equal("Fallback", LanguageText.OrFallback(new DefaultLanguageProvider(), "Dialog.X", "Fallback"));
+        Assert.Equal("Zoeken", LanguageText.OrFallback(new OneText("Dialog.X", "Zoeken"), "Dialog.X", "Fallback"));
+
+        var blank = new OneText("Dialog.X", "  ");
+        Assert.Equal("  ", LanguageText.OrFallback(blank, "Dialog.X", "Fallback"));
+        Assert.Equal("Fallback", LanguageText.OrFallbackBlank(blank, "Dialog.X", "Fallback"));
+        Assert.True(LanguageText.IsUntranslated("Dialog.X", "Dialog.X"));
+    }
+}
