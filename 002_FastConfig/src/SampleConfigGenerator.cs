@@ -547,13 +547,14 @@ public static partial class SampleConfigGenerator
             // then grid headers.
             var nextRow = lastRow;
             // Measured before EnsureExtraLanguageHeaders rewrites row 1, because afterwards the
-            // header always reaches past column 7. Seven columns means Key plus the en-US and
+            // header reaches past column 7. Seven columns means Key plus the en-US and
             // nl-NL Title/ShortTitle/Tooltip triples. An empty sheet falls back to 3, so it counts
             // as the older three-column layout.
             var hasExtraColumns = (sheet.LastColumnUsed()?.ColumnNumber() ?? 3) >= 7;
-            // Row 1 is rewritten every time, but this only reports a change when an extra language
-            // code had no column. A header rewrite on its own does not cause a save.
-            var changed = EnsureExtraLanguageHeaders(sheet);
+            // Row 1 is rewritten unless the file is an older three-column one, which keeps its
+            // English and Dutch headers over its own columns. This only reports a change when an
+            // extra language code had no column; a header rewrite on its own does not cause a save.
+            var changed = (hasExtraColumns || sheet.LastColumnUsed() is null) && EnsureExtraLanguageHeaders(sheet);
             if (changed)
             {
                 // LanguageColumnCount is 1 + 6 + 3 per extra code. With two extra codes that is 13

@@ -45,7 +45,7 @@ internal static class XlsxConfigBase
 
     /// <summary>
     /// Row 1 holds the profile names from column 2 onward, and column 1 is the key column. Blank
-    /// headers are dropped, so list positions can drift from sheet columns after a gap.
+    /// headers are dropped.
     /// </summary>
     public static List<string> ReadProfileNames(IXLWorksheet sheet)
     {
@@ -72,18 +72,21 @@ internal static class XlsxConfigBase
         foreach (var name in names) result[name] = new(StringComparer.OrdinalIgnoreCase);
 
         var lastRow = sheet.LastRowUsed()?.RowNumber() ?? 1;
+        var lastColumn = sheet.LastColumnUsed()?.ColumnNumber() ?? 1;
         for (var row = 2; row <= lastRow; row++)
         {
             var key = sheet.Cell(row, 1).GetString().Trim();
             if (string.IsNullOrEmpty(key)) continue;
-            // This maps names[i] to column i + 2, which only lines up when no header before it was
-            // blank.
-            for (var i = 0; i < names.Count; i++)
+            // Each value goes to the profile named above its own column; blank-header columns
+            // are skipped.
+            for (var column = 2; column <= lastColumn; column++)
             {
-                var value = readValue(sheet.Cell(row, i + 2));
+                var name = sheet.Cell(1, column).GetString().Trim();
+                if (string.IsNullOrEmpty(name)) continue;
+                var value = readValue(sheet.Cell(row, column));
                 // A null reading leaves any value already stored for that key untouched. When a
                 // key repeats in a later row, the later non-null value overwrites the earlier one.
-                if (value is not null) result[names[i]][key] = value;
+                if (value is not null) result[name][key] = value;
             }
         }
 

@@ -86,9 +86,11 @@ public sealed class XlsxLanguageProvider : ILanguageProvider
 
     private void WriteCache(BinaryWriter writer)
     {
-        writer.Write(_languages.Count);
-        foreach (var (code, rows) in _languages)
+        // Written in column order, so the cache reads the codes back in that order.
+        writer.Write(_codes.Count);
+        foreach (var code in _codes)
         {
+            var rows = _languages[code];
             writer.Write(code);
             writer.Write(rows.Count);
             foreach (var (key, text) in rows)
@@ -108,7 +110,8 @@ public sealed class XlsxLanguageProvider : ILanguageProvider
         using var wb = XlsxConfigBase.OpenWorkbook(_xlsxPath);
         var sheet = wb.Worksheets.First();
         _languages = ReadLocalizedTable(sheet);
-        _codes = [.. _languages.Keys];
+        // The frozen dictionary has no order of its own; the codes follow the columns.
+        _codes = [.. ReadLanguageColumns(sheet).Select(c => c.lang).Distinct(StringComparer.OrdinalIgnoreCase)];
         if (_codes.Count == 0)
             throw new InvalidOperationException($"No languages found in '{_xlsxPath}'.");
     }

@@ -1,4 +1,5 @@
 using System.Globalization;
+using ClosedXML.Excel;
 
 namespace Fast.Config;
 
@@ -116,7 +117,10 @@ public sealed class XlsxLayoutProvider : ILayoutProvider
         _names = XlsxConfigBase.ReadProfileNames(sheet);
         _layouts = XlsxConfigBase.ReadTable(sheet, cell =>
         {
-            var text = cell.GetString();
+            // A number typed into the sheet is kept in invariant form, which GetDouble parses.
+            var text = cell.DataType == XLDataType.Number
+                ? cell.GetDouble().ToString(CultureInfo.InvariantCulture)
+                : cell.GetString();
             return string.IsNullOrEmpty(text) ? null : text;
         });
         // Names are assigned before this check, so a failed load still replaces _names with an
