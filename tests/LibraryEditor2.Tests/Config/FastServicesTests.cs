@@ -4,6 +4,7 @@ using Fast.Config;
 
 namespace LibraryEditor2.Tests.Config;
 
+[Collection("Fast singletons")]
 public class FastServicesTests
 {
     [Fact]

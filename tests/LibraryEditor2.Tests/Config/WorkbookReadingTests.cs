@@ -5,6 +5,7 @@ using Fast.Config;
 
 namespace LibraryEditor2.Tests.Config;
 
+[Collection("Fast singletons")]
 public class WorkbookReadingTests
 {
     private static void Write(string path, params object?[][] rows)
