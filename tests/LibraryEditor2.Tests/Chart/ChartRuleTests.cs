@@ -56,7 +56,7 @@ public class ChartRuleTests
     public void Spectrum_labels_the_tallest_sticks_and_skips_overlapping_labels()
     {
         SpectrumChart Make(int labels) => new SpectrumChart { MzLabelCount = labels }
-            .AddSticks([100, 100.3, 200], [999, 900, 500]);
+            .AddSticks([100, 100.3, 200], [999, 990, 500]);
         var none = Make(0);
         using var bare = Render(none);
         var one = Make(1);
@@ -65,12 +65,12 @@ public class ChartRuleTests
         using var every = Render(all);
 
         SKRect Above(SpectrumChart c, double mz, double pct)
-            => new(c.XToPx(mz) - 12, c.YToPx(pct) - 16, c.XToPx(mz) + 12, c.YToPx(pct) - 1);
+            => new(c.XToPx(mz) - 20, c.YToPx(pct) - 18, c.XToPx(mz) + 20, c.YToPx(pct) - 1);
         Assert.Equal(0, InkIn(bare, Above(none, 100, 100)));
         Assert.True(InkIn(first, Above(one, 100, 100)) > 5);
         Assert.Equal(0, InkIn(first, Above(one, 200, 50)));
         Assert.True(InkIn(every, Above(all, 200, 50)) > 5);
-        // 100.3 is too close to the base peak for a second label: the ink above them is one label's.
+        // 100.3 stands right beside the base peak: its label would overlap, so it is left out.
         Assert.Equal(InkIn(first, Above(one, 100, 100)), InkIn(every, Above(all, 100, 100)));
     }
 
@@ -162,6 +162,16 @@ public class ChartRuleTests
         foreach (var p in placed)
             Assert.True(plot.Contains(p.Box));
         Assert.False(placed[0].Box.IntersectsWith(placed[1].Box));
+    }
+
+    [Fact]
+    public void Host_bitmap_size_follows_dpi_within_the_edge_and_byte_budget()
+    {
+        Assert.True(ChartBitmapBudget.TryGetPixelSize(100.2, 50, 1.5, 1.5, out int w, out int h));
+        Assert.Equal((151, 75), (w, h));
+        Assert.True(ChartBitmapBudget.TryGetPixelSize(20000, 8192, double.NaN, 1, out w, out h));
+        Assert.Equal((4096, 4096), (w, h));
+        Assert.False(ChartBitmapBudget.TryGetPixelSize(0.5, 100, 1, 1, out _, out _));
     }
 
     [Fact]
