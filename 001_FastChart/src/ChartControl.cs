@@ -35,6 +35,9 @@ public sealed class ChartControl : FrameworkElement, IFastAttachable<ChartContro
         {
             if (ReferenceEquals(_chart, value)) return;
             if (_chart is not null) _chart.NeedsRepaint -= InvalidateVisual;
+            // A chart let go returns to the default language, so the app-wide provider does not
+            // keep every chart shown before alive through its LanguageChanged handler.
+            if (_services is not null && _chart is ChartBase old) old.Localization.Provider = null!;
             _chart = value;
             if (_chart is not null) _chart.NeedsRepaint += InvalidateVisual;
             ApplyServices();
