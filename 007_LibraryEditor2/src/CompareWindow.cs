@@ -82,6 +82,9 @@ public sealed class CompareWindow : Window
     /// <summary>Sets the reference compound and whether the condensed spectra are compared.</summary>
     public void SetReference(Compound c, bool condensed) { _ref = c; UseCondensed = condensed; Refresh(); }
 
+    /// <summary>Sets the reference compound and keeps the spectrum form shown.</summary>
+    public void SetReference(Compound c) => SetReference(c, UseCondensed);
+
     public void SetSelected(Compound? c)
     {
         // Reselecting the same compound instance skips the rebuild, so repeated selection events
@@ -123,27 +126,27 @@ public sealed class CompareWindow : Window
         var diff = new SpectrumChart { MzLabelCount = 12 }.WithTitle("Difference (up: reference higher, down: selected higher)");
         // Positive and negative differences go to separate stick series so both can be drawn
         // upward from their own axis; zero differences appear in neither.
-        var pos = aligned.Where(p => p.Diff > 0).ToArray();
-        var neg = aligned.Where(p => p.Diff < 0).ToArray();
+        var pos = aligned.Where(p => p.A - p.B > 0).ToArray();
+        var neg = aligned.Where(p => p.A - p.B < 0).ToArray();
         if (pos.Length > 0)
         {
-            diff.AddSticks(pos.Select(p => p.Mass).ToArray(), pos.Select(p => p.Diff).ToArray(), SignalRole.Primary);
+            diff.AddSticks(pos.Select(p => p.Mz).ToArray(), pos.Select(p => p.A - p.B).ToArray(), SignalRole.Primary);
         }
 
         if (neg.Length > 0)
         {
             // Negated so the selected-higher sticks carry positive heights, matching the mirrored
             // reference series used for the bottom half of the mirror plot.
-            diff.AddReferenceSticks(neg.Select(p => p.Mass).ToArray(), neg.Select(p => -p.Diff).ToArray(), SignalRole.Secondary);
+            diff.AddReferenceSticks(neg.Select(p => p.Mz).ToArray(), neg.Select(p => p.B - p.A).ToArray(), SignalRole.Secondary);
         }
 
         _diff.Chart = diff;
         _peaks.Batch(g => g.From(aligned.Select(p => new ComparePeakRow
         {
-            Mass = p.Mass,
+            Mass = p.Mz,
             Reference = p.A,
             Selected = p.B,
-            Difference = p.Diff,
+            Difference = p.A - p.B,
             Flag = p.B <= 0 ? "Ref" : p.A <= 0 ? "Sel" : "",
         }).ToList()));
         // Scores are only computed when both spectra have peaks; with either side empty the label
@@ -155,7 +158,7 @@ public sealed class CompareWindow : Window
         else
         {
             var score = SpectrumMatch.Score(a, b);
-            _scores.Text = $"Match {score.Match}   Dot {score.Dot}   common peaks {score.Common}   only reference {score.OnlyA}   only selected {score.OnlyB}";
+            _scores.Text = $"Match {score.Xcorr}   Dot {score.Dot}   common peaks {score.Shared}   only reference {score.UniqueA}   only selected {score.UniqueB}";
         }
     }
 }

@@ -187,13 +187,13 @@ public sealed class FindPanel : UserControl
     {
         var i = _fields.SelectedIndex;
         // Index 0, and -1 when nothing is selected, both search the default set of text fields.
-        if (i <= 0) return [Field.Compound, Field.Parent, Field.Batches, Field.Remark, Field.References];
+        if (i <= 0) return [Field.Name, Field.Formula, Field.Cas, Field.Info, Field.Company];
         if (i == 1)
         {
             var sel = _view.SelectedColumns().Select(c => TableEdit.All[c]).Where(TableEdit.IsEditable).ToList();
             // If no editable column is selected, the default field set is used rather than
             // searching nothing.
-            return sel.Count > 0 ? sel : [Field.Compound, Field.Parent, Field.Batches, Field.Remark, Field.References];
+            return sel.Count > 0 ? sel : [Field.Name, Field.Formula, Field.Cas, Field.Info, Field.Company];
         }
 
         // Entries from index 2 onward follow the same editable-field order used to build

@@ -14,7 +14,7 @@ internal sealed class SettingsStore : Fast.IQuickAccessStore
     /// <summary>
     /// Returns copies, so callers can change the lists without touching the settings.
     /// </summary>
-    public (List<string> pinned, List<string> recent) Load()
+    public (List<string> Pinned, List<string> Recent) Load()
         => (settings.PinnedFolders.ToList(), settings.RecentFolders.ToList());
 
     public void Save(IReadOnlyList<string> pinned, IReadOnlyList<string> recent)
