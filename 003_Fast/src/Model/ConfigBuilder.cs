@@ -1,5 +1,3 @@
-using Fast.Style;
-
 namespace Fast.Model;
 
 public sealed class ConfigBuilder
