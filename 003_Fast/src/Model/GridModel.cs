@@ -358,25 +358,20 @@ public sealed class GridModel
     }
 
     /// <summary>Header text: the header cell's value, else on the bottom header row the column's short title or title.</summary>
-    public string GetColumnHeaderText(int headerRow, int col)
-    {
-        if (_columnHeaderCells.TryGetValue((headerRow, col), out var def) && def.HasValue)
-            return def.Value?.ToString() ?? string.Empty;
-        if (headerRow != ColumnHeaderRows - 1)
-            return string.Empty;
-        var column = GetColumn(col);
-        return column?.ShortTitle ?? column?.Title ?? string.Empty;
-    }
+    public string GetColumnHeaderText(int headerRow, int col) =>
+        ColumnHeaderText(headerRow, col, c => c.ShortTitle ?? c.Title);
 
     /// <summary>Like <see cref="GetColumnHeaderText"/>, but with the full title.</summary>
-    public string GetColumnHeaderClipboardText(int headerRow, int col)
+    public string GetColumnHeaderClipboardText(int headerRow, int col) =>
+        ColumnHeaderText(headerRow, col, c => c.Title ?? c.ShortTitle);
+
+    private string ColumnHeaderText(int headerRow, int col, Func<ColumnDef, string?> caption)
     {
         if (_columnHeaderCells.TryGetValue((headerRow, col), out var def) && def.HasValue)
             return def.Value?.ToString() ?? string.Empty;
-        if (headerRow != ColumnHeaderRows - 1)
+        if (headerRow != ColumnHeaderRows - 1 || GetColumn(col) is not { } column)
             return string.Empty;
-        var column = GetColumn(col);
-        return column?.Title ?? column?.ShortTitle ?? string.Empty;
+        return caption(column) ?? string.Empty;
     }
 
     /// <summary>True for the first row-header column when row numbers are on and the cell has no value of its own.</summary>
