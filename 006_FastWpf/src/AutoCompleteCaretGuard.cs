@@ -41,7 +41,7 @@ public static class AutoCompleteCaretGuard {
             typeof(bool),
             typeof(AutoCompleteCaretGuard));
 
-    public static void Attach(ComboBox combo) {
+    public static void Attach(System.Windows.Controls.ComboBox combo) {
         if (combo == null) return;
         if ((bool)combo.GetValue(AttachedProperty)) return;
 
@@ -63,18 +63,18 @@ public static class AutoCompleteCaretGuard {
     }
 
     /// <summary> Restores caret-at-end mode after highlight or external code selected a range. </summary>
-    public static void KeepCaretAtEnd(ComboBox combo) {
+    public static void KeepCaretAtEnd(System.Windows.Controls.ComboBox combo) {
         SetKeepCaretAtEnd(combo, true);
         ScheduleFix(combo);
     }
 
     /// <summary> Allows explicit Select All (shortcut) to stay selected until the next edit. </summary>
-    public static void AllowSelectAll(ComboBox combo) {
+    public static void AllowSelectAll(System.Windows.Controls.ComboBox combo) {
         SetKeepCaretAtEnd(combo, false);
     }
 
     /// <summary> True while typed suggestions should force the caret to the end. </summary>
-    public static bool IsKeepCaretAtEnd(ComboBox combo) {
+    public static bool IsKeepCaretAtEnd(System.Windows.Controls.ComboBox combo) {
         return combo != null && GetKeepCaretAtEnd(combo);
     }
 
@@ -117,7 +117,7 @@ public static class AutoCompleteCaretGuard {
     }
 
     /// <summary> True when the last selection came from drag, double-click, or a shortcut. </summary>
-    public static bool IsUserSelectionPreserved(ComboBox combo) {
+    public static bool IsUserSelectionPreserved(System.Windows.Controls.ComboBox combo) {
         return combo != null && GetPreserveUserSelection(combo);
     }
 
@@ -155,32 +155,32 @@ public static class AutoCompleteCaretGuard {
             || key == Key.System;
     }
 
-    private static bool GetKeepCaretAtEnd(ComboBox combo) {
+    private static bool GetKeepCaretAtEnd(System.Windows.Controls.ComboBox combo) {
         return (bool)combo.GetValue(KeepCaretAtEndProperty);
     }
 
-    private static void SetKeepCaretAtEnd(ComboBox combo, bool value) {
+    private static void SetKeepCaretAtEnd(System.Windows.Controls.ComboBox combo, bool value) {
         combo.SetValue(KeepCaretAtEndProperty, value);
     }
 
-    private static bool GetPreserveUserSelection(ComboBox combo) {
+    private static bool GetPreserveUserSelection(System.Windows.Controls.ComboBox combo) {
         return (bool)combo.GetValue(PreserveUserSelectionProperty);
     }
 
-    private static void SetPreserveUserSelection(ComboBox combo, bool value) {
+    private static void SetPreserveUserSelection(System.Windows.Controls.ComboBox combo, bool value) {
         combo.SetValue(PreserveUserSelectionProperty, value);
     }
 
-    private static bool GetPointerSelecting(ComboBox combo) {
+    private static bool GetPointerSelecting(System.Windows.Controls.ComboBox combo) {
         return (bool)combo.GetValue(PointerSelectingProperty);
     }
 
-    private static void SetPointerSelecting(ComboBox combo, bool value) {
+    private static void SetPointerSelecting(System.Windows.Controls.ComboBox combo, bool value) {
         combo.SetValue(PointerSelectingProperty, value);
     }
 
     private static void OnPreviewKeyDown(object sender, KeyEventArgs e) {
-        if (sender is not ComboBox combo) return;
+        if (sender is not System.Windows.Controls.ComboBox combo) return;
 
         var key = e.Key == Key.System ? e.SystemKey : e.Key;
         var modifiers = Keyboard.Modifiers;
@@ -199,7 +199,7 @@ public static class AutoCompleteCaretGuard {
 
     private static void OnPreviewTextInput(object sender, TextCompositionEventArgs e) {
         if (string.IsNullOrEmpty(e.Text)) return;
-        if (sender is not ComboBox combo) return;
+        if (sender is not System.Windows.Controls.ComboBox combo) return;
         SetPreserveUserSelection(combo, false);
         SetKeepCaretAtEnd(combo, true);
     }
@@ -208,21 +208,21 @@ public static class AutoCompleteCaretGuard {
         if (Keyboard.Modifiers != ModifierKeys.None) return;
         if (IsCaretNeutralKey(e.Key)) return;
 
-        if (sender is not ComboBox combo) return;
+        if (sender is not System.Windows.Controls.ComboBox combo) return;
         SetPreserveUserSelection(combo, false);
         SetKeepCaretAtEnd(combo, true);
         ScheduleFix(combo);
     }
 
     private static void OnPreviewExecuted(object sender, ExecutedRoutedEventArgs e) {
-        if (sender is not ComboBox combo) return;
+        if (sender is not System.Windows.Controls.ComboBox combo) return;
         if (e.Command == ApplicationCommands.SelectAll) {
             SetPreserveUserSelection(combo, true);
         }
     }
 
     private static void OnPreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) {
-        if (sender is not ComboBox combo) return;
+        if (sender is not System.Windows.Controls.ComboBox combo) return;
         if (!IsInsideEditableTextBox(combo, e.OriginalSource as DependencyObject)) {
             SetPointerSelecting(combo, false);
             return;
@@ -232,43 +232,43 @@ public static class AutoCompleteCaretGuard {
     }
 
     private static void OnPreviewMouseMove(object sender, MouseEventArgs e) {
-        if (sender is not ComboBox combo) return;
+        if (sender is not System.Windows.Controls.ComboBox combo) return;
         if (!GetPointerSelecting(combo) || e.LeftButton != MouseButtonState.Pressed) return;
         if (ShouldPreserveUserSelection(1, true))
             SetPreserveUserSelection(combo, true);
     }
 
     private static void OnPreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e) {
-        if (sender is not ComboBox combo) return;
+        if (sender is not System.Windows.Controls.ComboBox combo) return;
         SetPointerSelecting(combo, false);
     }
 
     private static void OnTextInput(object sender, TextCompositionEventArgs e) {
         if (string.IsNullOrEmpty(e.Text)) return;
-        if (sender is not ComboBox combo) return;
+        if (sender is not System.Windows.Controls.ComboBox combo) return;
         SetKeepCaretAtEnd(combo, true);
         ScheduleFix(combo);
     }
 
     private static void OnTextChanged(object sender, TextChangedEventArgs e) {
-        if (sender is not ComboBox combo) return;
+        if (sender is not System.Windows.Controls.ComboBox combo) return;
         if (!GetKeepCaretAtEnd(combo)) return;
         ScheduleFix(combo);
     }
 
     private static void OnTextSelectionChanged(object sender, RoutedEventArgs e) {
-        if (sender is not ComboBox combo) return;
+        if (sender is not System.Windows.Controls.ComboBox combo) return;
         if ((bool)combo.GetValue(FixingProperty)) return;
         if (!GetKeepCaretAtEnd(combo)) return;
 
-        if (e.OriginalSource is TextBox tb) {
+        if (e.OriginalSource is System.Windows.Controls.TextBox tb) {
             CollapseIfFullSelection(combo, tb);
         } else {
             Fix(combo);
         }
     }
 
-    private static void ScheduleFix(ComboBox combo) {
+    private static void ScheduleFix(System.Windows.Controls.ComboBox combo) {
         Fix(combo);
         var dispatcher = combo.Dispatcher;
         dispatcher.BeginInvoke(() => Fix(combo), System.Windows.Threading.DispatcherPriority.Send);
@@ -279,14 +279,14 @@ public static class AutoCompleteCaretGuard {
         dispatcher.BeginInvoke(() => Fix(combo), System.Windows.Threading.DispatcherPriority.ApplicationIdle);
     }
 
-    private static void Fix(ComboBox combo) {
+    private static void Fix(System.Windows.Controls.ComboBox combo) {
         if (!GetKeepCaretAtEnd(combo)) return;
 
         var tb = FindEditableTextBox(combo);
         if (tb != null) CollapseIfFullSelection(combo, tb);
     }
 
-    private static void CollapseIfFullSelection(ComboBox combo, TextBox tb) {
+    private static void CollapseIfFullSelection(System.Windows.Controls.ComboBox combo, System.Windows.Controls.TextBox tb) {
         if (!ShouldCollapseFullSelection(
                 true,
                 GetPreserveUserSelection(combo),
@@ -304,20 +304,20 @@ public static class AutoCompleteCaretGuard {
         }
     }
 
-    public static TextBox FindEditableTextBox(ComboBox combo) {
+    public static System.Windows.Controls.TextBox FindEditableTextBox(System.Windows.Controls.ComboBox combo) {
         combo.ApplyTemplate();
-        if (combo.Template?.FindName("PART_EditableTextBox", combo) is TextBox named) return named;
+        if (combo.Template?.FindName("PART_EditableTextBox", combo) is System.Windows.Controls.TextBox named) return named;
         return FindDescendant(combo, "PART_EditableTextBox");
     }
 
-    private static TextBox FindDescendant(DependencyObject root, string name) {
-        foreach (var tb in VisualTree.Descendants<TextBox>(root)) {
+    private static System.Windows.Controls.TextBox FindDescendant(DependencyObject root, string name) {
+        foreach (var tb in VisualTree.Descendants<System.Windows.Controls.TextBox>(root)) {
             if (tb.Name == name) return tb;
         }
         return null;
     }
 
-    private static bool IsInsideEditableTextBox(ComboBox combo, DependencyObject source) {
+    private static bool IsInsideEditableTextBox(System.Windows.Controls.ComboBox combo, DependencyObject source) {
         var editable = FindEditableTextBox(combo);
         if (editable == null || source == null) return false;
 

@@ -22,7 +22,7 @@ public sealed class AutoCompleteComboBox : ChromeControl {
         Template = ChromeComboBox.EditableTemplate()
     };
 
-    private TextBox _hookedTextBox;
+    private System.Windows.Controls.TextBox _hookedTextBox;
     private string _displayMemberPath;
 
     public AutoCompleteComboBox() {
@@ -200,7 +200,7 @@ public sealed class AutoCompleteComboBox : ChromeControl {
         ChromeSystemColors.ApplyWindowChrome(editable.Resources, background, foreground, border, selection, selectionText);
     }
 
-    private void HookTextBox(TextBox textBox) {
+    private void HookTextBox(System.Windows.Controls.TextBox textBox) {
         // The same text box is never hooked twice, and the handlers are moved off an old one when
         // the template supplies a new text box.
         if (ReferenceEquals(_hookedTextBox, textBox)) return;

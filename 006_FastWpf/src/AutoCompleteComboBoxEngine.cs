@@ -11,7 +11,7 @@ namespace Fast.Wpf;
 /// <summary>
 /// An editable <see cref="ComboBox"/> that filters its items to the text typed into it.
 /// </summary>
-internal sealed class AutoCompleteComboBoxEngine : ComboBox
+internal sealed class AutoCompleteComboBoxEngine : System.Windows.Controls.ComboBox
 {
     /// <summary>
     /// Owns the typed-versus-full-list state; every filter build reads it through BuildItemsFilter.
@@ -67,7 +67,7 @@ internal sealed class AutoCompleteComboBoxEngine : ComboBox
 
         // Added through AddHandler because the editable TextBox lives in the template; its
         // TextChanged bubbles up to the combo.
-        AddHandler(TextBox.TextChangedEvent, new TextChangedEventHandler(OnEditableTextChanged));
+        AddHandler(System.Windows.Controls.TextBox.TextChangedEvent, new TextChangedEventHandler(OnEditableTextChanged));
 
         // handledEventsToo is needed because the base ComboBox and its TextBox mark many keys
         // handled before these handlers would run.
@@ -544,12 +544,12 @@ internal sealed class AutoCompleteComboBoxEngine : ComboBox
     /// </summary>
     private readonly struct TextBoxState : IDisposable
     {
-        private readonly TextBox? _textBox;
+        private readonly System.Windows.Controls.TextBox? _textBox;
         private readonly int _selectionStart;
         private readonly int _selectionLength;
         private readonly string _text;
 
-        public TextBoxState(ComboBox combo)
+        public TextBoxState(System.Windows.Controls.ComboBox combo)
         {
             _textBox = AutoCompleteCaretGuard.FindEditableTextBox(combo);
             _selectionStart = _textBox?.SelectionStart ?? 0;

@@ -41,7 +41,7 @@ public static class AutoCompleteFreeTextGuard
     private static readonly DependencyProperty EnterCommitProperty = DependencyProperty.RegisterAttached(
         "EnterCommit", typeof(bool), typeof(AutoCompleteFreeTextGuard));
 
-    public static void Attach(ComboBox combo)
+    public static void Attach(System.Windows.Controls.ComboBox combo)
     {
         if (combo == null)
         {
@@ -64,7 +64,7 @@ public static class AutoCompleteFreeTextGuard
         combo.AddHandler(Keyboard.PreviewKeyDownEvent, new KeyEventHandler(OnPreviewKeyDown), handledEventsToo: true);
     }
 
-    public static void NoteListChoice(ComboBox combo)
+    public static void NoteListChoice(System.Windows.Controls.ComboBox combo)
     {
         if (combo == null)
         {
@@ -78,7 +78,7 @@ public static class AutoCompleteFreeTextGuard
     /// Call this before the Enter key reaches the combo; the next Enter keystroke is then treated
     /// as a list choice once, and the flag is cleared.
     /// </summary>
-    public static void NoteEnterCommit(ComboBox combo)
+    public static void NoteEnterCommit(System.Windows.Controls.ComboBox combo)
     {
         if (combo == null)
         {
@@ -103,7 +103,7 @@ public static class AutoCompleteFreeTextGuard
 
     private static void OnPreviewMouseDown(object sender, MouseButtonEventArgs e)
     {
-        var combo = sender as ComboBox;
+        var combo = sender as System.Windows.Controls.ComboBox;
         if (combo == null)
         {
             return;
@@ -116,7 +116,7 @@ public static class AutoCompleteFreeTextGuard
 
     private static void OnPreviewKeyDown(object sender, KeyEventArgs e)
     {
-        var combo = sender as ComboBox;
+        var combo = sender as System.Windows.Controls.ComboBox;
         if (combo == null)
         {
             return;
@@ -158,7 +158,7 @@ public static class AutoCompleteFreeTextGuard
             return;
         }
 
-        var combo = sender as ComboBox;
+        var combo = sender as System.Windows.Controls.ComboBox;
         if (combo == null)
         {
             return;
@@ -171,7 +171,7 @@ public static class AutoCompleteFreeTextGuard
 
     private static void OnTextChanged(object sender, TextChangedEventArgs e)
     {
-        var combo = sender as ComboBox;
+        var combo = sender as System.Windows.Controls.ComboBox;
         if (combo == null)
         {
             return;
@@ -207,7 +207,7 @@ public static class AutoCompleteFreeTextGuard
 
     private static void OnSelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        var combo = sender as ComboBox;
+        var combo = sender as System.Windows.Controls.ComboBox;
         if (combo == null)
         {
             return;
@@ -243,7 +243,7 @@ public static class AutoCompleteFreeTextGuard
     /// Clears SelectedItem without losing the visible text or caret. Otherwise WPF would replace
     /// the text with the item's caption on the next keystroke.
     /// </summary>
-    private static void DetachSelectionKeepText(ComboBox combo)
+    private static void DetachSelectionKeepText(System.Windows.Controls.ComboBox combo)
     {
         if (combo.SelectedItem == null)
         {
@@ -277,7 +277,7 @@ public static class AutoCompleteFreeTextGuard
         }
     }
 
-    private static void RestoreTypedText(ComboBox combo, string typed)
+    private static void RestoreTypedText(System.Windows.Controls.ComboBox combo, string typed)
     {
         combo.SetValue(SyncingProperty, true);
         try
@@ -299,7 +299,7 @@ public static class AutoCompleteFreeTextGuard
         }
     }
 
-    private static string DisplayedText(ComboBox combo)
+    private static string DisplayedText(System.Windows.Controls.ComboBox combo)
     {
         var editable = AutoCompleteCaretGuard.FindEditableTextBox(combo);
         if (editable != null)

@@ -15,7 +15,7 @@ public static class AutoCompleteHighlight
     /// <summary>
     /// DisplayMemberPath must be cleared, because WPF does not allow it together with ItemTemplate.
     /// </summary>
-    public static void ApplyItemTemplate(ComboBox combo, string? textPath = null)
+    public static void ApplyItemTemplate(System.Windows.Controls.ComboBox combo, string? textPath = null)
     {
         combo.DisplayMemberPath = null;
         combo.ItemTemplate = CreateItemTemplate(textPath);
@@ -48,7 +48,7 @@ public static class AutoCompleteHighlight
         var foreground = new PriorityBinding();
         foreground.Bindings.Add(AncestorForeground(typeof(ComboBoxItem)));
         foreground.Bindings.Add(AncestorForeground(typeof(ListBoxItem)));
-        foreground.Bindings.Add(AncestorForeground(typeof(ComboBox)));
+        foreground.Bindings.Add(AncestorForeground(typeof(System.Windows.Controls.ComboBox)));
         text.SetBinding(Control.ForegroundProperty, foreground);
 
         if (string.IsNullOrEmpty(textPath))

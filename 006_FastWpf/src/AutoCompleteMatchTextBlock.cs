@@ -21,7 +21,7 @@ public sealed class AutoCompleteMatchTextBlock : TextBlock
     /// The combo is found when the element loads. It is held only while loaded, so an unloaded row
     /// releases its event handlers.
     /// </summary>
-    private ComboBox? _combo;
+    private System.Windows.Controls.ComboBox? _combo;
     private bool _hooked;
 
     public string SourceText
@@ -214,7 +214,7 @@ public sealed class AutoCompleteMatchTextBlock : TextBlock
         return null;
     }
 
-    private static string ResolveSourceText(object data, ComboBox? combo)
+    private static string ResolveSourceText(object data, System.Windows.Controls.ComboBox? combo)
     {
         return data switch
         {
@@ -245,11 +245,11 @@ public sealed class AutoCompleteMatchTextBlock : TextBlock
         return false;
     }
 
-    private static ComboBox? FindAncestorCombo(DependencyObject? current)
+    private static System.Windows.Controls.ComboBox? FindAncestorCombo(DependencyObject? current)
     {
         while (current != null)
         {
-            if (current is ComboBox combo)
+            if (current is System.Windows.Controls.ComboBox combo)
             {
                 return combo;
             }

@@ -35,7 +35,7 @@ internal static class ChromeMenuItem
         // Names, so renaming them breaks the triggers.
         header.Name = "Bd";
         header.SetValue(UIElement.SnapsToDevicePixelsProperty, true);
-        header.SetBinding(Border.CornerRadiusProperty, ControlCornersView.Bind(nameof(ControlCornerSet.Small)));
+        header.SetBinding(Border.CornerRadiusProperty, ControlCornersView.Bind(nameof(ControlCornersView.Small)));
         header.SetBinding(Border.BackgroundProperty, Templated("Background", BindingMode.OneWay));
         header.SetBinding(Border.BorderBrushProperty, Templated("BorderBrush", BindingMode.OneWay));
         header.SetBinding(Border.BorderThicknessProperty, Templated("BorderThickness", BindingMode.OneWay));
@@ -108,7 +108,7 @@ internal static class ChromeMenuItem
 
         var submenuBorder = new FrameworkElementFactory(typeof(Border));
         submenuBorder.Name = "SubMenuBorder";
-        submenuBorder.SetBinding(Border.CornerRadiusProperty, ControlCornersView.Bind(nameof(ControlCornerSet.Field)));
+        submenuBorder.SetBinding(Border.CornerRadiusProperty, ControlCornersView.Bind(nameof(ControlCornersView.Field)));
         submenuBorder.SetValue(Border.PaddingProperty, new Thickness(2));
         submenuBorder.SetValue(Border.BorderThicknessProperty, new Thickness(1));
         submenuBorder.SetBinding(Border.BackgroundProperty, Templated("Background"));

@@ -44,7 +44,7 @@ public static class ComboDropDownSizer {
     private const double DropBorderChrome = 4d;
     private const double MaxPopupHeight = 200d;
 
-    public static void Attach(ComboBox combo) {
+    public static void Attach(System.Windows.Controls.ComboBox combo) {
         // A second Attach on the same editor does nothing, so the DropDownOpened handler is
         // subscribed only once.
         if (combo is null || (bool)combo.GetValue(AttachedProperty)) {
@@ -55,7 +55,7 @@ public static class ComboDropDownSizer {
         combo.DropDownOpened += OnDropDownOpened;
     }
 
-    public static void ApplyDropDownSurface(ComboBox combo, Brush background, Brush foreground) {
+    public static void ApplyDropDownSurface(System.Windows.Controls.ComboBox combo, Brush background, Brush foreground) {
         if (combo is null) {
             return;
         }
@@ -69,7 +69,7 @@ public static class ComboDropDownSizer {
     /// This does nothing until ApplyDropDownSurface has stored both brushes. It runs again on every
     /// opening because the popup's chrome can be rebuilt while the list is closed.
     /// </summary>
-    private static void ApplyStoredSurface(ComboBox combo) {
+    private static void ApplyStoredSurface(System.Windows.Controls.ComboBox combo) {
         if (combo.GetValue(DropDownBackgroundProperty) is not Brush background ||
             combo.GetValue(DropDownForegroundProperty) is not Brush foreground) {
             return;
@@ -92,7 +92,7 @@ public static class ComboDropDownSizer {
     }
 
     private static void OnDropDownOpened(object? sender, EventArgs e) {
-        if (sender is not ComboBox combo) {
+        if (sender is not System.Windows.Controls.ComboBox combo) {
             return;
         }
 
@@ -104,13 +104,13 @@ public static class ComboDropDownSizer {
     /// Deferred to Loaded priority because at DropDownOpened the popup's template parts and item
     /// containers may not be laid out yet, so the border lookup and widths would be stale.
     /// </summary>
-    private static void ScheduleSize(ComboBox combo) {
+    private static void ScheduleSize(System.Windows.Controls.ComboBox combo) {
         combo.Dispatcher.BeginInvoke(
             DispatcherPriority.Loaded,
             new Action(() => SizeToItems(combo)));
     }
 
-    private static void SizeToItems(ComboBox combo) {
+    private static void SizeToItems(System.Windows.Controls.ComboBox combo) {
         // The user may close the list before the queued work runs; resizing a closed popup would
         // then fix a width for the next opening that was never measured.
         if (!combo.IsDropDownOpen) {
@@ -145,7 +145,7 @@ public static class ComboDropDownSizer {
         }
     }
 
-    private static double MeasureWidestItem(ComboBox combo) {
+    private static double MeasureWidestItem(System.Windows.Controls.ComboBox combo) {
         if (combo.Items.Count == 0) {
             return 0;
         }
@@ -183,7 +183,7 @@ public static class ComboDropDownSizer {
         return widest;
     }
 
-    internal static string GetDisplayText(ComboBox combo, object? item) {
+    internal static string GetDisplayText(System.Windows.Controls.ComboBox combo, object? item) {
         if (item is null) {
             return string.Empty;
         }
@@ -225,7 +225,7 @@ public static class ComboDropDownSizer {
         return item.ToString() ?? string.Empty;
     }
 
-    private static bool HasAnySwatch(ComboBox combo) {
+    private static bool HasAnySwatch(System.Windows.Controls.ComboBox combo) {
         foreach (var item in combo.Items) {
             if (item is IColoredListItem coloredListItem &&
                 coloredListItem.Background is { A: > 0 }) {
@@ -236,14 +236,14 @@ public static class ComboDropDownSizer {
         return false;
     }
 
-    private static bool NeedsVerticalScroll(ComboBox combo) {
+    private static bool NeedsVerticalScroll(System.Windows.Controls.ComboBox combo) {
         // Rough per-item height in DIP (themed ComboBoxItem padding).
         var itemHeight = Math.Max(combo.FontSize + 8d, 20d);
         var totalHeight = combo.Items.Count * itemHeight;
         return totalHeight > MaxPopupHeight;
     }
 
-    private static Border? FindDropDownBorder(ComboBox combo) {
+    private static Border? FindDropDownBorder(System.Windows.Controls.ComboBox combo) {
         // ApplyTemplate makes sure PART_Popup exists even if the editor has not been laid out yet.
         combo.ApplyTemplate();
         if (combo.Template?.FindName("PART_Popup", combo) is not Popup popup) {

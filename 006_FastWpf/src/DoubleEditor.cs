@@ -58,7 +58,7 @@ public sealed class DoubleEditor : ChromeControl
             new PropertyMetadata(true, OnChromePropertyChanged));
 
     private readonly Border _chrome;
-    private readonly TextBox _inner;
+    private readonly System.Windows.Controls.TextBox _inner;
     private readonly Border _spin;
     private readonly RepeatButton _up;
     private readonly RepeatButton _down;
@@ -108,7 +108,7 @@ public sealed class DoubleEditor : ChromeControl
     public DoubleEditor()
     {
         _chrome = new Border { BorderThickness = new Thickness(1), CornerRadius = ControlCornersView.Corners(3), SnapsToDevicePixels = true };
-        _inner = new TextBox
+        _inner = new System.Windows.Controls.TextBox
         {
             BorderThickness = new Thickness(0),
             Background = Brushes.Transparent,

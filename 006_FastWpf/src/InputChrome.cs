@@ -92,7 +92,7 @@ public static class InputChrome
         return palette.BrushOf(border);
     }
 
-    public static void ApplyTextBox(TextBox textBox, ThemePalette palette)
+    public static void ApplyTextBox(System.Windows.Controls.TextBox textBox, ThemePalette palette)
     {
         ArgumentNullException.ThrowIfNull(textBox);
         ArgumentNullException.ThrowIfNull(palette);

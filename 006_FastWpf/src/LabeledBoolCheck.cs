@@ -215,10 +215,7 @@ namespace Fast.Wpf
         {
             ArgumentNullException.ThrowIfNull(palette);
 
-            var (background, _, _,
-                 _, _, _, _,
-                 _, _, _, _,
-                 contrast) = InputChrome.Brushes(palette);
+            var (background, _) = InputChrome.Brushes(palette);
             var check = palette.Brush("CheckBoxBorderColor");
             var fg = foreground ?? palette.Brush("Foreground");
             ApplyTheme(fg, check, fontSize ?? palette.FontSize);
@@ -261,15 +258,12 @@ namespace Fast.Wpf
         /// </summary>
         void ApplyChrome()
         {
-            _hooks.ApplyPalette(_palette, useMotif: true);
+            _hooks.ApplyPalette(_palette);
             var themes = _hooks.Themes;
             var zoom = _hooks.Zoom;
             if (themes is not null)
             {
-                var (background, _, _,
-                     _, _, _, _,
-                     _, _, _, _,
-                     contrast) = InputChrome.Brushes(_palette);
+                var (background, _) = InputChrome.Brushes(_palette);
                 var check = _palette.Brush("CheckBoxBorderColor");
                 var fg = _hostLabelForeground ?? _palette.Brush("Foreground");
                 // A host foreground wins over the palette, so in that case only the font size
@@ -368,7 +362,7 @@ namespace Fast.Wpf
             // With no theme provider the foregrounds are left as they are.
             if (_hooks.Themes is null) return;
             Label.Foreground = _hostLabelForeground ?? _palette.Brush("Foreground");
-            var (bg, _, pass, _, _, _, _, _, _, _, lastFailure, contrast) = InputChrome.Brushes(_palette);
+            var (bg, _) = InputChrome.Brushes(_palette);
             Check.CheckForeground = ChromeSystemColors.ContrastOf(bg);
             Check.CheckBackground = bg;
         }
