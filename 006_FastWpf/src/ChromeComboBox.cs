@@ -37,7 +37,7 @@ public static class ChromeComboBox
     /// given face content goes on top.
     /// </summary>
     private static ControlTemplate Parse(string faceContent) => (ControlTemplate)XamlReader.Parse(
-        $$"""
+        $$$"""
         <ControlTemplate xmlns="http://schemas.microsoft.com/winfx/2006/xaml/presentation"
                          xmlns:x="http://schemas.microsoft.com/winfx/2006/xaml"
                          TargetType="{x:Type ComboBox}">
@@ -55,7 +55,7 @@ public static class ChromeComboBox
                 </ControlTemplate>
               </ToggleButton.Template>
             </ToggleButton>
-            {{faceContent}}
+            {{{faceContent}}}
             <Popup x:Name="PART_Popup" AllowsTransparency="True" Placement="Bottom" Focusable="False"
                    IsOpen="{Binding IsDropDownOpen, RelativeSource={RelativeSource TemplatedParent}}">
               <Border x:Name="DropDownBorder" BorderThickness="1"
