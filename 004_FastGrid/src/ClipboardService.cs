@@ -812,7 +812,7 @@ public static class ClipboardService
 
         // Color paths first so colour text is parsed by the colour parser rather than
         // the general converter.
-        if (stripped == typeof(Color) || stripped == typeof(Model.FastColor))
+        if (stripped == typeof(Color) || stripped == typeof(FastColor))
         {
             Color c = default;
             if (ColorFormatting.TryParse(raw, ref c))
@@ -884,7 +884,7 @@ public static class ClipboardService
 
         // Capture the start-span offset before any write so the caret math below is
         // anchored on the cell's original display text.
-        int startOffset = sel.SpanFor(TextBlockLayout.DisplayText(grid, sel.AnchorRow, sel.Column)).start;
+        int startOffset = sel.SpanFor(TextBlockLayout.DisplayText(grid, sel.AnchorRow, sel.Column)).Start;
 
         var planned = new List<(int modelRow, int col, object? val, int viewRow)>(rowCount);
         for (int i = 0; i < rowCount; i++)

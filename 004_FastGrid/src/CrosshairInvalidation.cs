@@ -36,8 +36,8 @@ internal static class CrosshairInvalidation
         var sameRanges = rangesEqual && previous.Anchor == next.Anchor;
         // A lone single-cell range whose anchor is its current cell may move freely, since nothing
         // but that one cell's bands changes.
-        var singleToSingle = previous.Kind == CrosshairChromeKind.SingleCell
-            && next.Kind == CrosshairChromeKind.SingleCell
+        var singleToSingle = previous.Kind == SelectionKind.Cells
+            && next.Kind == SelectionKind.Cells
             && previous.RangeCount == 1 && next.RangeCount == 1
             && previous.SoleRange == previous.Effective
             && next.SoleRange == next.Effective

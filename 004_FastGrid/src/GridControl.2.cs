@@ -257,24 +257,24 @@ public partial class GridControl : System.Windows.Controls.Grid, Fast.Model.IFlu
             // A right-click inside the cell being edited keeps the edit open, so the menu can act
             // on that editor. A click anywhere else commits the edit first.
             var hit = HitTest(viewportPos);
-            if (hit.Region == Region.Body && hit.Row >= 0 && hit.Col >= 0)
+            if (hit.Region == Region.Body && hit.ViewRow >= 0 && hit.Col >= 0)
             {
                 var editRange = GetEffectiveRange(_editingCell);
-                if (editRange.Contains(hit.Row, hit.Col))
+                if (editRange.Contains(hit.ViewRow, hit.Col))
                     return;
             }
             CommitEdit();
         }
 
         var rightClickHit = HitTest(viewportPos);
-        if (rightClickHit.Region != Region.Body || rightClickHit.Row < 0 || rightClickHit.Col < 0)
+        if (rightClickHit.Region != Region.Body || rightClickHit.ViewRow < 0 || rightClickHit.Col < 0)
             return;
         // Right-clicking inside an existing selection keeps it, so menu commands apply to the
         // whole multi-cell range.
-        if (Selection.IsSelected(rightClickHit.Row, rightClickHit.Col))
+        if (Selection.IsSelected(rightClickHit.ViewRow, rightClickHit.Col))
             return;
         // A click on a merged cell moves the current cell to the merge's anchor cell.
-        Selection.SetCurrent(SnapToMergeAnchor(new CellRef(rightClickHit.Row, rightClickHit.Col)));
+        Selection.SetCurrent(SnapToMergeAnchor(new CellRef(rightClickHit.ViewRow, rightClickHit.Col)));
     }
 
     protected override void OnMouseRightButtonUp(MouseButtonEventArgs e)

@@ -161,7 +161,7 @@ public partial class GridControl
             // A header merge is measured only from its top-left cell; every other covered header
             // cell is skipped.
             if (Model.GetColumnHeaderMergeAt(hr, col) is { } mergeAtHeader
-                && (mergeAtHeader.headerRow != hr || mergeAtHeader.col != col))
+                && (mergeAtHeader.headerRow != hr || mergeAtHeader.leftCol != col))
                 continue;
 
             Model.ColumnHeaderCells.TryGetValue((hr, col), out var def);
@@ -171,11 +171,13 @@ public partial class GridControl
             // A header with a typed value is measured by its viewer rather than as plain text.
             if (def?.Value is not null)
             {
-                var ctx = CreateHeaderRenderContext(style, boldByDefault: false);
-                ctx.Value = def.Value;
-                ctx.ValueType = def.Value.GetType();
-                ctx.Style = style;
-                ctx.Column = col;
+                var ctx = CreateHeaderRenderContext(style, boldByDefault: false) with
+                {
+                    Value = def.Value,
+                    ValueType = def.Value.GetType(),
+                    Style = style,
+                    Column = col,
+                };
 
                 var size = Registry.ResolveViewer(ctx.ValueType, ctx.Value)
                     .MeasureContent(ctx);

@@ -8,7 +8,6 @@ using Fast.Config;
 using Fast.Grid.Editors;
 using Fast.Grid.Viewers;
 using Fast.Model;
-using Fast.ValueTypes;
 using Fast.Wpf;
 
 namespace Fast.Grid;
@@ -601,7 +600,7 @@ public partial class GridControl : System.Windows.Controls.Grid, IFluentGrid<Gri
             ClearHoverToolTip();
             bool circumWanted = Keyboard.Modifiers.HasFlag(ModifierKeys.Control);
 
-            if (kind == DividerKind.Column)
+            if (kind == DividerKind.DataColumn)
             {
                 if (circumWanted)
                     AutoFitColumns(Enumerable.Range(0, Model.ColumnCount));

@@ -9,19 +9,27 @@ namespace Fast.Grid;
 public static class GridFluent
 {
     /// <summary>POCO list → grid.Model["Items"] + matching dimensions (call before .Col/.Bind).</summary>
-    public static GridControl From<TItem>(this GridControl grid, IList<TItem> items, string dataKey = "Items")
+    public static BoundGrid<TItem> From<TItem>(this GridControl grid, IList<TItem> rows, string dataKey = "Items")
     {
         // A single batch covers the data swap and the row resize, so listeners never see a row
         // count that does not match the list.
         grid.Model.BeginUpdate();
         try
         {
-            grid.Model.SetDataEntry(dataKey, items);
+            grid.Model.SetDataEntry(dataKey, rows);
             // A null list leaves zero rows, and the column count is kept.
-            grid.Model.SetDimensions(items?.Count ?? 0, grid.Model.ColumnCount);
+            grid.Model.SetDimensions(rows?.Count ?? 0, grid.Model.ColumnCount);
         }
         finally { grid.Model.EndUpdate(); }
-        return grid;
+        return new BoundGrid<TItem>(grid);
+    }
+
+    /// <summary>Appends a column bound to the item property, as the grid's <c>Col</c>; the item type comes from <see cref="From{TItem}"/>.</summary>
+    public static BoundGrid<TItem> Col<TItem, TProp>(this BoundGrid<TItem> rows, Expression<Func<TItem, TProp>> propertySelector,
+        Action<ColumnBuilder>? configure = null)
+    {
+        rows.Grid.Col(propertySelector, configure);
+        return rows;
     }
 
     /// <summary>Append one column bound to p => p.Prop, complete with Key + Caption + type + width.</summary>
@@ -140,3 +148,6 @@ public static class GridFluent
         return 100;
     }
 }
+
+/// <summary>A grid bound to a list of <typeparamref name="TItem"/> by <see cref="GridFluent.From{TItem}"/>, so <c>Col</c> knows the item type.</summary>
+public readonly record struct BoundGrid<TItem>(GridControl Grid);

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Media;
 using Fast.Model;
-using Fast.Core.Config;
 using Fast.Wpf;
 using Fast.Grid.Viewers;
 
@@ -1759,7 +1758,7 @@ public sealed class GridViewport : FrameworkElement
                 string text = model.GetColumnHeaderText(startRow, startCol);
                 if (headerDef?.Value != null)
                 {
-                    var headerContext = _grid.CreateHeaderRenderContext(headerStyle, interactive: false) with
+                    var headerContext = _grid.CreateHeaderRenderContext(headerStyle, boldByDefault: false) with
                     {
                         Value = headerDef.Value,
                         ValueType = headerDef.Value.GetType(),
@@ -1778,8 +1777,7 @@ public sealed class GridViewport : FrameworkElement
                     var hctx = _grid.CreateHeaderRenderContext(headerStyle, hoverWritable);
                     // literal color identity is data, not chrome
                     textRect = Viewers.IdentityColorPaint.ApplyHeaderSwatch(dc, textRect, hctx);
-                    hctx.TextCache.Draw(dc, textRect, hctx.TextSpec(text,
-                        paintBackground: false) with
+                    hctx.TextCache.Draw(dc, textRect, hctx.TextSpec(text) with
                     {
                         HAlign = headerStyle?.HAlign ?? HAlign.Center,
                         VAlign = headerStyle?.VAlign ?? VAlign.Center,
@@ -1931,10 +1929,9 @@ public sealed class GridViewport : FrameworkElement
                 string text = model.GetRowHeaderText(modelRow, startCol);
                 if (!string.IsNullOrEmpty(text))
                 {
-                    var hctx = _grid.CreateHeaderRenderContext(headerDef?.Style, interactive: true);
+                    var hctx = _grid.CreateHeaderRenderContext(headerDef?.Style, boldByDefault: true);
                     var textRect = Viewers.IdentityColorPaint.ApplyHeaderSwatch(dc, cr, hctx);
-                    hctx.TextCache.Draw(dc, textRect, hctx.TextSpec(text,
-                        paintBackground: false) with
+                    hctx.TextCache.Draw(dc, textRect, hctx.TextSpec(text) with
                     {
                         HAlign = headerDef?.Style?.HAlign ?? HAlign.Center,
                         VAlign = headerDef?.Style?.VAlign ?? VAlign.Center,
