@@ -21,14 +21,24 @@ public static class HtmlLite
     public static (string Text, List<Run> Runs) Parse(string html)
     {
         var text = new StringBuilder();
+        // Raw text since the last tag; it is decoded into text before any Run offset is taken, so
+        // an entity such as &amp; counts as the one character it stands for.
+        var raw = new StringBuilder();
         var runs = new List<Run>();
         // Counters rather than flags let nested identical tags, such as <b><b>x</b></b>, stay bold
         // until the outer close.
         int bold = 0, italic = 0, underline = 0; // nesting counters
         int runStart = 0;
 
+        void FlushRaw()
+        {
+            text.Append(WebUtility.HtmlDecode(raw.ToString()));
+            raw.Clear();
+        }
+
         void CloseRun()
         {
+            FlushRaw();
             // Unstyled stretches produce no Run, so text outside Runs is plain.
             if (text.Length > runStart && (bold > 0 || italic > 0 || underline > 0))
                 runs.Add(new Run(runStart, text.Length - runStart,
@@ -43,7 +53,7 @@ public static class HtmlLite
             {
                 int end = html.IndexOf('>', i);
                 // A '<' with no later '>' is kept as literal text.
-                if (end < 0) { text.Append(c); continue; } // невалідний - як текст
+                if (end < 0) { raw.Append(c); continue; } // невалідний - як текст
                 string tag = html.Substring(i + 1, end - i - 1).Trim().ToLowerInvariant();
                 switch (tag)
                 {
@@ -64,7 +74,7 @@ public static class HtmlLite
                     case "br" or "br/" or "br /":
                         // A line break adds text but does not close the current run, so the run
                         // stays continuous across lines.
-                        text.Append('\n'); break;
+                        FlushRaw(); text.Append('\n'); break;
                     default:
                         break; // тег не відомий — відкидаємо (як і застарілий <img>, etc)
                 }
@@ -72,12 +82,10 @@ public static class HtmlLite
                 i = end;
             }
             else
-                text.Append(c);
+                raw.Append(c);
         }
         CloseRun();
 
-        // Entities are decoded after the Run offsets were taken, so an entity such as &amp;
-        // shortens the text and shifts later Runs from their decoded positions.
-        return (WebUtility.HtmlDecode(text.ToString()), runs);
+        return (text.ToString(), runs);
     }
 }

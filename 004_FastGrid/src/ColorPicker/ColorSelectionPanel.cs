@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Fast.ColorPicker;
+using Fast.Grid.Editors;
 using Fast.Wpf;
 
 namespace Fast.Grid.ColorPicker;
@@ -30,6 +31,34 @@ public sealed class ColorSelectionPanel : UserControl
     private readonly Wpf.TabItem _gridTab;
     private bool _suppressSync;
     private IReadOnlyList<Color> _gridColors;
+
+    public ColorSelectionPanel()
+    {
+        _previewPanel = new ColorPreviewPanel { Margin = new Thickness(8, 8, 8, 6) };
+        _knownColorGrid = new KnownColorListView { Height = 260 };
+        _gridColorGrid = new KnownColorListView { Height = 260 };
+        _wheelControl = new Fast.ColorPicker.ColorWheelControl();
+        _argbEditor = new Fast.ColorPicker.ColorArgbEditor();
+        _standardTab = new Wpf.TabItem { Header = "Standard", HeaderKey = "Color.Tab.Standard", Content = WrapTabBody(_knownColorGrid) };
+        _wheelTab = new Wpf.TabItem { Header = "Wheel", HeaderKey = "Color.Tab.Wheel", Content = WrapTabBody(_wheelControl) };
+        _argbTab = new Wpf.TabItem { Header = "ARGB", HeaderKey = "Color.Tab.Argb", Content = WrapTabBody(_argbEditor) };
+        // The grid tab joins the others only when Initialize is given grid colours.
+        _gridTab = new Wpf.TabItem { Header = "Grid", HeaderKey = "Color.Tab.Grid", Content = WrapTabBody(_gridColorGrid) };
+        _tabs = new Wpf.TabControl { Items = { _standardTab, _wheelTab, _argbTab } };
+        _buttons = new ButtonBar();
+        _buttons.Add("OK", Accept, "Dialog.OK", isAccent: true, isDefault: true);
+        _buttons.Add("Cancel", CancelSelection, "Dialog.Cancel");
+        _footerBar = new Border { BorderThickness = new Thickness(0, 1, 0, 0), Child = _buttons };
+
+        var root = new DockPanel { Width = 300 };
+        DockPanel.SetDock(_previewPanel, Dock.Top);
+        DockPanel.SetDock(_footerBar, Dock.Bottom);
+        root.Children.Add(_previewPanel);
+        root.Children.Add(_footerBar);
+        root.Children.Add(_tabs);
+        Content = root;
+        WireEvents();
+    }
 
     public Color SelectedColor { get; private set; }
     public string SelectedColorText => ColorFormatting.Format(SelectedColor);

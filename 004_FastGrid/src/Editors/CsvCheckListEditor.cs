@@ -9,6 +9,8 @@ using System.Windows.Media;
 using Fast.Grid;
 using Fast.Model;
 using Fast.Wpf;
+using Button = System.Windows.Controls.Button;
+using TextBox = System.Windows.Controls.TextBox;
 
 namespace Fast.Grid.Editors
 {

@@ -1,6 +1,9 @@
 using System.Windows.Controls;
 using System.Windows.Media;
 using Fast.Wpf;
+using Button = System.Windows.Controls.Button;
+using ComboBox = System.Windows.Controls.ComboBox;
+using ListBox = System.Windows.Controls.ListBox;
 
 namespace Fast.Grid.Editors
 {
