@@ -685,28 +685,15 @@ public static class ClipboardService
         }
 
         var model = grid.Model;
-        // Normalises CRLF and lone CR to LF, and drops trailing newlines so copied text ending in
-        // a newline does not create an extra empty row. A quoted cell that contains a tab or
-        // newline is still split at those characters here, because splitting happens before
-        // unquoting.
-        var lines = clipboard.Replace("\r\n", "\n").Replace('\r', '\n').TrimEnd('\n').Split('\n');
-        var block = new string[lines.Length][];
-        int maxCols = 0;
-        for (int i = 0; i < lines.Length; i++)
-        {
-            var cells = lines[i].Split('\t');
-            for (int j = 0; j < cells.Length; j++)
-                cells[j] = UnquoteClipboardCell(cells[j]);
-            block[i] = cells;
-            if (cells.Length > maxCols) maxCols = cells.Length;
-        }
+        var block = ParseClipboardBlock(clipboard);
+        int maxCols = block.Max(cells => cells.Length);
 
         var writes = new List<(int modelRow, int modelCol, object? val)>();
         int selectedCellCount = CountSelectedCells(grid);
         // A single value pasted onto a multi-cell selection fills every selected cell. Any other
         // shape is laid out starting from the current cell instead. One cell selected with one
         // value takes the expand path and writes just that cell.
-        bool fillSelectionMode = lines.Length == 1 && maxCols == 1 && selectedCellCount > 1;
+        bool fillSelectionMode = block.Length == 1 && maxCols == 1 && selectedCellCount > 1;
 
         if (fillSelectionMode)
         {
@@ -729,6 +716,25 @@ public static class ClipboardService
         }
 
         grid.Refresh();
+    }
+
+    /// <summary>Clipboard text as rows of unquoted cells.</summary>
+    internal static string[][] ParseClipboardBlock(string clipboard)
+    {
+        // Normalises CRLF and lone CR to LF, and drops trailing newlines so copied text ending in
+        // a newline does not create an extra empty row. A quoted cell that contains a tab or
+        // newline is still split at those characters here, because splitting happens before
+        // unquoting.
+        var lines = clipboard.Replace("\r\n", "\n").Replace('\r', '\n').TrimEnd('\n').Split('\n');
+        var block = new string[lines.Length][];
+        for (int i = 0; i < lines.Length; i++)
+        {
+            var cells = lines[i].Split('\t');
+            for (int j = 0; j < cells.Length; j++)
+                cells[j] = UnquoteClipboardCell(cells[j]);
+            block[i] = cells;
+        }
+        return block;
     }
 
     private static int CountSelectedCells(GridControl grid)
