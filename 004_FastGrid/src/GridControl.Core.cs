@@ -481,6 +481,7 @@ public partial class GridControl
     internal void OnViewportSizeChanged()
     {
         _deferredViewportRefresh = false;
+        InitialAutoFitColumnHeaders();
         Engine.Invalidate();
         Refresh();
     }
