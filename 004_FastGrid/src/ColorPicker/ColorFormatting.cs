@@ -4,11 +4,43 @@ using System.Windows.Media;
 namespace Fast.ColorPicker;
 
 /// <summary>
-/// Colour text: the named colours, "#AARRGGBB" and "#RRGGBB" formatting, and parsing of names and
-/// hex ("#RGB", "#ARGB", "#RRGGBB", "#AARRGGBB", the '#' optional). The work is done on
-/// <see cref="FastColor"/>; the <see cref="Color"/> overloads convert at the edge.
+/// Colour text for media colours: the named colours, "#AARRGGBB" and "#RRGGBB" formatting, and
+/// parsing of names and hex. The rules are <see cref="FastColorText"/>'s.
 /// </summary>
 public static class ColorFormatting
+{
+    public static IReadOnlyList<string> KnownColorNamesList => FastColorText.KnownNames;
+
+    /// <summary>The colour's name when it has one, else "#RRGGBB" when opaque, else "#AARRGGBB".</summary>
+    public static string Format(Color color) => FastColorText.Format(ToGridColor(color));
+
+    public static string FormatHexArgb(Color color) => ToGridColor(color).ToHex();
+
+    /// <summary>"#RRGGBB"; the alpha is dropped.</summary>
+    public static string FormatHexRgb(Color color) => FastColorText.FormatHexRgb(ToGridColor(color));
+
+    /// <summary>Reads a colour name (any case) or hex text into <paramref name="color"/>; false, with it unchanged, otherwise.</summary>
+    public static bool TryParse(string text, ref Color color)
+    {
+        if (!FastColorText.TryParse(text, out var parsed))
+            return false;
+        color = ToMediaColor(parsed);
+        return true;
+    }
+
+    public static FastColor ToGridColor(Color color) => new(color.A, color.R, color.G, color.B);
+
+    public static Color ToMediaColor(FastColor color) => Color.FromArgb(color.A, color.R, color.G, color.B);
+
+    public static string? TryGetKnownName(Color color) => FastColorText.KnownName(ToGridColor(color));
+
+    /// <summary>The known colour <paramref name="step"/> places after <paramref name="source"/>; see <see cref="FastColorText.CycleDistinctKnown"/>.</summary>
+    public static Color CycleDistinctKnown(Color source, int step) =>
+        ToMediaColor(FastColorText.CycleDistinctKnown(ToGridColor(source), step));
+}
+
+/// <summary>The colour text rules of <see cref="ColorFormatting"/>, on <see cref="FastColor"/> and free of WPF.</summary>
+internal static class FastColorText
 {
     /// <summary>The web colour names of .NET (system colours left out), in name order.</summary>
     private static readonly (string Name, FastColor Color)[] Known = Enum.GetValues<System.Drawing.KnownColor>()
@@ -21,35 +53,17 @@ public static class ColorFormatting
     /// <summary>Each known colour value once (Aqua and Cyan are one), in name order.</summary>
     private static readonly FastColor[] DistinctKnown = Known.Select(k => k.Color).Distinct().ToArray();
 
-    public static IReadOnlyList<string> KnownColorNamesList { get; } = Known.Select(k => k.Name).ToArray();
-
-    /// <summary>The colour's name when it has one, else "#RRGGBB" when opaque, else "#AARRGGBB".</summary>
-    public static string Format(Color color) => Format(ToGridColor(color));
+    public static IReadOnlyList<string> KnownNames { get; } = Known.Select(k => k.Name).ToArray();
 
     public static string Format(FastColor color) =>
-        TryGetKnownName(color) ?? (color.A == 255 ? FormatHexRgb(color) : FormatHexArgb(color));
-
-    public static string FormatHexArgb(Color color) => FormatHexArgb(ToGridColor(color));
-
-    public static string FormatHexArgb(FastColor color) => color.ToHex();
-
-    /// <summary>"#RRGGBB"; the alpha is dropped.</summary>
-    public static string FormatHexRgb(Color color) => FormatHexRgb(ToGridColor(color));
+        KnownName(color) ?? (color.A == 255 ? FormatHexRgb(color) : color.ToHex());
 
     public static string FormatHexRgb(FastColor color) => $"#{color.R:X2}{color.G:X2}{color.B:X2}";
 
-    /// <summary>Reads a colour name (any case) or hex text into <paramref name="color"/>; false, with it unchanged, otherwise.</summary>
-    public static bool TryParse(string text, ref Color color)
+    /// <summary>A colour name in any case, or hex: "#RGB", "#ARGB", "#RRGGBB" or "#AARRGGBB", the '#' optional.</summary>
+    public static bool TryParse(string? text, out FastColor color)
     {
-        var parsed = ToGridColor(color);
-        if (!TryParse(text, ref parsed))
-            return false;
-        color = ToMediaColor(parsed);
-        return true;
-    }
-
-    public static bool TryParse(string? text, ref FastColor color)
-    {
+        color = default;
         var s = text?.Trim() ?? string.Empty;
         foreach (var (name, known) in Known)
         {
@@ -77,14 +91,8 @@ public static class ColorFormatting
         return true;
     }
 
-    public static FastColor ToGridColor(Color color) => new(color.A, color.R, color.G, color.B);
-
-    public static Color ToMediaColor(FastColor color) => Color.FromArgb(color.A, color.R, color.G, color.B);
-
     /// <summary>The first name (in name order) of a colour with exactly this value, alpha included; null when none.</summary>
-    public static string? TryGetKnownName(Color color) => TryGetKnownName(ToGridColor(color));
-
-    public static string? TryGetKnownName(FastColor color)
+    public static string? KnownName(FastColor color)
     {
         foreach (var (name, known) in Known)
             if (known == color)
@@ -97,8 +105,6 @@ public static class ColorFormatting
     /// counting each colour value once and wrapping at the end; a colour with no name counts from
     /// before the first.
     /// </summary>
-    public static Color CycleDistinctKnown(Color source, int step) => ToMediaColor(CycleDistinctKnown(ToGridColor(source), step));
-
     public static FastColor CycleDistinctKnown(FastColor source, int step)
     {
         int index = Array.IndexOf(DistinctKnown, source);
