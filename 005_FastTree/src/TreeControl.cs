@@ -87,8 +87,6 @@ public sealed class TreeControl : ChromeControl
         }
     }
 
-    public IReadOnlyList<TreeColumn> Columns => _columns;
-
     /// <summary>The node of the current row, or null when no row is current.</summary>
     public TreeNode? CurrentNode =>
         (uint)Selection.Current < (uint)Model.VisibleRowCount ? Model[Selection.Current] : null;
@@ -215,7 +213,7 @@ public sealed class TreeControl : ChromeControl
         Selection.SetCurrent(_findHits[index]);
     }
 
-    public void ShowContextMenu(Point position) =>
+    private void ShowContextMenu(Point position) =>
         TreeContextMenuFactory.Build(this).Show(_surface, position);
 
     protected override void OnApplyChrome() => Refresh();
