@@ -43,7 +43,8 @@ public sealed class QuickAccessFolders
         var p = Normalize(path);
         var r = Normalize(root);
         return p.Equals(r, StringComparison.OrdinalIgnoreCase)
-            || (p.Length > r.Length && p.StartsWith(r, StringComparison.OrdinalIgnoreCase) && p[r.Length] is '/' or '\\');
+            || (p.Length > r.Length && p.StartsWith(r, StringComparison.OrdinalIgnoreCase)
+                && (r[^1] is '/' or '\\' || p[r.Length] is '/' or '\\'));
     }
 
     /// <summary>The pinned folders at or under <paramref name="root"/>, in pin order, each once.</summary>

@@ -80,7 +80,7 @@ public sealed class FileSystemTreeSource
             return false;
         }
         var trimmed = Trim(path);
-        if (RootPath.Length > 0 && (!IsAtOrUnder(trimmed, RootPath) || SamePath(trimmed, RootPath)))
+        if (RootPath.Length > 0 && (!QuickAccessFolders.IsAtOrUnder(trimmed, RootPath) || SamePath(trimmed, RootPath)))
         {
             return false;
         }
@@ -137,7 +137,7 @@ public sealed class FileSystemTreeSource
     /// <summary>A node leads to the path when its folder holds it, or, without a path, one of its children does.</summary>
     private static bool Leads(TreeNode node, string path) =>
         GetPath(node) is { } own
-            ? IsAtOrUnder(path, own)
+            ? QuickAccessFolders.IsAtOrUnder(path, own)
             : node.Children?.Any(child => Leads(child, path)) == true;
 
     // Paths compare ignoring case and trailing separators; a root such as "C:\" or "/" keeps its own.
@@ -145,16 +145,4 @@ public sealed class FileSystemTreeSource
 
     private static bool SamePath(string? left, string right) =>
         left is not null && string.Equals(Trim(left), Trim(right), StringComparison.OrdinalIgnoreCase);
-
-    private static bool IsAtOrUnder(string path, string root)
-    {
-        var p = Trim(path);
-        var r = Trim(root);
-        if (string.Equals(p, r, StringComparison.OrdinalIgnoreCase))
-        {
-            return true;
-        }
-        var prefix = Path.EndsInDirectorySeparator(r) ? r : r + Path.DirectorySeparatorChar;
-        return p.StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
-    }
 }

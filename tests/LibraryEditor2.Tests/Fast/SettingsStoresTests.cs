@@ -53,6 +53,7 @@ public class SettingsStoresTests
         Assert.Equal(["a", "b"], folders.GetEntries("/libs").Select(e => e.File));
         Assert.Empty(folders.GetEntries(null));
         Assert.False(QuickAccessFolders.IsAtOrUnder("/libsX/a", "/libs"));
+        Assert.True(QuickAccessFolders.IsAtOrUnder("/libs/a", "/"));
 
         folders.Unpin("/libs/b");
         Assert.Equal(["/libs/a", "/other/c"], store.Load().Pinned);
