@@ -1,19 +1,18 @@
 namespace Fast;
 
-/// <summary>One pinned folder as a launcher lists it: the full path and its name.</summary>
+/// <summary>One pinned folder as a launcher lists it: the full path, and the path as a pinned file-name cell.</summary>
 public sealed class QuickAccessEntry
 {
     public QuickAccessEntry(string path)
     {
         Path = path;
-        var name = System.IO.Path.GetFileName(path.TrimEnd('/', '\\'));
-        File = string.IsNullOrEmpty(name) ? path : name;
+        File = new Model.FileName(path, true);
     }
 
     public string Path { get; }
 
-    /// <summary>The folder's own name, shown in the list.</summary>
-    public string File { get; }
+    /// <summary>Shown in the list with its pin, whose click unpins the folder.</summary>
+    public Model.FileName File { get; }
 }
 
 /// <summary>

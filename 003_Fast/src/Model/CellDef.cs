@@ -42,6 +42,12 @@ public readonly record struct RowNumber(int Start)
         (viewRow + start).ToString(System.Globalization.CultureInfo.InvariantCulture);
 }
 
+/// <summary>A file path cell value; a pinned one shows a pin glyph that the grid reports when it is clicked.</summary>
+public sealed record FileName(string Path, bool IsPinned)
+{
+    public override string ToString() => Path;
+}
+
 /// <summary>How columns bound to one list are grouped (set through the grid options).</summary>
 public enum ListBindingGroupMode
 {

@@ -2,12 +2,6 @@ using Fast.Grid;
 
 namespace Fast.Model;
 
-/// <summary>A file path cell; a pinned one shows a pin glyph that the grid reports through FileNamePinClicked.</summary>
-public sealed record FileName(string Path, bool IsPinned)
-{
-    public override string ToString() => Path;
-}
-
 /// <summary>A link-styled cell that runs <see cref="Handler"/> with the model row when it is clicked.</summary>
 public sealed record ActionCell(string Label, Action<int>? Handler)
 {

@@ -50,7 +50,7 @@ public class SettingsStoresTests
         var folders = new QuickAccessFolders(store);
         folders.PinMany(["/libs/a", "/libs/A", "/other/c", "/libs/b/"]);
 
-        Assert.Equal(["a", "b"], folders.GetEntries("/libs").Select(e => e.File));
+        Assert.Equal([new Fast.Model.FileName("/libs/a", true), new Fast.Model.FileName("/libs/b/", true)], folders.GetEntries("/libs").Select(e => e.File));
         Assert.Empty(folders.GetEntries(null));
         Assert.False(QuickAccessFolders.IsAtOrUnder("/libsX/a", "/libs"));
         Assert.True(QuickAccessFolders.IsAtOrUnder("/libs/a", "/"));
