@@ -131,7 +131,7 @@ public static class ClipboardService
 
         // Scroll the control so the first cell is on-screen; the captured surface only
         // contains what is currently in the viewport.
-        grid.EnsureVisible(new CellRef(cells[0].modelRow, cells[0].col));
+        grid.EnsureVisible(new CellRef(grid.Model.ModelToViewRow(cells[0].modelRow), cells[0].col));
 
         grid.SuppressCopyChrome = true;
         try
@@ -153,7 +153,8 @@ public static class ClipboardService
 
             foreach (var (modelRow, col) in cells)
             {
-                var range = GridRange.Single(new CellRef(modelRow, col));
+                // The surface shows view rows; a sorted view puts the model row elsewhere.
+                var range = GridRange.Single(new CellRef(grid.Model.ModelToViewRow(modelRow), col));
                 var cropPx = TryGetCropPixels(grid, range, dpi, surface.PixelWidth, surface.PixelHeight);
                 if (cropPx is null)
                     continue;

@@ -15,7 +15,8 @@ namespace Fast.Grid.Editors;
 public sealed class ColorEditor : ICellEditor
 {
     private readonly System.Windows.Controls.TextBox _box = new();
-    private readonly ColorPickerPopup _picker = new();
+    /// <summary>Built on first use, so an edit started by typing builds no picker.</summary>
+    private ColorPickerPopup? _picker;
     private CellEditContext? _ctx;
 
     public FrameworkElement Element => _box;
@@ -46,10 +47,11 @@ public sealed class ColorEditor : ICellEditor
     /// <summary>Blocks until the picker is accepted or cancelled; a cancel leaves the text as it was.</summary>
     private void ShowPicker()
     {
-        if (_ctx is not { } ctx || !_box.IsLoaded || _picker.IsOpen)
+        if (_ctx is not { } ctx || !_box.IsLoaded || _picker?.IsOpen == true)
             return;
         var initial = ToMediaColor(ctx.Value) ?? Colors.White;
         ColorFormatting.TryParse(_box.Text, ref initial);
+        _picker ??= new ColorPickerPopup();
         if (_picker.Show(_box, initial, ctx.ColorPaletteProvider?.Invoke(), ctx.Palette, out var picked))
         {
             _box.Text = ColorFormatting.Format(picked);
@@ -80,7 +82,7 @@ public sealed class ColorEditor : ICellEditor
 
     public bool HandlesKey(Key key)
     {
-        if (key == Key.Down && !_picker.IsOpen)
+        if (key == Key.Down && _picker?.IsOpen != true)
         {
             _box.Dispatcher.BeginInvoke(ShowPicker, DispatcherPriority.Input);
             return true;
