@@ -131,7 +131,7 @@ public static class ClipboardService
 
         // Scroll the control so the first cell is on-screen; the captured surface only
         // contains what is currently in the viewport.
-        grid.EnsureVisible(new CellRef(cells[0].modelRow, cells[0].col));
+        grid.EnsureVisible(new CellRef(grid.Model.ModelToViewRow(cells[0].modelRow), cells[0].col));
 
         grid.SuppressCopyChrome = true;
         try
@@ -153,7 +153,8 @@ public static class ClipboardService
 
             foreach (var (modelRow, col) in cells)
             {
-                var range = GridRange.Single(new CellRef(modelRow, col));
+                // The surface shows view rows; a sorted view puts the model row elsewhere.
+                var range = GridRange.Single(new CellRef(grid.Model.ModelToViewRow(modelRow), col));
                 var cropPx = TryGetCropPixels(grid, range, dpi, surface.PixelWidth, surface.PixelHeight);
                 if (cropPx is null)
                     continue;
@@ -685,28 +686,15 @@ public static class ClipboardService
         }
 
         var model = grid.Model;
-        // Normalises CRLF and lone CR to LF, and drops trailing newlines so copied text ending in
-        // a newline does not create an extra empty row. A quoted cell that contains a tab or
-        // newline is still split at those characters here, because splitting happens before
-        // unquoting.
-        var lines = clipboard.Replace("\r\n", "\n").Replace('\r', '\n').TrimEnd('\n').Split('\n');
-        var block = new string[lines.Length][];
-        int maxCols = 0;
-        for (int i = 0; i < lines.Length; i++)
-        {
-            var cells = lines[i].Split('\t');
-            for (int j = 0; j < cells.Length; j++)
-                cells[j] = UnquoteClipboardCell(cells[j]);
-            block[i] = cells;
-            if (cells.Length > maxCols) maxCols = cells.Length;
-        }
+        var block = ParseClipboardBlock(clipboard);
+        int maxCols = block.Max(cells => cells.Length);
 
         var writes = new List<(int modelRow, int modelCol, object? val)>();
         int selectedCellCount = CountSelectedCells(grid);
         // A single value pasted onto a multi-cell selection fills every selected cell. Any other
         // shape is laid out starting from the current cell instead. One cell selected with one
         // value takes the expand path and writes just that cell.
-        bool fillSelectionMode = lines.Length == 1 && maxCols == 1 && selectedCellCount > 1;
+        bool fillSelectionMode = block.Length == 1 && maxCols == 1 && selectedCellCount > 1;
 
         if (fillSelectionMode)
         {
@@ -729,6 +717,25 @@ public static class ClipboardService
         }
 
         grid.Refresh();
+    }
+
+    /// <summary>Clipboard text as rows of unquoted cells.</summary>
+    internal static string[][] ParseClipboardBlock(string clipboard)
+    {
+        // Normalises CRLF and lone CR to LF, and drops trailing newlines so copied text ending in
+        // a newline does not create an extra empty row. A quoted cell that contains a tab or
+        // newline is still split at those characters here, because splitting happens before
+        // unquoting.
+        var lines = clipboard.Replace("\r\n", "\n").Replace('\r', '\n').TrimEnd('\n').Split('\n');
+        var block = new string[lines.Length][];
+        for (int i = 0; i < lines.Length; i++)
+        {
+            var cells = lines[i].Split('\t');
+            for (int j = 0; j < cells.Length; j++)
+                cells[j] = UnquoteClipboardCell(cells[j]);
+            block[i] = cells;
+        }
+        return block;
     }
 
     private static int CountSelectedCells(GridControl grid)
@@ -812,7 +819,7 @@ public static class ClipboardService
 
         // Color paths first so colour text is parsed by the colour parser rather than
         // the general converter.
-        if (stripped == typeof(Color) || stripped == typeof(Model.FastColor))
+        if (stripped == typeof(Color) || stripped == typeof(FastColor))
         {
             Color c = default;
             if (ColorFormatting.TryParse(raw, ref c))
@@ -884,7 +891,7 @@ public static class ClipboardService
 
         // Capture the start-span offset before any write so the caret math below is
         // anchored on the cell's original display text.
-        int startOffset = sel.SpanFor(TextBlockLayout.DisplayText(grid, sel.AnchorRow, sel.Column)).start;
+        int startOffset = sel.SpanFor(TextBlockLayout.DisplayText(grid, sel.AnchorRow, sel.Column)).Start;
 
         var planned = new List<(int modelRow, int col, object? val, int viewRow)>(rowCount);
         for (int i = 0; i < rowCount; i++)
