@@ -12,8 +12,6 @@ public sealed class App : Application
 {
     [STAThread]
     public static void Main() => new App().Run();
-#if false
-
 
     protected override void OnStartup(StartupEventArgs e)
     {
@@ -28,7 +26,6 @@ public sealed class App : Application
             _ = window.Open(e.Args[0]);
     }
 
-#endif
     protected override void OnExit(ExitEventArgs e)
     {
         // The settings file is written on a timer; the last changes are written out now.

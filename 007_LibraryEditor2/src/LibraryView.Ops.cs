@@ -1,6 +1,7 @@
 namespace LibraryEditor2;
 
 using Fast;
+using Fast.Grid;
 using LibraryEditor2.Core;
 using System.Diagnostics;
 using System.Windows;
