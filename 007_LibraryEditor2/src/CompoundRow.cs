@@ -4,7 +4,7 @@ using LibraryEditor2.Core;
 namespace LibraryEditor2;
 
 /// <summary>
-/// One grid row: a compound of the document and its 1-based position. An edit made through a
+/// One grid row: a compound of the document. An edit made through a
 /// property is written to the compound at once and handed to the document as a one-cell
 /// <see cref="EditBatch"/>, which the view records for undo or reverses when editing is refused.
 /// The Match, Dot and PBM% scores belong to the row only.
@@ -13,15 +13,15 @@ public sealed class CompoundRow
 {
     private readonly LibraryDocument _doc;
 
-    internal CompoundRow(LibraryDocument doc, Compound compound, int index)
+    internal CompoundRow(LibraryDocument doc, Compound compound)
     {
         _doc = doc;
         Compound = compound;
-        Index = index;
     }
 
     public Compound Compound { get; }
-    public int Index { get; internal set; }
+    /// <summary>The entry number, which the document keeps equal to the 1-based position.</summary>
+    public int Index => Compound.HeaderIndex;
 
     public bool Included { get => !Compound.Off; set => Set(Field.On, value.ToString()); }
     public string Name { get => Compound.Name; set => Set(Field.Name, value); }

@@ -75,18 +75,18 @@ public sealed class LibraryDocument
     public void Export(string file, FileFormat format, RetentionIndexSource ri, IProgress<(int, int)>? progress = null)
         => ExportFormats.First(f => f.Format == format).Write(file, Compounds, ri, progress);
 
-    /// <summary>Keeps each compound's row (and its scores) and renumbers the rows in library order.</summary>
+    /// <summary>
+    /// Numbers the entries 1, 2, … in library order, as a save does, and keeps each compound's row
+    /// (and its scores).
+    /// </summary>
     public void RebuildRows()
     {
         var old = Rows.ToDictionary(r => r.Compound);
         Rows.Clear();
         for (var i = 0; i < Compounds.Count; i++)
         {
-            if (old.TryGetValue(Compounds[i], out var row))
-                row.Index = i + 1;
-            else
-                row = new CompoundRow(this, Compounds[i], i + 1);
-            Rows.Add(row);
+            Compounds[i].HeaderIndex = i + 1;
+            Rows.Add(old.GetValueOrDefault(Compounds[i]) ?? new CompoundRow(this, Compounds[i]));
         }
     }
 
