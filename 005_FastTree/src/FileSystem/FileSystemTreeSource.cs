@@ -79,7 +79,7 @@ public sealed class FileSystemTreeSource
         {
             return false;
         }
-        var trimmed = Trim(path);
+        var trimmed = TrimPath(path);
         if (RootPath.Length > 0 && (!QuickAccessFolders.IsAtOrUnder(trimmed, RootPath) || SamePath(trimmed, RootPath)))
         {
             return false;
@@ -140,9 +140,21 @@ public sealed class FileSystemTreeSource
             ? QuickAccessFolders.IsAtOrUnder(path, own)
             : node.Children?.Any(child => Leads(child, path)) == true;
 
-    // Paths compare ignoring case and trailing separators; a root such as "C:\" or "/" keeps its own.
-    private static string Trim(string path) => Path.TrimEndingDirectorySeparator(path.Trim());
+    internal static bool SamePath(string? left, string? right)
+    {
+        // Two blank paths count as equal; blank against non-blank never does.
+        if (string.IsNullOrWhiteSpace(left) || string.IsNullOrWhiteSpace(right))
+        {
+            return string.IsNullOrWhiteSpace(left) && string.IsNullOrWhiteSpace(right);
+        }
+        // Comparison ignores case and trailing separators, so "C:\Data\" equals "c:\data".
+        return string.Equals(TrimPath(left), TrimPath(right), StringComparison.OrdinalIgnoreCase);
+    }
 
-    private static bool SamePath(string? left, string right) =>
-        left is not null && string.Equals(Trim(left), Trim(right), StringComparison.OrdinalIgnoreCase);
+    private static string TrimPath(string path)
+    {
+        return path.Trim().TrimEnd(
+            System.IO.Path.DirectorySeparatorChar,
+            System.IO.Path.AltDirectorySeparatorChar);
+    }
 }

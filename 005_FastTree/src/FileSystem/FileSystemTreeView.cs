@@ -7,6 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Button = Fast.Wpf.Button;
+using static Fast.Tree.FileSystem.FileSystemTreeSource;
 
 namespace Fast.Tree.FileSystem;
 
@@ -226,23 +227,5 @@ public sealed class FileSystemTreeView : UserControl, IFastAttachable<FileSystem
     {
         return !string.IsNullOrWhiteSpace(path) &&
             SamePath(FileSystemTreeSource.GetPath(Tree.CurrentNode), path);
-    }
-
-    private static bool SamePath(string? left, string? right)
-    {
-        // Two blank paths count as equal; blank against non-blank never does.
-        if (string.IsNullOrWhiteSpace(left) || string.IsNullOrWhiteSpace(right))
-        {
-            return string.IsNullOrWhiteSpace(left) && string.IsNullOrWhiteSpace(right);
-        }
-        // Comparison ignores case and trailing separators, so "C:\Data\" equals "c:\data".
-        return string.Equals(TrimPath(left), TrimPath(right), StringComparison.OrdinalIgnoreCase);
-    }
-
-    private static string TrimPath(string path)
-    {
-        return path.Trim().TrimEnd(
-            System.IO.Path.DirectorySeparatorChar,
-            System.IO.Path.AltDirectorySeparatorChar);
     }
 }
