@@ -13,19 +13,6 @@ public static class GridModelFluent
         return grid;
     }
 
-    /// <summary>Stores the list under <paramref name="dataKey"/> and sizes the rows to it; columns bind to it by that key.</summary>
-    public static T From<T, TItem>(this T grid, IList<TItem> rows, string dataKey = "Items") where T : class, IFluentGrid<T>
-    {
-        grid.Model.BeginUpdate();
-        try
-        {
-            grid.Model.SetDataEntry(dataKey, rows);
-            grid.Model.SetDimensions(rows?.Count ?? 0, grid.Model.ColumnCount);
-        }
-        finally { grid.Model.EndUpdate(); }
-        return grid;
-    }
-
     /// <summary>Stores each entry as a data entry that cells and columns can bind to.</summary>
     public static T Data<T>(this T grid, IReadOnlyDictionary<string, object?> data) where T : class, IFluentGrid<T>
     {

@@ -23,7 +23,8 @@ public class GridModelTests
     private static GridModel Numbers(params (string Name, double Mass)[] rows)
     {
         var grid = new TestGrid();
-        grid.From(rows: rows.Select(r => new Item { Name = r.Name, Mass = r.Mass }).ToList())
+        grid.Data(new Dictionary<string, object?> { ["Items"] = rows.Select(r => new Item { Name = r.Name, Mass = r.Mass }).ToList() })
+            .Dimensions(rows.Length, 2)
             .Column(0, c => c.Bind("Items", nameof(Item.Name)))
             .Column(1, c => c.Bind("Items", nameof(Item.Mass)));
         return grid.Model;
@@ -167,7 +168,8 @@ public class GridModelTests
     public void Read_only_cells_and_values_of_the_wrong_type_are_not_written()
     {
         var grid = new TestGrid();
-        grid.From(rows: new List<Item> { new() })
+        grid.Data(new Dictionary<string, object?> { ["Items"] = new List<Item> { new() } })
+            .Dimensions(1, 0)
             .Column(0, c => c.Bind("Items", nameof(Item.Mass)))
             .Column(1, c => c.Bind("Items", nameof(Item.Id)))
             .Column(2, c => c.ReadOnly())
