@@ -21,13 +21,8 @@ public static class ChromeSystemColors
     }
 
     /// <summary>Black or white, whichever reads on a solid brush; black for any other brush.</summary>
-    public static Brush ContrastOf(Brush background)
-    {
-        if (background is not SolidColorBrush solid)
-            return Brushes.Black;
-        var c = solid.Color;
-        return FastColor.FromRgb(c.R, c.G, c.B).ContrastForeground().R == 0 ? Brushes.Black : Brushes.White;
-    }
+    public static Brush ContrastOf(Brush background) =>
+        background is SolidColorBrush solid ? ColorContrast.ForegroundBrush(solid.Color) : Brushes.Black;
 
     /// <summary>Points the system window, control and highlight brushes of a subtree at the palette.</summary>
     public static void ApplyWindowChrome(ResourceDictionary resources, Brush background, Brush foreground,
