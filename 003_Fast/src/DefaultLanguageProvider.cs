@@ -12,8 +12,6 @@ public sealed class DefaultLanguageProvider : ILanguageProvider
 
     public event Action? LanguageChanged;
 
-    public IReadOnlyList<string> LanguageCodes => [_current];
-
     public string CurrentLanguage => _current;
 
     /// <summary>Switches to any valid culture name; anything else is ignored.</summary>
@@ -37,10 +35,4 @@ public sealed class DefaultLanguageProvider : ILanguageProvider
     }
 
     public string Translate(string key, LocalizedField field = LocalizedField.Title) => key;
-
-    public bool TryGetText(string key, out LocalizedText text)
-    {
-        text = new LocalizedText(key, key, key);
-        return false;
-    }
 }

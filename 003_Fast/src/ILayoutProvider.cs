@@ -5,8 +5,6 @@ public interface ILayoutProvider
 {
     event Action? LayoutChanged;
 
-    IReadOnlyList<string> LayoutNames { get; }
-
     string CurrentLayout { get; }
 
     void SetLayout(string name);

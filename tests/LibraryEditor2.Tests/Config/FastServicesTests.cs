@@ -19,8 +19,6 @@ public class FastServicesTests
         Assert.Equal("Light", fast.Themes.CurrentTheme);
         Assert.True(fast.Themes.TryGetColor("Background", out var light));
         Assert.Equal(FastColor.FromRgb(0xFF, 0xFF, 0xFF), light);
-        Assert.True(fast.Themes.TryGetColor("Dark", "Background", out var dark));
-        Assert.Equal(FastColor.FromHex("1F2937"), dark);
 
         Assert.Equal("en-US", fast.Languages.CurrentLanguage);
         Assert.Equal("Paste", fast.Languages.Translate("Paste"));
@@ -50,6 +48,8 @@ public class FastServicesTests
         Assert.Equal(["theme", "language", "layout"], events);
 
         Assert.Equal("Dark", fast.Themes.CurrentTheme);
+        Assert.True(fast.Themes.TryGetColor("Background", out var dark));
+        Assert.Equal(FastColor.FromHex("1F2937"), dark);
         Assert.Equal("Plakken", fast.Languages.Translate("Paste"));
         Assert.Equal("Verd exp", fast.Languages.Translate("Grid.DilExp", LocalizedField.ShortTitle));
         Assert.Equal(26, fast.Layouts.GetDouble("DefaultRowHeight", 0));
@@ -73,8 +73,6 @@ public class FastServicesTests
     {
         using var config = new TempConfig();
         var fast = config.Create();
-        Assert.Contains("de-DE", fast.Languages.LanguageCodes);
-
         fast.Languages.SetLanguage("de-DE");
         Assert.Equal("Verd exp", fast.Languages.Translate("Grid.DilExp", LocalizedField.ShortTitle));
         Assert.Equal("Dilution exponent", fast.Languages.Translate("Grid.DilExp"));

@@ -7,11 +7,9 @@ public class LanguageTextTests
     private sealed class OneText(string key, string text) : ILanguageProvider
     {
         public event Action? LanguageChanged { add { } remove { } }
-        public IReadOnlyList<string> LanguageCodes => ["en-US"];
         public string CurrentLanguage => "en-US";
         public void SetLanguage(string code) { }
         public string Translate(string k, LocalizedField field = LocalizedField.Title) => k == key ? text : k;
-        public bool TryGetText(string k, out LocalizedText t) { t = new(Translate(k), k, k); return k == key; }
     }
 
     [Fact]
