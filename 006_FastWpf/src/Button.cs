@@ -1,5 +1,4 @@
 using System.Windows;
-using Fast.Config;
 
 namespace Fast.Wpf;
 
@@ -73,12 +72,6 @@ public sealed class Button : ChromeControl
     {
         add => _inner.Click += value;
         remove => _inner.Click -= value;
-    }
-
-    public new Button Attach(FastServices services)
-    {
-        base.Attach(services);
-        return this;
     }
 
     protected override void OnApplyChrome()

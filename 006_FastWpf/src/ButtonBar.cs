@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Fast.Config;
 
 namespace Fast.Wpf;
 
@@ -36,12 +35,6 @@ public sealed class ButtonBar : ChromeControl
         button.Click += (_, _) => click();
         _buttons.Children.Add(button);
         return button;
-    }
-
-    public new ButtonBar Attach(FastServices services)
-    {
-        base.Attach(services);
-        return this;
     }
 
     protected override void OnApplyChrome()

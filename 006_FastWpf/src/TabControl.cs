@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using Fast.Config;
 
 namespace Fast.Wpf;
 
@@ -46,12 +45,6 @@ public sealed class TabControl : ChromeControl
     }
 
     public event EventHandler? SelectionChanged;
-
-    public new TabControl Attach(FastServices services)
-    {
-        base.Attach(services);
-        return this;
-    }
 
     protected override void OnApplyChrome()
     {
