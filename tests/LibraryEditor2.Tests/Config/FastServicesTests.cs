@@ -11,6 +11,8 @@ public class FastServicesTests
     public void Create_seeds_the_workbooks_and_the_providers_read_them_back()
     {
         using var config = new TempConfig();
+        // A saved theme the workbook no longer holds falls back to Light.
+        config.Settings.SetString("Fast.Theme", "Removed");
         var fast = config.Create();
 
         foreach (var file in new[] { "Themes.xlsx", "Languages.xlsx", "Layouts.xlsx", ".seed-version" })
@@ -147,15 +149,6 @@ public class FastServicesTests
 
         File.WriteAllText(path, "{ broken");
         Assert.Null(new JsonAppSettings(path).GetString("Fast.Theme"));
-    }
-
-    [Fact]
-    public void Resolve_keeps_the_workbooks_spelling_and_falls_back_in_order()
-    {
-        string[] names = ["Compact", "Comfortable"];
-        Assert.Equal("Comfortable", FastDefaults.Resolve("comfortable", names, "Compact"));
-        Assert.Equal("Compact", FastDefaults.Resolve("Gone", names, "Missing", "compact"));
-        Assert.Equal("Compact", FastDefaults.Resolve(null, names, "Missing"));
     }
 
     internal static void EditCell(string path, string key, string header, string value)
