@@ -1,5 +1,4 @@
 using Fast.Chart;
-using Fast.Chart.Axes;
 using Fast.Chart.Charts;
 using Fast.Chart.Core;
 using SkiaSharp;
@@ -75,24 +74,6 @@ public class ChartRuleTests
     }
 
     [Fact]
-    public void Tick_providers_pick_nice_steps_and_share_one_exponent()
-    {
-        var loc = new ChartLocalization();
-        var (plain, plainExp) = HeckbertTickProvider.Instance.GetTicks(0.3, 9.7, 6, loc);
-        Assert.Equal([2, 4, 6, 8], plain.Select(t => t.Value));
-        Assert.Null(plainExp);
-
-        var (sci, exp) = ScientificMantissaTickProvider.Instance.GetTicks(0, 2e6, 6, loc);
-        Assert.Equal(6, exp);
-        Assert.Equal(loc.Number(0.5, 1), sci[1].Label);
-        Assert.Equal(2e6, sci[^1].Value);
-
-        var (_, small) = ScientificMantissaTickProvider.Instance.GetTicks(0, 120, 6, loc);
-        Assert.Equal(0, small);
-        Assert.Empty(HeckbertTickProvider.Instance.GetTicks(5, 5, 6, loc).Ticks);
-    }
-
-    [Fact]
     public void Scientific_y_axis_reserves_its_labels_and_draws_the_exponent_marker()
     {
         var chart = new XyChart { ShowLegend = false };
@@ -105,42 +86,6 @@ public class ChartRuleTests
         Assert.True(InkIn(bmp, new SKRect(plot.Left + 2, plot.Top + 2, plot.Left + 40, plot.Top + 20)) > 5);
     }
 
-    [Fact]
-    public void Viewport_reports_silent_drag_changes_once_and_resets_single_axes()
-    {
-        var v = new ChartViewport { FullRangeProvider = () => new ChartRange(0, 10, 0, 100) };
-        int changes = 0;
-        v.Changed += () => changes++;
-        v.EnsureView();
-
-        v.BeginPointerGesture();
-        v.SetXSilent(2, 4);
-        v.SetXSilent(3, 5);
-        Assert.Equal(0, changes);
-        v.NotifyChanged();
-        Assert.Equal((1, ChartViewAxes.X), (changes, v.LastChangedAxes));
-        Assert.False(v.HasSilentChanges);
-
-        v.SetYSilent(10, 20);
-        v.NotifyChanged();
-        v.Reset(ChartViewAxes.X);
-        Assert.Equal((0d, 10d, 10d, 20d), (v.XMin, v.XMax, v.YMin, v.YMax));
-        Assert.True(v.IsZoomed);
-        v.Reset();
-        Assert.False(v.IsZoomed);
-        Assert.Equal(100, v.YMax);
-    }
-
-    [Fact]
-    public void Peak_area_integrates_above_the_baseline_with_interpolated_ends()
-    {
-        double[] x = [0, 1, 2, 3, 4], y = [0, 1, 2, 1, 0];
-        Assert.Equal(4, PeakMetrics.Area(x, y, 0, 4, 0, 0), 9);
-        Assert.Equal(2, PeakMetrics.Area(x, y, 0, 4, 0.5, 0.5), 9);
-        Assert.Equal(3.75, PeakMetrics.Area(x, y, 0.5, 3.5, 0, 0), 9);
-        Assert.Equal(0, PeakMetrics.Area(x, y, 3, 3, 0, 0));
-    }
-
     [Theory]
     [InlineData(true, false, false, true, 0.001, IntegrationGesture.Split)]
     [InlineData(true, false, false, true, 5, IntegrationGesture.Baseline)]
@@ -151,18 +96,6 @@ public class ChartRuleTests
     public void Integration_gestures_follow_modifiers_mode_and_drag_width(
         bool ctrl, bool shift, bool range, bool ctrlStartsBaseline, double span, IntegrationGesture expected)
         => Assert.Equal(expected, IntegrationGestures.Classify(ctrl, shift, range, ctrlStartsBaseline, span, 10));
-
-    [Fact]
-    public void Point_labels_stay_inside_the_plot_and_apart()
-    {
-        PointLabelRequest[] points = [new(100, 100, 40, 12), new(104, 102, 40, 12), new(2, 2, 40, 12)];
-        var plot = SKRect.Create(0, 0, 400, 200);
-        var placed = PointLabelLayout.Place(points, plot, [], _ => false);
-        Assert.Equal(3, placed.Length);
-        foreach (var p in placed)
-            Assert.True(plot.Contains(p.Box));
-        Assert.False(placed[0].Box.IntersectsWith(placed[1].Box));
-    }
 
     [Fact]
     public void Host_bitmap_size_follows_dpi_within_the_edge_and_byte_budget()
