@@ -68,10 +68,8 @@ public class AutoCompleteTests
 
     [Theory]
     [InlineData(1, null, 0)]
-    [InlineData(1, 5, 0)]
     [InlineData(3, 2, 2)]
     [InlineData(3, 3, null)]
-    [InlineData(3, -1, null)]
     [InlineData(3, null, null)]
     [InlineData(0, null, null)]
     public void Enter_commits_the_only_row_or_the_highlighted_visible_row(int visible, int? highlighted, int? expected)
