@@ -120,17 +120,10 @@ public class PbmTests : TempDir
         Assert.Equal(100, scores[1]);
         Assert.Equal(0, scores[0]);
         Assert.Equal(-1, scores[2]);
-    }
-
-    [Fact]
-    public void PbmMatch_finds_a_component_in_a_mixture_but_not_with_its_peaks_missing()
-    {
-        var toluene = Toluene();
-        Condenser.Condense(toluene);
-        var mix = toluene.Full.Concat([new MassResp(43, 999), new(57, 700)]).ToArray();
-        var weak = toluene.Full.Select(p => p with { Resp = p.Mass == 92 ? 1 : p.Resp }).ToArray();
-
-        Assert.Equal(100, PbmMatch.Search([toluene], mix)[0]);
-        Assert.InRange(PbmMatch.Search([toluene], weak)[0], 1, 99);
+        // Extra peaks of a mixture leave the reverse search whole; a missing peak lowers it.
+        var mix = lib[1].Full.Concat([new MassResp(43, 999), new(57, 700)]).ToArray();
+        var weak = lib[1].Full.Select(p => p with { Resp = p.Mass == 92 ? 1 : p.Resp }).ToArray();
+        Assert.Equal(100, PbmMatch.Search([lib[1]], mix)[0]);
+        Assert.InRange(PbmMatch.Search([lib[1]], weak)[0], 1, 99);
     }
 }
