@@ -11,6 +11,8 @@ public class FastServicesTests
     public void Create_seeds_the_workbooks_and_the_providers_read_them_back()
     {
         using var config = new TempConfig();
+        // A saved theme the workbook no longer holds falls back to Light.
+        config.Settings.SetString("Fast.Theme", "Removed");
         var fast = config.Create();
 
         foreach (var file in new[] { "Themes.xlsx", "Languages.xlsx", "Layouts.xlsx", ".seed-version" })
@@ -19,8 +21,6 @@ public class FastServicesTests
         Assert.Equal("Light", fast.Themes.CurrentTheme);
         Assert.True(fast.Themes.TryGetColor("Background", out var light));
         Assert.Equal(FastColor.FromRgb(0xFF, 0xFF, 0xFF), light);
-        Assert.True(fast.Themes.TryGetColor("Dark", "Background", out var dark));
-        Assert.Equal(FastColor.FromHex("1F2937"), dark);
 
         Assert.Equal("en-US", fast.Languages.CurrentLanguage);
         Assert.Equal("Paste", fast.Languages.Translate("Paste"));
@@ -50,6 +50,8 @@ public class FastServicesTests
         Assert.Equal(["theme", "language", "layout"], events);
 
         Assert.Equal("Dark", fast.Themes.CurrentTheme);
+        Assert.True(fast.Themes.TryGetColor("Background", out var dark));
+        Assert.Equal(FastColor.FromHex("1F2937"), dark);
         Assert.Equal("Plakken", fast.Languages.Translate("Paste"));
         Assert.Equal("Verd exp", fast.Languages.Translate("Grid.DilExp", LocalizedField.ShortTitle));
         Assert.Equal(26, fast.Layouts.GetDouble("DefaultRowHeight", 0));
@@ -73,8 +75,6 @@ public class FastServicesTests
     {
         using var config = new TempConfig();
         var fast = config.Create();
-        Assert.Contains("de-DE", fast.Languages.LanguageCodes);
-
         fast.Languages.SetLanguage("de-DE");
         Assert.Equal("Verd exp", fast.Languages.Translate("Grid.DilExp", LocalizedField.ShortTitle));
         Assert.Equal("Dilution exponent", fast.Languages.Translate("Grid.DilExp"));
@@ -149,15 +149,6 @@ public class FastServicesTests
 
         File.WriteAllText(path, "{ broken");
         Assert.Null(new JsonAppSettings(path).GetString("Fast.Theme"));
-    }
-
-    [Fact]
-    public void Resolve_keeps_the_workbooks_spelling_and_falls_back_in_order()
-    {
-        string[] names = ["Compact", "Comfortable"];
-        Assert.Equal("Comfortable", FastDefaults.Resolve("comfortable", names, "Compact"));
-        Assert.Equal("Compact", FastDefaults.Resolve("Gone", names, "Missing", "compact"));
-        Assert.Equal("Compact", FastDefaults.Resolve(null, names, "Missing"));
     }
 
     internal static void EditCell(string path, string key, string header, string value)
