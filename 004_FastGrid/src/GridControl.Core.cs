@@ -69,6 +69,11 @@ public partial class GridControl
             Refresh();
         };
         Unloaded += (_, _) => _zoomSync.Unhook(OnAppZoomChanged);
+        IsVisibleChanged += (_, _) =>
+        {
+            if (IsVisible && _deferredViewportRefresh)
+                ScheduleResumeAfterStorm();
+        };
         ApplyOuterChrome();
     }
 
@@ -461,7 +466,8 @@ public partial class GridControl
                 _inStorm = false;
                 _stormModelPaintTaken = false;
                 _scrollBarsParked = false;
-                if (_deferredViewportRefresh)
+                // A hidden grid keeps its deferred refresh until it shows again (IsVisibleChanged).
+                if (_deferredViewportRefresh && !SkipViewportPaint)
                     OnViewportSizeChanged();
             };
         }
