@@ -100,9 +100,15 @@ public sealed class ColorPickerPopup
         }
         _panel.Accepted += OnAccepted;
         _panel.Cancelled += OnCancelled;
+        // Closing the popup from outside (Close) ends the frame as a cancel.
+        EventHandler closed = (_, _) => frame.Continue = false;
+        _popup.Closed += closed;
 
         _popup.IsOpen = true;
         Dispatcher.PushFrame(frame);
+        _popup.Closed -= closed;
+        _panel.Accepted -= OnAccepted;
+        _panel.Cancelled -= OnCancelled;
 
         selectedColor = picked;
         return accepted;

@@ -19,6 +19,9 @@ public sealed class ColorEditor : ICellEditor
     private ColorPickerPopup? _picker;
     private CellEditContext? _ctx;
 
+    /// <summary>An edit that ends (Enter, Escape, a click elsewhere) while the picker is open closes the picker too.</summary>
+    public ColorEditor() => _box.Unloaded += (_, _) => _picker?.Close();
+
     public FrameworkElement Element => _box;
 
     public void Begin(CellEditContext ctx)
