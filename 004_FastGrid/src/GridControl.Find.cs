@@ -88,6 +88,8 @@ public partial class GridControl
             ScrollIntoView(hit);
         }
         ShadeFindRows();
+        // F3 on the grid searches without the dialog; an open dialog shows the new match count.
+        _findDialog?.RefreshStatus();
     }
 
     private void ShadeFindRows()
