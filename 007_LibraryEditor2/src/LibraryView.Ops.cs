@@ -295,8 +295,8 @@ public partial class LibraryView
   public void Apply(EditBatch b)
     {
     // When editing is not allowed the batch, which has already been applied, is reversed instead
-    // of being recorded.
-    if (!EditAllowed())
+    // of being recorded, and the refusal is reported like any other refused edit.
+    if (!Guard("Editing"))
       {
       b.Undo();
       RefreshCells();
