@@ -55,4 +55,19 @@ public class GridLayoutTests
         m.Config.FixedColumns = 9;
         Assert.Equal(e.TotalWidth, e.GetColX(m.EffectiveFixedColumns));
     }
+
+    [Fact]
+    public void Rows_in_the_default_mode_share_the_height_a_divider_drag_or_auto_fit_sets()
+    {
+        var m = new GridModel();
+        m.SetDimensions(5, 1);
+        m.SetRowHeight(1, 80);
+        var e = Columns(m);
+
+        // The drag (FixedRowsPerPage) and the auto-fit (Freeze) write the override that the
+        // engine reads (FixedDefault): all three name the default mode.
+        e.GlobalRowHeightOverride = 30;
+        Assert.Equal(60, e.GetRowY(2));
+        Assert.Equal(30, e.GetRowHeight(1));
+    }
 }
