@@ -25,7 +25,9 @@ public sealed partial class SpectrumChart
         ArgumentNullException.ThrowIfNull(abundance);
         int n = Math.Min(mz.Length, abundance.Length);
         for (int i = 0; i < n; i++)
-            target.Add(new SpectrumStick(mz[i], abundance[i]) { Role = role });
+            // Primary and Secondary take the first and second palette colours; the other roles
+            // have their own colour and ignore the cycle index.
+            target.Add(new SpectrumStick(mz[i], abundance[i]) { Role = role, CycleIndex = (int)role });
         Invalidate();
     }
 

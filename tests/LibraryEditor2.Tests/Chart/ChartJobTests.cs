@@ -22,9 +22,9 @@ public class ChartJobTests
         // 41 is a main stick at 30 %: drawn upward in the quant colour, nothing under the zero line.
         Assert.True(HasColorNear(bmp, chart.XToPx(41), chart.YToPx(15), chart.Theme.QuantTrace));
         Assert.False(HasColorNear(bmp, chart.XToPx(41), chart.YToPx(-15), chart.Theme.QuantTrace, radius: 3));
-        // 65 is only a reference stick: drawn downward in the palette colour.
-        Assert.True(HasColorNear(bmp, chart.XToPx(65), chart.YToPx(-50), chart.Theme.Series(0)));
-        Assert.False(HasColorNear(bmp, chart.XToPx(65), chart.YToPx(50), chart.Theme.Series(0), radius: 3));
+        // 65 is only a reference stick: drawn downward in the Secondary (second palette) colour.
+        Assert.True(HasColorNear(bmp, chart.XToPx(65), chart.YToPx(-50), chart.Theme.Series(1)));
+        Assert.False(HasColorNear(bmp, chart.XToPx(65), chart.YToPx(50), chart.Theme.Series(1), radius: 3));
         // The selected base peak (999 → 100 %) is drawn again in the selection colour, up to the top.
         Assert.True(HasColorNear(bmp, chart.XToPx(91), chart.YToPx(95), chart.Theme.SelectedPeakFill, radius: 0));
     }
