@@ -116,6 +116,7 @@ internal static class IndicatorRenderer
             : [2f, 0f, 6f, 4f, 1f, 5f, 3.5f, 3f, 8f];
 
         float best = float.MaxValue;
+        bool anyClear = false;
         SKPoint bestOrigin = starts[prefer == IndicatorEdge.TopLeft ? 0 : 1];
         for (int i = 0; i < starts.Length; i++)
         {
@@ -124,8 +125,9 @@ internal static class IndicatorRenderer
                 Math.Clamp(s.X, minX, maxX),
                 Math.Clamp(s.Y, minY, maxY));
             var block = new SKRect(s.X, s.Y, s.X + blockW, s.Y + blockH);
-            float score = OverlapScore(block, obstacles)
-                          + bias[i];
+            float overlap = OverlapScore(block, obstacles);
+            anyClear |= overlap <= 0f;
+            float score = overlap + bias[i];
             // Edge pressure is scaled down so a few pixels of closeness to the border never
             // outweigh a real overlap in square pixels.
             score += EdgePressure(block, plot) * 0.15f;
@@ -137,7 +139,7 @@ internal static class IndicatorRenderer
         }
 
         // If every candidate overlaps something, rough-grid a few interior positions.
-        if (best > 1f)
+        if (!anyClear)
         {
             for (int gy = 0; gy <= 6; gy++)
             for (int gx = 0; gx <= 6; gx++)

@@ -124,4 +124,29 @@ public class ChartRuleTests
         using var after = Render(chart);
         Assert.False(HasColorNear(after, chart.XToPx(50), chart.YToPx(60), SKColors.Lime));
     }
+
+    [Fact]
+    public void Indicator_chips_settle_at_the_preferred_corner_when_nothing_is_in_the_way()
+    {
+        foreach (var edge in new[] { IndicatorEdge.Right, IndicatorEdge.TopLeft })
+        {
+            var chart = new XyChart { IndicatorEdge = edge };
+            chart.Indicators.Add(new QualityIndicator { Text = "OK", Tone = IndicatorTone.WithinLimits });
+            using var bmp = Render(chart);
+            var plot = Plot(chart);
+            var left = new SKRect(plot.Left, plot.Top, plot.MidX, plot.MidY);
+            var right = new SKRect(plot.MidX, plot.Top, plot.Right, plot.MidY);
+            bool InRight() => Count(bmp, right, chart.Theme.PositiveIndicator) > Count(bmp, left, chart.Theme.PositiveIndicator);
+            Assert.Equal(edge == IndicatorEdge.Right, InRight());
+        }
+
+        static int Count(SKBitmap bmp, SKRect r, SKColor c)
+        {
+            int n = 0;
+            for (int x = (int)r.Left; x < (int)r.Right; x++)
+                for (int y = (int)r.Top; y < (int)r.Bottom; y++)
+                    if (HasColorNear(bmp, x, y, c, radius: 0, tolerance: 30)) n++;
+            return n;
+        }
+    }
 }
