@@ -46,11 +46,12 @@ public sealed class Compound
         MolWeight, RetentionTime, RetentionIndex, UserIndex, BoilingPoint, MeltingPoint, Off,
         HeaderUnknown14, HeaderUnknown22);
 
-    /// <summary>The full spectrum scaled so its base peak is 1000.</summary>
+    /// <summary>The full spectrum scaled so its base peak is 10000, the scale that
+    /// <see cref="SpectrumMatch.Search"/> brings every library entry to.</summary>
     public MassResp[] Normalized()
     {
         double max = Full.Length == 0 ? 0 : Full.Max(p => p.Resp);
-        return max > 0 ? Full.Select(p => p with { Resp = p.Resp * 1000 / max }).ToArray() : [.. Full];
+        return max > 0 ? Full.Select(p => p with { Resp = p.Resp * 10000 / max }).ToArray() : [.. Full];
     }
 
     public Compound Clone()

@@ -84,8 +84,8 @@ public class ImportExportTests : TempDir
         Assert.Equal(lib.Select(c => (c.Name, c.Formula, c.CasNumber, c.MolWeight, c.RetentionIndex)),
                      r.Compounds.Select(c => (c.Name, c.Formula, c.CasNumber, c.MolWeight, c.RetentionIndex)));
         Assert.Equal(lib.Select(c => c.MiscInfo), r.Compounds.Select(c => c.MiscInfo));
-        Assert.Equal(lib.Select(c => c.Normalized().Select(p => (p.Mass, Math.Round(p.Resp)))),
-                     r.Compounds.Select(c => c.Normalized().Select(p => (p.Mass, Math.Round(p.Resp)))));
+        Assert.Equal(lib.Select(c => c.Normalized().Select(p => (p.Mass, Math.Round(p.Resp / 10)))),
+                     r.Compounds.Select(c => c.Normalized().Select(p => (p.Mass, Math.Round(p.Resp / 10)))));
         if (format == ImportFormat.Jcamp) Assert.Equal(["Lab", "Lab"], r.Compounds.Select(c => c.Company));
     }
 

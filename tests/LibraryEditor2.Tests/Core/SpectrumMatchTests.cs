@@ -22,11 +22,13 @@ public class SpectrumMatchTests
     }
 
     [Fact]
-    public void Search_scores_every_entry_and_leaves_empty_ones_at_zero()
+    public void Search_ranks_an_entry_first_against_itself_and_leaves_empty_ones_at_zero()
     {
-        var lib = new List<Compound> { new() { Full = B }, new() { Full = [] }, new() { Full = [.. A.Select(p => p with { Resp = p.Resp / 4 })] } };
+        var self = new Compound { Full = [.. A.Select(p => p with { Resp = p.Resp / 4 })] };
+        var nearCopy = new Compound { Full = [.. A.Select(p => p.Mass == 51 ? p with { Resp = 150 } : p)] };
+        var lib = new List<Compound> { nearCopy, new() { Full = [] }, self };
 
-        var (x, d) = SpectrumMatch.Search(lib, [.. A.Select(p => p with { Resp = p.Resp * 10 })], condensed: false);
+        var (x, d) = SpectrumMatch.Search(lib, SpectrumMatch.Spectrum(self, false), condensed: false);
 
         Assert.Equal(0, x[1]);
         Assert.Equal(0, d[1]);
