@@ -48,6 +48,9 @@ public sealed partial class LibraryView : UserControl
     // The view does its own filtering and sorting over Doc.Rows; the grid only reports the
     // requested sort and shows whatever ViewRows holds.
     Grid.Model.Config.HostSort = true;
+    // Grid column indices are Field indices (TableEdit.All, Columns, FullCol...), so the columns
+    // stay in place.
+    Grid.Model.Config.AllowColumnDragReorder = false;
     Grid.SortChanged += OnGridSortChanged;
     // Any edited cell can change text or numeric sort keys, so every cached key array is dropped.
     Grid.Model.CellValueEdited += (_, _, _) => InvalidateCaches();
