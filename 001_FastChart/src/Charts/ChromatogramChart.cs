@@ -1079,7 +1079,7 @@ public abstract class ChromatogramChart : ChartBase
         };
         bool overlay = s.Role == SignalRole.Overlay;
         if (peak.FillColor is { } customFill2)
-            baseColor = Theme.AdaptPeakFill(customFill2.WithAlpha(0), overlay);
+            baseColor = Theme.AdaptPeakFill(customFill2, overlay);
         else
             baseColor = Theme.AdaptPeakFill(baseColor, overlay);
         if (highlight)
