@@ -18,8 +18,9 @@ public static class ClipboardService
         CopyText(grid, includeHeaders);
     }
 
-    /// <summary>Plain TSV copy used for ordinary text-range copy and the default Copy path.</summary>
-    private static void CopyText(GridControl grid, bool includeHeaders)
+    /// <summary>Plain TSV copy used for ordinary text-range copy and the default Copy path; false
+    /// when the clipboard refused the text.</summary>
+    private static bool CopyText(GridControl grid, bool includeHeaders)
     {
         var tb = grid.TextBlock;
         if (tb != null)
@@ -31,8 +32,8 @@ public static class ClipboardService
                 // can silently do nothing.
                 System.Windows.Clipboard.SetText(TextBlockLayout.BuildClipboardText(grid, tb));
             }
-            catch { }
-            return;
+            catch { return false; }
+            return true;
         }
 
         var model = grid.Model;
@@ -50,7 +51,8 @@ public static class ClipboardService
         {
             System.Windows.Clipboard.SetText(sb.ToString());
         }
-        catch { }
+        catch { return false; }
+        return true;
     }
 
     public static void CopyAsImage(GridControl grid)
@@ -276,12 +278,13 @@ public static class ClipboardService
         var drawing = new DrawingVisual();
         using (var ctx = drawing.RenderOpen())
         {
+            ctx.PushTransform(new ScaleTransform(96.0 / dpiX, 96.0 / dpiY));
             ctx.DrawRectangle(Brushes.White, null, new Rect(0, 0, width, height));
             double x = 0;
             foreach (var part in parts)
             {
-                // Parts are drawn at pixel sizes as DIP rectangles. This matches only when the DPI
-                // is 96. At other DPIs, RenderTargetBitmap scales the drawing.
+                // Parts are drawn at pixel sizes. The scale pushed above converts those units to
+                // DIPs, so the drawing fills the pixel buffer at any DPI.
                 double y = (height - part.PixelHeight) / 2.0;   // vertical center each cell
                 ctx.DrawImage(part, new Rect(x, y, part.PixelWidth, part.PixelHeight));
                 x += part.PixelWidth + gap;
@@ -302,6 +305,7 @@ public static class ClipboardService
         var drawing = new DrawingVisual();
         using (var ctx = drawing.RenderOpen())
         {
+            ctx.PushTransform(new ScaleTransform(96.0 / dpiX, 96.0 / dpiY));
             ctx.DrawRectangle(Brushes.White, null, new Rect(0, 0, width, height));
             double y = 0;
             foreach (var part in parts)
@@ -360,7 +364,7 @@ public static class ClipboardService
         var composite = new DrawingVisual();
         using (var ctx = composite.RenderOpen())
         {
-            var bounds = new Rect(0, 0, surfaceW, surfaceH);
+            var bounds = new Rect(0, 0, surfaceW * 96.0 / dpi.PixelsPerInchX, surfaceH * 96.0 / dpi.PixelsPerInchY);
             ctx.DrawImage(rtb, bounds);
             ctx.DrawImage(editorRtb, bounds);
         }
@@ -625,12 +629,14 @@ public static class ClipboardService
         if (grid.TextBlock != null)
         {
             // Cut inside the active block — copy selection, then delete it.
-            CopyText(grid, false);
+            if (!CopyText(grid, false))
+                return;
             ClearTextBlock(grid);
             return;
         }
 
-        CopyText(grid, false);
+        if (!CopyText(grid, false))
+            return;
 
         var model = grid.Model;
         var writes = new List<(int modelRow, int modelCol)>();
