@@ -235,9 +235,17 @@ namespace Fast.Grid.Editors
                 // ulong.MaxValue as a double rounds up to 2^64, so this rejects values at or above
                 // it.
                 if (number >= ulong.MaxValue) return false;
-                long i = DoubleEdit.ToInt64(number);
-                if (i < 0) return false;
-                value = target == typeof(nuint) ? (object)(nuint)(ulong)i : (ulong)i;
+                ulong u;
+                // Doubles at or above 2^63 are whole numbers beyond the long range, so they are cast
+                // directly.
+                if (number >= (double)long.MaxValue) u = (ulong)number;
+                else
+                {
+                    long i = DoubleEdit.ToInt64(number);
+                    if (i < 0) return false;
+                    u = (ulong)i;
+                }
+                value = target == typeof(nuint) ? (object)(nuint)u : u;
                 return true;
             }
             return false;
