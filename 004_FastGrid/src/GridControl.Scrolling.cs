@@ -160,7 +160,7 @@ public partial class GridControl
     public GridRange GetEffectiveRange(CellRef viewCell) =>
         viewCell.IsValid
             ? Model.GetEffectiveViewRange(viewCell.Row, viewCell.Column)
-            : GridRange.Single(new CellRef(0, 0));
+            : GridRange.Single(viewCell);
 
     #endregion
 
