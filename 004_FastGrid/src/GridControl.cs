@@ -429,6 +429,7 @@ public partial class GridControl : System.Windows.Controls.Grid, IFluentGrid<Gri
         // The callback is copied into a local so the drag runs with the delegate that was checked,
         // even if the property is reassigned meanwhile.
         var begin = TryBeginExternalRowDrag;
+        bool wasDraggingSelection = _draggingSelection, wasDraggingRowHeader = _draggingRowHeaderSelection;
         // The selection drag is stopped and capture released before the host drag starts, so the
         // grid does not keep extending its selection under that drag.
         SuppressSelectionDrag();
@@ -452,6 +453,13 @@ public partial class GridControl : System.Windows.Controls.Grid, IFluentGrid<Gri
         // After a decline the flag stops the host being asked again on every later move of the
         // same press.
         _externalRowDragDeclined = true; // host declined: plain selection drag continues
+        if (Mouse.LeftButton == MouseButtonState.Pressed)
+        {
+            // The selection gesture that was paused for the host is resumed.
+            _draggingSelection = wasDraggingSelection;
+            _draggingRowHeaderSelection = wasDraggingRowHeader;
+            CaptureMouse();
+        }
         return false;
     }
 
