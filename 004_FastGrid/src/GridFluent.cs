@@ -93,7 +93,11 @@ public static class GridFluent
             else
             {
                 foreach (var expr in include)
-                    grid.Col<TItem, object?>(expr);
+                {
+                    // The boxing Convert() is stripped so the column gets the property's real type.
+                    var type = expr.Body is UnaryExpression { NodeType: ExpressionType.Convert } ue ? ue.Operand.Type : expr.Body.Type;
+                    grid.Col(expr, c => c.Type(type).Width(EstimateWidth(type)));
+                }
             }
         }
         finally { grid.Model.EndUpdate(); }
