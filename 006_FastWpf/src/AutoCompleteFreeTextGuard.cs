@@ -165,7 +165,9 @@ public static class AutoCompleteFreeTextGuard
         }
 
         combo.SetValue(UserChoseProperty, false);
-        combo.SetValue(UserEditingProperty, true);
+        combo.SetValue(TypedTextProperty, DisplayedText(combo));
+        combo.SetValue(HasTypedProperty, true);
+        combo.SetValue(UserEditingProperty, false);
         DetachSelectionKeepText(combo);
     }
 
