@@ -168,6 +168,11 @@ public sealed class AutoCompleteMatchTextBlock : TextBlock
             return combo.Text;
         }
 
+        if (!string.IsNullOrEmpty(SourceText))
+        {
+            return SourceText;
+        }
+
         if (DataContext != null)
         {
             return ResolveSourceText(DataContext, combo);
