@@ -244,7 +244,7 @@ public sealed class MenuBar : UserControl, IFastAttachable<MenuBar>
         {
             // Once a menu is open, hovering another header switches the flyout, like a native menu
             // bar; otherwise hover only tints.
-            if (_menuMode && _openHeader != chrome)
+            if (_menuMode && _openHeader != chrome && item.Items.Count > 0)
             {
                 OpenFlyout(item, chrome);
             }
