@@ -74,6 +74,18 @@ internal static class OverlayHost
             window.Content = null; // détacher d'abord.
             hostLayout.Children.Add(content);
         }
+        else if (window.Content is not null)
+        {
+            // Plain data content is shown through a presenter so its data template still applies.
+            object data = window.Content;
+            window.Content = null;
+            hostLayout.Children.Add(new ContentPresenter
+            {
+                Content = data,
+                ContentTemplate = window.ContentTemplate,
+                ContentTemplateSelector = window.ContentTemplateSelector,
+            });
+        }
 
         window.Content = hostLayout;
         return hostLayout;
