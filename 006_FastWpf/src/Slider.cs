@@ -339,7 +339,7 @@ public sealed class Slider : ChromeControl
 				found = true;
 			}
 		if (!found) return false;
-		tick = Math.Clamp(best, Minimum, Maximum);
+		tick = Math.Clamp(best, Minimum, Maximum <= Minimum ? Minimum + 1 : Maximum);
 		return true;
 	}
 
