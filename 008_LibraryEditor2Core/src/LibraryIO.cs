@@ -268,9 +268,9 @@ public static class LibraryIO
             {
                 case "FORMULA" or "FORM": cur.Formula = val; break;
                 case "MW": if (double.TryParse(val, NumberStyles.Float, Inv, out double mw)) cur.MolWeight = mw; break;
-                // Keeps the first token and cuts it at "-N" after position 0, undoing the index
+                // Keeps the first token and cuts it at "-N", undoing the index
                 // suffix the MSL and CID writers add.
-                case "CAS#" or "CAS" or "CASNO": string cs = val.Split([' ', ';'], StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? ""; int d = cs.IndexOf("-N", StringComparison.OrdinalIgnoreCase); if (d > 0) cs = cs[..d]; cur.CasNumber = cs; break;
+                case "CAS#" or "CAS" or "CASNO": string cs = val.Split([' ', ';'], StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? ""; int d = cs.IndexOf("-N", StringComparison.OrdinalIgnoreCase); if (d >= 0) cs = cs[..d]; cur.CasNumber = cs; break;
                 case "COMMENT" or "COMMENTS": cur.MiscInfo = val; break;
                 case "RI" or "RETENTION_INDEX": if (double.TryParse(val, NumberStyles.Float, Inv, out double ri)) cur.RetentionIndex = ri; break;
                 case "RT": if (double.TryParse(val, NumberStyles.Float, Inv, out double rt)) cur.RetentionTime = rt; break;
