@@ -45,9 +45,10 @@ public static class LibraryImport
             head = new byte[8192];
             int n = fs.Read(head, 0, head.Length);
             if (n == 0) return ImportFormat.Unknown;
-            // More than four NUL bytes in the first 512 bytes is treated as binary content, and
-            // the file is reported as Unknown.
-            if (head.Take(Math.Min(n, 512)).Count(b => b == 0) > 4) return ImportFormat.Unknown;
+            // Unless a UTF-16 byte-order mark is present, more than four NUL bytes in the first 512
+            // bytes is treated as binary content, and the file is reported as Unknown.
+            bool utf16 = n >= 2 && ((head[0] == 0xFF && head[1] == 0xFE) || (head[0] == 0xFE && head[1] == 0xFF));
+            if (!utf16 && head.Take(Math.Min(n, 512)).Count(b => b == 0) > 4) return ImportFormat.Unknown;
             // The buffer is cut to the bytes actually read, so Decode never sees trailing zeros.
             head = head.AsSpan(0, n).ToArray();
         }
@@ -665,10 +666,12 @@ public static class LibraryImport
                 groups.Add(sim);
             foreach (var s in scan) groups.Add([s]);
 
+            var baseC = groups.Count > 1 ? c.Clone() : c;
             for (int g = 0; g < groups.Count; g++)
             {
-                // The first entry reuses the parsed compound; later entries start from its Clone.
-                var c2 = g == 0 ? c : c.Clone();
+                // The first entry reuses the parsed compound; later entries start from a Clone of
+                // it taken before any entry was filled.
+                var c2 = g == 0 ? c : baseC.Clone();
                 var pk = new List<MassResp>();
                 foreach (var s in groups[g])
                     for (int i = 0; i < Math.Min(s.Mz.Length, s.Ab.Length); i++)

@@ -31,6 +31,19 @@ public class ImportExportTests : TempDir
     }
 
     [Fact]
+    public void Import_reads_utf16_text_and_each_product_ion_spectrum_with_its_own_notes()
+    {
+        File.WriteAllText(PathOf("u.msp"), "NAME: Benzene\nNum Peaks: 1\n78 999\n\n", System.Text.Encoding.Unicode);
+        Assert.Equal("Benzene", Assert.Single(LibraryImport.Import(PathOf("u.msp")).Compounds).Name);
+
+        string Spectrum(int id, int ce) => $"<Spectrum><CompoundID>0</CompoundID><SpectrumID>{id}</SpectrumID><ScanType>ProductIon</ScanType>" +
+            $"<SelectedMZ>78</SelectedMZ><CollisionEnergy>{ce}</CollisionEnergy><MzValues>AAAAAABAU0A=</MzValues><AbundanceValues>AAAAAAA4j0A=</AbundanceValues></Spectrum>";
+        var r = LibraryImport.Import(Write("p.xml", Mh("1").Replace("<Spectrum>", Spectrum(-2, 10) + Spectrum(-1, 20) + "<Spectrum>")));
+
+        Assert.Equal(["Scan: ProductIon; Precursor: 78; CE: 10", "Scan: ProductIon; Precursor: 78; CE: 20", ""], r.Compounds.Select(c => c.MiscInfo));
+    }
+
+    [Fact]
     public void Import_refuses_cid_with_its_message()
     {
         var r = LibraryImport.Import(Write("b.cid", "|C71432-N000001 |RI650.000000\nBenzene\n"));
