@@ -421,8 +421,8 @@ public static class PbmLibrary
         int count = compounds.Count;
         // An editable write converts a source-specific layout to the standard one.
         if (!ro && layout is not null &&
-            (layout.PositiveSk || layout.Pad.Count > 0 || layout.CondenseIndWords != CondenseIndSize
-             || layout.IndTail is not null))
+            (layout.PositiveSk || layout.Pad.Values.Any(v => v != 0) || layout.CondenseIndWords != CondenseIndSize
+             || layout.SentinelWord != 1000))
         {
             foreach (var e in compounds)
                 if (e.SkPositive && !e.CondensedRegenerated)
@@ -525,7 +525,7 @@ public static class PbmLibrary
             b[90] = 1; b[91] = 0;
             File.WriteAllBytes(rootp, b);
         }
-        if (layout is not null) { layout.ReadOnlyInChemStation = ro; layout.SourceVarLength = varLengthFields; }
+        if (layout is not null) { if (layout.SourceVarLength != varLengthFields) foreach (var cmp in compounds) cmp.RawHeader = null; layout.ReadOnlyInChemStation = ro; layout.SourceVarLength = varLengthFields; }
         // CONDENSE + CONDENSE.IND
         byte[] cnd = new byte[count * RecordSize];
         int wordCount = Math.Max(CondenseIndSize, layout?.CondenseIndWords ?? CondenseIndSize);

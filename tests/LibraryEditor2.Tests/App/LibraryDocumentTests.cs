@@ -36,6 +36,31 @@ public class LibraryDocumentTests : TempDir
     }
 
     [Fact]
+    public void Saving_a_loaded_library_again_keeps_its_layout_and_reads_back_whole()
+    {
+        string standard = PathOf("STD.L"), variable = PathOf("VAR.L");
+        Imported().Save(standard, false, false);
+        Imported().Save(variable, true, true);
+
+        var doc = LibraryDocument.Load(standard);
+        doc.Save(standard, false, false);
+        Assert.Equal(["core files byte-identical to the source"], doc.Layout!.Notes);
+        // A variable-length library made editable is written with fixed-length headers, also on
+        // the next save; its first entry has the no-retention-time mark, so its header is kept raw.
+        using (var header = File.OpenWrite(Path.Combine(variable, "HEADER")))
+        {
+            header.Position = 34;
+            header.Write([0x44, 0x16, 0xF7, 0xBF]);
+        }
+        doc = LibraryDocument.Load(variable);
+        doc.Save(variable, false, false);
+        doc.Save(variable, false, false);
+        var back = LibraryDocument.Load(variable);
+        Assert.False(back.VarLengthFields);
+        Assert.Equal(["Benzene", "Toluene"], back.Rows.Select(r => r.Name));
+    }
+
+    [Fact]
     public void Undo_past_the_save_point_marks_the_document_modified_and_redo_clears_it()
     {
         var doc = Imported();
