@@ -67,7 +67,7 @@ public static class SpectrumMatch
         => condensed ? c.Condensed : c.Normalized();
 
     public static int XCorr(MassResp[] s1, MassResp[] s2)
-        => XCorr(s1, s2, 1);
+        => XCorr(Sorted(s1), Sorted(s2), 1);
 
     /// <summary>
     /// Taxicab score over the merged m/z scan of two mass-sorted spectra: 1000 minus the
