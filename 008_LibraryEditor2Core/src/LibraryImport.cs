@@ -155,10 +155,9 @@ public static class LibraryImport
     {
         if (string.IsNullOrWhiteSpace(cas)) return "";
         var s = cas.Trim();
-        // Text from the first "-N" onward is cut off, in either case. A "-N" at position 0 is not
-        // cut.
+        // Text from the first "-N" onward is cut off, in either case.
         int ri = s.IndexOf("-N", StringComparison.OrdinalIgnoreCase);
-        if (ri > 0) s = s[..ri];
+        if (ri >= 0) s = s[..ri];
         // Only leading C, colon and space characters are stripped here; letters elsewhere are
         // removed by the digit filter below.
         s = s.TrimStart('C', 'c', ':', ' ').Trim();

@@ -103,6 +103,15 @@ public class ImportExportTests : TempDir
     }
 
     [Fact]
+    public void Msl_export_of_entries_without_cas_reads_back_without_cas()
+    {
+        var lib = Enumerable.Range(0, 100).Select(_ => new Compound { Name = "Benzene", Full = [new(78, 999)] }).ToList();
+        LibraryIO.ExportMsl(PathOf("x.msl"), lib, RetentionIndexSource.RetentionIndex);
+
+        Assert.All(LibraryImport.Import(PathOf("x.msl")).Compounds, c => Assert.Equal("", c.CasNumber));
+    }
+
+    [Fact]
     public void Jcamp_export_keeps_an_entry_without_peaks_apart_from_the_next()
     {
         var lib = Library();
