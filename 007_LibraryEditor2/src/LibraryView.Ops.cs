@@ -8,7 +8,7 @@ using System.Windows;
 
 public partial class LibraryView
   {
-  public void CopyCells(bool headers = false)
+  public bool CopyCells(bool headers = false)
     {
     var sw = Stopwatch.StartNew();
     var (rows, cols) = SelectedBlock();
@@ -17,7 +17,7 @@ public partial class LibraryView
     if (cols.Length == 0)
       {
       Status?.Invoke("Nothing to copy in these columns.");
-      return;
+      return false;
       }
     var compounds = new List<Compound>(rows.Length);
     foreach (var i in rows)
@@ -31,8 +31,9 @@ public partial class LibraryView
     // The clipboard can be held by another process and throw; that is reported instead of
     // crashing.
     try { Clipboard.SetDataObject(data, true); }
-    catch (Exception ex) { Status?.Invoke("Copy failed: " + ex.Message); return; }
+    catch (Exception ex) { Status?.Invoke("Copy failed: " + ex.Message); return false; }
     Status?.Invoke($"Copied {rows.Length:N0} x {cols.Length} cells ({sw.ElapsedMilliseconds} ms).");
+    return true;
     }
 
   public static Func<bool> EditAllowed { get; set; } = () => true;
@@ -149,8 +150,9 @@ public partial class LibraryView
   public void CutCells()
     {
     // The cells are copied before the edit check, so a refused cut still leaves the data on the
-    // clipboard.
-    CopyCells();
+    // clipboard; cells the clipboard did not take are not cleared.
+    if (!CopyCells())
+      return;
     if (!Guard("Cut"))
       return;
     var (rows, cols) = SelectedBlock();
