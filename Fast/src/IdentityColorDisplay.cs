@@ -55,8 +55,8 @@ public sealed class IdentityColorDisplay
         Changed?.Invoke();
     }
 
-    /// How a row's CheckBox column identity color is conveyed (#250): the
-    /// default Halo ring (ADR 0044), leaving the scheme declared color
+    /// How a row's CheckBox column identity color is conveyed: the
+    /// default Halo ring, leaving the scheme declared color
     /// intact, or the same swatch/row modes the wider columns use -- which
     /// repurposes the CheckBox's own declared color, an explicit contrast
     /// downgrade. Its own preference, parallel to Mode above.

@@ -3,7 +3,7 @@ using System;
 namespace Fast;
 
 /// Maps a parallel grid's rows onto the height of its overview strip and
-/// back (ADR 0042's single canonical mapping): a row to its mark's vertical
+/// back (a single canonical mapping): a row to its mark's vertical
 /// band, a visible range to the viewport band, and a drag's height back to
 /// a row to scroll to. A pure function of two plain numbers -- the strip
 /// half of the feature must agree with the view half, and a renderer

@@ -4,7 +4,7 @@ namespace LibraryEditor2.Core;
 /// Ordered undo/redo history. <see cref="Push"/> for edits whose mutation already
 /// happened (drag, scissors); <see cref="Do"/> to run-then-push. The save point can
 /// be marked and detached, so "saved" means "currently on the save point", not
-/// "no changes since last save" (Q1).
+/// "no changes since last save".
 /// </summary>
 public sealed class UndoStack
 {
@@ -20,13 +20,13 @@ public sealed class UndoStack
 
     private object? Top => _undo.Count > 0 ? _undo[^1] : null;
 
-    // reference identity removes the step.Equals-merge-into-previous-tx trap (Q9)
+    // reference identity removes the step.Equals-merge-into-previous-tx trap
     private object? _saved;
 
     /// <summary>
     /// Set once the save point can no longer be reached: the saved step was discarded
     /// off the bottom (limit overflow) or dropped with the redo branch. It stays set
-    /// until the next <see cref="MarkSaved"/> or <see cref="Clear"/> (Q1).
+    /// until the next <see cref="MarkSaved"/> or <see cref="Clear"/>.
     /// </summary>
     private bool _savedLost;
 
@@ -66,7 +66,7 @@ public sealed class UndoStack
         }
     }
 
-    /// <summary>Run-then-push. On throw the stack is unchanged (Q9): exception safety.</summary>
+    /// <summary>Run-then-push. On throw the stack is unchanged: exception safety.</summary>
     public void Do(IUndoStep b)
     {
         b.Redo();

@@ -1,7 +1,7 @@
 namespace LibraryEditor2.Core;
 
 /// <summary>
-/// Structural-edit records (Q9). <see cref="ActionStep"/> covers everything small
+/// Structural-edit records. <see cref="ActionStep"/> covers everything small
 /// (rename, set attrs, quick-move); these carry their undos as item sets because a
 /// delete or a move isn't invertible from just an index.
 /// </summary>
