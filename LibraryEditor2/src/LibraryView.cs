@@ -8,8 +8,8 @@ using LibraryEditor2.Core;
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Input;
-using Frame = System.Windows.Controls.Grid;
-using Frange = System.Windows.Controls.ColumnDefinition;
+using WpfGrid = System.Windows.Controls.Grid;
+using ColumnDefinition = System.Windows.Controls.ColumnDefinition;
 using RowDefinition = System.Windows.Controls.RowDefinition;
 using UserControl = System.Windows.Controls.UserControl;
 
@@ -90,34 +90,34 @@ public sealed partial class LibraryView : UserControl
     {
       if (e.Key == Key.Escape) { _search.Text = ""; e.Handled = true; }
     };
-    var toolbar = new Frame { Margin = new Thickness(4, 4, 4, 2) };
-    toolbar.ColumnDefinitions.Add(new Frange { Width = GridLength.Auto });
-    toolbar.ColumnDefinitions.Add(new Frange { Width = new GridLength(320) });
-    toolbar.ColumnDefinitions.Add(new Frange { Width = new GridLength(1, GridUnitType.Star) });
+    var toolbar = new WpfGrid { Margin = new Thickness(4, 4, 4, 2) };
+    toolbar.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+    toolbar.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(320) });
+    toolbar.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
     var filterLabel = AppServices.AttachChrome(new Fast.Wpf.Label { Text = "Filter:", VerticalAlignment = VerticalAlignment.Center });
-    Frame.SetColumn(_search, 1);
-    Frame.SetColumn(_searchInfo, 2);
+    WpfGrid.SetColumn(_search, 1);
+    WpfGrid.SetColumn(_searchInfo, 2);
     toolbar.Children.Add(filterLabel);
     toolbar.Children.Add(_search);
     toolbar.Children.Add(_searchInfo);
 
     Find = new FindPanel(this);
-    var left = new Frame();
+    var left = new WpfGrid();
     left.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
     left.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
     left.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-    Frame.SetRow(Find, 1);
-    Frame.SetRow(Grid, 2);
+    WpfGrid.SetRow(Find, 1);
+    WpfGrid.SetRow(Grid, 2);
     left.Children.Add(toolbar);
     left.Children.Add(Find);
     left.Children.Add(Grid);
-    var main = new Frame();
-    main.ColumnDefinitions.Add(new Frange { Width = new GridLength(3, GridUnitType.Star), MinWidth = 200 });
-    main.ColumnDefinitions.Add(new Frange { Width = GridLength.Auto });
-    main.ColumnDefinitions.Add(new Frange { Width = new GridLength(2, GridUnitType.Star), MinWidth = 200 });
+    var main = new WpfGrid();
+    main.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(3, GridUnitType.Star), MinWidth = 200 });
+    main.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+    main.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(2, GridUnitType.Star), MinWidth = 200 });
     var splitter = AppServices.Attach(new Fast.Wpf.GridSplitter { ResizeDirection = System.Windows.Controls.GridResizeDirection.Columns, ResizeBehavior = System.Windows.Controls.GridResizeBehavior.PreviousAndNext, Width = 5 });
-    Frame.SetColumn(splitter, 1);
-    Frame.SetColumn(_chart, 2);
+    WpfGrid.SetColumn(splitter, 1);
+    WpfGrid.SetColumn(_chart, 2);
     main.Children.Add(left);
     main.Children.Add(splitter);
     main.Children.Add(_chart);
@@ -143,17 +143,17 @@ public sealed partial class LibraryView : UserControl
   [
 new ColumnKey("#", null, r => r.Index),
 new ColumnKey("On", null, r => r.Included ? 1 : 0),
-new ColumnKey("Name", new Func<CompoundRow, string>(r =>  r.Name), null),
-new ColumnKey("Formula", new Func<CompoundRow, string>(r =>  r.Formula), null),
-new ColumnKey("CAS", new Func<CompoundRow, string>(r =>  r.CasNumber), null),
+new ColumnKey("Name", r => r.Name, null),
+new ColumnKey("Formula", r => r.Formula, null),
+new ColumnKey("CAS", r => r.CasNumber, null),
 new ColumnKey("MW", null, r => r.MolWeight),
 new ColumnKey("RT", null, r => r.RetentionTime),
 new ColumnKey("RI", null, r => r.RetentionIndex),
 new ColumnKey("User", null, r => r.UserIndex),
 new ColumnKey("BP", null, r => r.BoilingPoint),
 new ColumnKey("MP", null, r => r.MeltingPoint),
-new ColumnKey("Company", new Func<CompoundRow, string>(r =>  r.Company), null),
-new ColumnKey("Info", new Func<CompoundRow, string>(r =>  r.MiscInfo), null),
+new ColumnKey("Company", r => r.Company, null),
+new ColumnKey("Info", r => r.MiscInfo, null),
 new ColumnKey("Full", null, r => r.FullPeaks),
 new ColumnKey("Cond", null, r => r.CondensedPeaks),
 new ColumnKey("Dirty", null, r => r.CondensedDirty ? 1 : 0),
