@@ -26,7 +26,7 @@ public static partial class PbmMatch
         return b;
     }
 
-    static double WindowTolerance(int query) => query switch
+    static double WindowTolerance(int abundanceClass) => abundanceClass switch
     {
         0 => 0.71,
         1 => 0.51,
@@ -47,13 +47,13 @@ public static partial class PbmMatch
     {
         double qBase; var q = Bin(query, out qBase);
         var scores = new int[list.Count];
-        const int P = MaxMass;
+        const int Chunk = MaxMass;
         // The list is split into chunks of MaxMass entries, one parallel task per chunk; e.g.
         // 10000 compounds give 3 chunks.
-        Parallel.For(0, (list.Count + P - 1) / P, new ParallelOptions { CancellationToken = ct }, chunk =>
+        Parallel.For(0, (list.Count + Chunk - 1) / Chunk, new ParallelOptions { CancellationToken = ct }, chunk =>
         {
-            int end = Math.Min(list.Count, (chunk + 1) * P);
-            for (int g = chunk * P; g < end; g++)
+            int end = Math.Min(list.Count, (chunk + 1) * Chunk);
+            for (int g = chunk * Chunk; g < end; g++)
             {
                 var cond = list[g].Condensed;
                 // Each chunk writes only its own index range, so the shared array needs no lock.

@@ -54,19 +54,16 @@ public sealed class EditBatch : IUndoStep
 /// </summary>
 public sealed class ActionStep : IUndoStep
 {
-    Action fn;
+    Action undo;
     Action redo;
 
     public ActionStep(string label, bool structural, Action undo, Action redo)
-    { this.fn = undo; this.redo = redo; Label = label; Structural = structural; }
+    { this.undo = undo; this.redo = redo; Label = label; Structural = structural; }
 
     public string Label { get; }
     public bool Structural { get; }
     public bool IsEmpty => false;
-    /// <summary>
-    /// The first constructor argument is the undo action, so fn runs on Undo.
-    /// </summary>
-    public void Undo() => fn();
+    public void Undo() => undo();
     public void Redo() => redo();
 }
 

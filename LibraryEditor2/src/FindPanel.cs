@@ -300,8 +300,7 @@ public sealed class FindPanel : UserControl
             var next = _hits.FindIndex(h => _view.Compare(h, cur) > 0);
             if (previous)
             {
-                var p = _hits.FindLastIndex(h => _view.Compare(h, cur) < 0);
-                _index = p;
+                _index = _hits.FindLastIndex(h => _view.Compare(h, cur) < 0);
             }
             else _index = next;
         }

@@ -22,9 +22,9 @@ public partial class LibraryView
     var compounds = new List<Compound>(rows.Length);
     foreach (var i in rows)
       compounds.Add(ViewRows[i].Compound);
-    var cell = new List<Field>();
-    cell.AddRange(cols.Select(c => TableEdit.All[c]));
-    var (text, csv) = TableEdit.BuildCopy(compounds, new Checked<Field>(cell), headers);
+    var fields = new List<Field>();
+    fields.AddRange(cols.Select(c => TableEdit.All[c]));
+    var (text, csv) = TableEdit.BuildCopy(compounds, new Checked<Field>(fields), headers);
     var data = new DataObject();
     data.SetData(DataFormats.UnicodeText, text);
     data.SetData(DataFormats.CommaSeparatedValue, csv);
@@ -132,10 +132,10 @@ public partial class LibraryView
     var (rows, cols) = SelectedBlock();
     var compounds = new List<Compound>();
     compounds.AddRange(rows.Select(i => ViewRows[i].Compound));
-    var cell = new Checked<Compound>(compounds);
+    var items = new Checked<Compound>(compounds);
     var fields = new List<Field>();
     fields.AddRange(cols.Where(c => c < TableEdit.All.Length).Select(c => TableEdit.All[c]));
-    var batch = TableEdit.Clear(cell, new Checked<Field>(fields), "Clear cells");
+    var batch = TableEdit.Clear(items, new Checked<Field>(fields), "Clear cells");
     if (batch.Edits.Count == 0)
       {
       Status?.Invoke("Nothing to clear (only editable cells are cleared).");
@@ -158,10 +158,10 @@ public partial class LibraryView
     var (rows, cols) = SelectedBlock();
     var compounds = new List<Compound>();
     compounds.AddRange(rows.Select(i => ViewRows[i].Compound));
-    var cell = new Checked<Compound>(compounds);
+    var items = new Checked<Compound>(compounds);
     var fields = new List<Field>();
     fields.AddRange(cols.Where(c => c < TableEdit.All.Length).Select(c => TableEdit.All[c]));
-    var batch = TableEdit.Clear(cell, new Checked<Field>(fields), "Cut cells");
+    var batch = TableEdit.Clear(items, new Checked<Field>(fields), "Cut cells");
     if (batch.Edits.Count == 0)
       return;
     Doc.Undo.Push(batch);

@@ -29,7 +29,7 @@ public partial class LibraryView
     Status?.Invoke($"Searching {spectra.Count:N0} spectra...");
     try
       {
-      var (rows, full, pbm) = await Task.Run(() =>
+      var (matchScores, dotScores, pbm) = await Task.Run(() =>
         {
         var (match, dot) = SpectrumMatch.Search(spectra, query, condensed, cts.Token);
         return (match, dot, PbmMatch.Search(spectra, query, cts.Token));
@@ -39,8 +39,8 @@ public partial class LibraryView
       for (var i = 0; i < Doc.Rows.Count; i++)
         {
         // Results are indexed by document row, in the order of Compounds.
-        Doc.Rows[i].Match = rows[i];
-        Doc.Rows[i].Dot = full[i];
+        Doc.Rows[i].Match = matchScores[i];
+        Doc.Rows[i].Dot = dotScores[i];
         // A negative PBM score means none, and it is stored as null.
         Doc.Rows[i].Pbm = pbm[i] < 0 ? null : pbm[i];
         }
@@ -51,7 +51,7 @@ public partial class LibraryView
       OpenCompare().SetReference(row.Compound, condensed);
       // The query entry matches itself, so one hit is subtracted from each count and the result is
       // clamped at zero.
-      var hits = rows.Count(m => m >= 500) - 1;
+      var hits = matchScores.Count(m => m >= 500) - 1;
       Status?.Invoke($"Library search ({(condensed ? "condensed" : "full")} spectrum of #{row.Index} {row.Name}): {spectra.Count:N0} spectra in {ms} ms; {Math.Max(0, hits):N0} other entries with Match >= 500, {Math.Max(0, pbm.Count(m => m >= 50) - 1):N0} with PBM >= 50%. Sorted by PBM%, then Match; select a row to compare.");
       }
     catch (OperationCanceledException) { }

@@ -47,7 +47,7 @@ public sealed class FileSystemTreeView : UserControl, IFastAttachable<FileSystem
             ToolTipText = "Up one folder",
             TipKey = "Dialog.NavigateFolderUp",
         };
-        ((ChromeControl)_upButton).AllowUiZoom = false;
+        _upButton.AllowUiZoom = false;
         _upButton.Click += (_, _) => NavigateUp();
 
         var toolbar = new StackPanel

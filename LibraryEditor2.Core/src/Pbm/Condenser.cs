@@ -180,12 +180,12 @@ public static class Condenser
         var mi = Array.FindIndex(peaks, p => p.Mass == mw) + 1;
         double frac = peaks.Sum(p => PeakFraction(p.Mass, p.Raw));
         // KVMax = sum of flags + 3*count - 3 + rounded sum of peak fractions
-        var sort = peaks.Sum(p => p.Flag) + 3 * peaks.Length - 3 + (int)Math.Round(frac, MidpointRounding.AwayFromZero);
+        var kvMax = peaks.Sum(p => p.Flag) + 3 * peaks.Length - 3 + (int)Math.Round(frac, MidpointRounding.AwayFromZero);
         c.HighFlagMass = Math.Clamp(hi, 1, 2047);
         // Mass in bits 5..15 as 2048 minus mass, so heavier masses give smaller values; index
         // above 31 is truncated to 5 bits.
         c.SK2MI = (ushort)(((2048 - c.HighFlagMass) << 5) | (mi & 31));
-        c.KVMax = (ushort)sort;
+        c.KVMax = (ushort)kvMax;
         c.LowMass = lowMass;
     }
 }

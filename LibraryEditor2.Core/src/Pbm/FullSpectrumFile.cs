@@ -13,15 +13,14 @@ public static class FullSpectrumFile
     /// <summary>Reads the spectra.</summary>
     public static MassResp[][] Read(string path)
     {
-        byte[] h; bool b; byte[][] raw;
-        return Read(path, out h, out b, out raw);
+        return Read(path, out _, out _, out _);
     }
 
     /// header: the 754-byte file header (title etc.).
     /// tieHigh: true when, among spectra whose maximum response is tied, the stored base-peak
     /// mass matches the heaviest tied peak more often than the lightest one:
     /// heavier ions win the tie.
-    public static MassResp[][] Read(string path, out byte[] header, out bool tieHigh) { byte[][] raw; return Read(path, out header, out tieHigh, out raw); }
+    public static MassResp[][] Read(string path, out byte[] header, out bool tieHigh) => Read(path, out header, out tieHigh, out _);
 
     /// raw: verbatim block bytes per record when the stored block differs from a
     /// re-encoding of its decoded peaks, so that files can be written back unchanged.
@@ -45,11 +44,11 @@ public static class FullSpectrumFile
         for (long i = 0; i < n; i++)
         {
             result[i] = [];
-            var thOff = tocStart + i * 12;
+            var tocEntryOffset = tocStart + i * 12;
             // Entries that cannot be read stay as empty spectra, keeping positions aligned with
             // the table of contents.
-            if (thOff < 0 || thOff + 4 > data.Length) continue;
-            var blockIndex = BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan((int)thOff));
+            if (tocEntryOffset < 0 || tocEntryOffset + 4 > data.Length) continue;
+            var blockIndex = BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan((int)tocEntryOffset));
             // Index 0 has no byte position under the 1-based scheme and is treated as no block.
             if (blockIndex == 0) continue;
             var off = (long)(blockIndex - 1) * 2;
@@ -154,7 +153,7 @@ public static class FullSpectrumFile
         var toc = new byte[spectra.Count * 12];
         // The table of contents is laid out first in memory but written after all blocks; this
         // value marks where blocks begin.
-        var tocIndex = (uint)(ms.Position / 2 + 1);
+        var firstBlockIndex = (uint)(ms.Position / 2 + 1);
         long maxSum = 0, minSum = long.MaxValue;
         for (var i = 0; i < spectra.Count; i++)
         {
@@ -176,7 +175,7 @@ public static class FullSpectrumFile
             BinaryPrimitives.WriteUInt32BigEndian(toc.AsSpan(i * 12 + 8), (uint)sum);
             ms.Write(blk);
         }
-        var spectraEnd = (uint)(ms.Position / 2 + 1);
+        var tocIndex = (uint)(ms.Position / 2 + 1);
         ms.Write(toc);
         // Pads the file to a multiple of padTo bytes; 0 when already aligned.
         var pad = padTo > 0 ? (padTo - ms.Length % padTo) % padTo : 0;
@@ -199,8 +198,8 @@ public static class FullSpectrumFile
         BinaryPrimitives.WriteUInt32BigEndian(all.AsSpan(0x0F8), 2);
         BinaryPrimitives.WriteUInt16BigEndian(all.AsSpan(0x102), 1);
         // Read takes its table-of-contents position from this field.
-        BinaryPrimitives.WriteUInt32BigEndian(all.AsSpan(0x104), spectraEnd); // toc index
-        BinaryPrimitives.WriteUInt32BigEndian(all.AsSpan(0x108), tocIndex);
+        BinaryPrimitives.WriteUInt32BigEndian(all.AsSpan(0x104), tocIndex); // toc index
+        BinaryPrimitives.WriteUInt32BigEndian(all.AsSpan(0x108), firstBlockIndex);
         BinaryPrimitives.WriteUInt32BigEndian(all.AsSpan(0x116), (uint)spectra.Count);
         BinaryPrimitives.WriteUInt32BigEndian(all.AsSpan(0x11A), spectra.Count > 0 ? 1000u : 0);
         BinaryPrimitives.WriteUInt32BigEndian(all.AsSpan(0x11E), (uint)(spectra.Count * 1000));

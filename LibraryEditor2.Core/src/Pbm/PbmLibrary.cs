@@ -128,7 +128,7 @@ public static class PbmLibrary
         int count = (int)BinaryPrimitives.ReadUInt32BigEndian(hdrInd.AsSpan(4));
         byte[] cnd = Array.Empty<byte>();
         MassResp[][] fullArr = Array.Empty<MassResp[]>();
-        byte[][] seenFull = Array.Empty<byte[]>();
+        byte[][] rawFull = Array.Empty<byte[]>();
 
         if (!headerOnly)
         {
@@ -139,7 +139,7 @@ public static class PbmLibrary
             // empty.
             if (fullPath is not null && new FileInfo(fullPath).Length >= 512)  // ChemStation leaves a 0-byte FULL.D when no FULL IN RESULTS
             {
-                fullArr = FullSpectrumFile.Read(fullPath, out byte[] fHdr, out bool tieHigh, out seenFull);
+                fullArr = FullSpectrumFile.Read(fullPath, out byte[] fHdr, out bool tieHigh, out rawFull);
                 layout.FullHeader = fHdr;
                 layout.FullBasePeakTieHigh = tieHigh;
                 // The header needs at least 282 bytes to hold the words at 260 and 278. The
@@ -184,7 +184,7 @@ public static class PbmLibrary
         }
         // The array is indexed by 1-based condensed record number. The extra slots leave room for
         // the last record and index 0.
-        var cndIndToHdr = new int[cnd.Length / RecordSize + 2];
+        var massOfRecord = new int[cnd.Length / RecordSize + 2];
         string? condIndPath = headerOnly ? null : FindFile(dir, "CONDENSE.IND");
         if (condIndPath is not null)
         {
@@ -213,16 +213,16 @@ public static class PbmLibrary
             for (int i = 1; i <= 1000 && i * 4 <= cind.Length; i++)
             {
                 int v = (int)BinaryPrimitives.ReadUInt32BigEndian(cind.AsSpan((i - 1) * 4));
-                if (v >= 1 && v < cndIndToHdr.Length) cndIndToHdr[v] = i;
+                if (v >= 1 && v < massOfRecord.Length) massOfRecord[v] = i;
             }
             // Slots without a mass of their own carry the nearest preceding one.
-            int lastHf = 0;
+            int lastMass = 0;
             // Example: mass 5 points at record 3 and mass 7 at record 6, so records 3–5 get 5 and
             // records 6 onward get 7.
-            for (int i = 1; i < cndIndToHdr.Length; i++)
+            for (int i = 1; i < massOfRecord.Length; i++)
             {
-                if (cndIndToHdr[i] != 0) lastHf = cndIndToHdr[i];
-                cndIndToHdr[i] = lastHf;
+                if (massOfRecord[i] != 0) lastMass = massOfRecord[i];
+                massOfRecord[i] = lastMass;
             }
         }
 
@@ -276,7 +276,7 @@ public static class PbmLibrary
                     e.Full = fullArr[i];
                     // RawFullOf records which spectrum the raw bytes belong to, so replacing
                     // e.Full makes the raw bytes stale.
-                    if (i < seenFull.Length && seenFull[i] != null) { e.RawFull = seenFull[i]; e.RawFullOf = e.Full; }
+                    if (i < rawFull.Length && rawFull[i] != null) { e.RawFull = rawFull[i]; e.RawFullOf = e.Full; }
                 }
 
                 if (cndPos.TryGetValue(i + 1, out int crec))
@@ -284,7 +284,7 @@ public static class PbmLibrary
                     var rec = cnd.AsSpan((crec - 1) * RecordSize, RecordSize);
                     ReadCondensed(rec, e, layout.PositiveSk);
                     // SortMass comes from the CONDENSE.IND mass list, not from the record.
-                    e.SortMass = cndIndToHdr[crec];
+                    e.SortMass = massOfRecord[crec];
                     // Keep the original bytes only when they differ from what we'd write anyway.
                     var encoded = new byte[RecordSize];
                     EncodeCondensed(encoded, e);
@@ -334,7 +334,7 @@ public static class PbmLibrary
         // 2048 − 100 = 1948 in negated form.
         c.HighFlagMass = c.SkPositive ? c.SK2MI >> 5 : 2048 - (c.SK2MI >> 5);
         // The low 5 bits give the peak count. The cap of 26 matches the slots in the record.
-        int n = Math.Min(reported & 0x1F, 26);
+        int n = Math.Min(reported & 0x1F, Condenser.MaxPeaks);
         var list = new MassResp[n];
         for (int i = 0; i < n; i++)
         {
@@ -514,13 +514,13 @@ public static class PbmLibrary
         if (b.Length < 1660) Array.Resize(ref b, 1660);
         // Nonzero bytes 90–91 mean editable in ChemStation. The file is rewritten only when the
         // flag disagrees with the choice.
-        bool rootRo = (b[90] | b[91]) != 0;
-        if (ro && rootRo)
+        bool rootEditable = (b[90] | b[91]) != 0;
+        if (ro && rootEditable)
         {
             b[90] = 0; b[91] = 0;
             File.WriteAllBytes(rootp, b);
         }
-        else if (!ro && !rootRo)
+        else if (!ro && !rootEditable)
         {
             b[90] = 1; b[91] = 0;
             File.WriteAllBytes(rootp, b);
@@ -657,7 +657,7 @@ public static class PbmLibrary
         BinaryPrimitives.WriteUInt16BigEndian(rec[4..], c.SK2MI);
         BinaryPrimitives.WriteUInt16BigEndian(rec[6..], c.LowMass);
         BinaryPrimitives.WriteUInt16BigEndian(rec[8..], c.KVMax);
-        int n = Math.Min(c.Condensed.Length, 26);
+        int n = Math.Min(c.Condensed.Length, Condenser.MaxPeaks);
         // The true count is written, which also clears a 0xFF recondense marker.
         BinaryPrimitives.WriteUInt16BigEndian(rec[10..], (ushort)n);
         for (int i = 0; i < n; i++)
