@@ -16,7 +16,7 @@ public static partial class SampleConfigGenerator
     /// </summary>
     private static (string Key, string EnTitle, string NlTitle,
                     string EnShort, string NlShort,
-                    string EnShortTitle, string NlShortTitle)[] GridHeaderRows()
+                    string EnTip, string NlTip)[] GridHeaderRows()
     {
         // 400 is only the starting capacity. The list grows past it if more rows are added, and
         // the returned array is sized to the rows actually kept.
@@ -28,7 +28,7 @@ public static partial class SampleConfigGenerator
         // The argument order is (enShort, nlShort, enTitle, nlTitle), which differs from the tuple
         // order. For example, A("Dil", "Verd", "Dilution", "Verdunning") adds (GridKey("Dil"),
         // "Dilution", "Verdunning", "Dil", "Verd", "Dilution", "Verdunning"). The title pair is
-        // written twice, so EnShortTitle and NlShortTitle always equal EnTitle and NlTitle for
+        // written twice, so EnTip and NlTip always equal EnTitle and NlTitle for
         // rows built here.
         void A(string enShort, string nlShort, string enTitle, string nlTitle)
         {

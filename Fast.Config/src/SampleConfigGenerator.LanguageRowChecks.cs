@@ -7,21 +7,21 @@ namespace Fast.Config
         /// <summary>数据行若与对应标题行不一致则重写（以代码生成为准）</summary>
         private static bool GridLanguageRowDiffers(IXLWorksheet sheet, int row, (string key, string, string, string, string, string, string) grid)
         {
-            // The tuple order (title, Chinese title, short, Chinese short, tip, Chinese tip)
-            // differs from the column order, where all three English cells come before the Chinese
+            // The tuple order (title, Dutch title, short, Dutch short, tip, Dutch tip)
+            // differs from the column order, where all three English cells come before the Dutch
             // ones.
-            var (key, titleEn, titleZh, shortEn, shortZh, tingliEn, tingliZh) = grid;
+            var (key, titleEn, titleNl, shortEn, shortNl, tipEn, tipNl) = grid;
             if (sheet.Cell(row, 1).GetString() != key ||
                 sheet.Cell(row, 2).GetString() != titleEn ||
                 sheet.Cell(row, 3).GetString() != shortEn ||
-                sheet.Cell(row, 4).GetString() != tingliEn ||
-                sheet.Cell(row, 5).GetString() != titleZh ||
-                sheet.Cell(row, 6).GetString() != shortZh ||
-                sheet.Cell(row, 7).GetString() != tingliZh)
+                sheet.Cell(row, 4).GetString() != tipEn ||
+                sheet.Cell(row, 5).GetString() != titleNl ||
+                sheet.Cell(row, 6).GetString() != shortNl ||
+                sheet.Cell(row, 7).GetString() != tipNl)
                 return true;
             // Extra languages are compared only when the seven base cells match, and their
             // expected text is built from the English values.
-            return ExtraLanguageCellsDiffer(sheet, row, key, titleEn, shortEn, tingliEn);
+            return ExtraLanguageCellsDiffer(sheet, row, key, titleEn, shortEn, tipEn);
         }
 
         private static bool ExtraLanguageCellsDiffer(IXLWorksheet sheet, int row, string key, string enTitle, string enShort, string enTip)

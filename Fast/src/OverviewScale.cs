@@ -38,15 +38,15 @@ public readonly record struct OverviewScale(int RowCount, double Height)
         }
         // This is each row's share of the strip; for example, a 300 px strip over 1000 rows gives
         // 0.3 px per row.
-        double row = Height / RowCount;
+        double rowHeight = Height / RowCount;
         // A scroll viewport gone stale after a row removal can reach past
         // the end, and a backwards range below the start -- clamp both back
         // into range, in that order.
         int clampedFirst = Math.Clamp(first, 0, RowCount - 1);
         // Raising last up to first turns a backwards range into a single row.
         int clampedLast = Math.Clamp(Math.Max(last, clampedFirst), 0, RowCount - 1);
-        double y = clampedFirst * row;
-        double height = (clampedLast - clampedFirst + 1) * row;
+        double y = clampedFirst * rowHeight;
+        double height = (clampedLast - clampedFirst + 1) * rowHeight;
         if (height >= minHeight)
         {
             return (y, height);

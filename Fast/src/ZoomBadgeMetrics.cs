@@ -15,8 +15,8 @@ public static class ZoomBadgeMetrics
         // The extra width (24) is twice PadX and the extra height (12) is twice PadY, so text at
         // (x+PadX, y+PadY) is centered. Example: host 400x300 with text 60x18 gives a 84x30 box at
         // (158, 246).
-        var width = textWidth + MarginBottom;
-        var height = textHeight + PadX;
+        var width = textWidth + 2 * PadX;
+        var height = textHeight + 2 * PadY;
         var x = (hostWidth - width) / 2;
         var y = hostHeight - height - MarginBottom;
         return new Box(x, y, width, height, x + PadX, y + PadY);
