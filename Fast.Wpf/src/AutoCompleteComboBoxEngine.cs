@@ -374,7 +374,7 @@ internal sealed class AutoCompleteComboBoxEngine : System.Windows.Controls.Combo
 
         // False when the box no longer shows the query, such as after a later programmatic write;
         // then the dropdown is neither opened nor closed here.
-        var applyingFilter = FaceText() == query;
+        var boxShowsQuery = FaceText() == query;
         _applyingFilter = true;
         try
         {
@@ -390,7 +390,7 @@ internal sealed class AutoCompleteComboBoxEngine : System.Windows.Controls.Combo
                 if (SelectedItem is not null) SelectedItem = null;
 
                 // Nothing left to complete: close the dropdown already on screen.
-                if (query.Length == 0 && applyingFilter && IsDropDownOpen)
+                if (query.Length == 0 && boxShowsQuery && IsDropDownOpen)
                 {
                     // Backspacing to empty closes the list rather than leaving it open on every
                     // item.
@@ -408,7 +408,7 @@ internal sealed class AutoCompleteComboBoxEngine : System.Windows.Controls.Combo
 
             // Open only for a nonempty query shown in the box of a focused, closed control, and only when
             // the number of matches is within the setting's limit.
-            if (!applyingFilter || query.Length == 0 || IsDropDownOpen || !IsKeyboardFocusWithin)
+            if (!boxShowsQuery || query.Length == 0 || IsDropDownOpen || !IsKeyboardFocusWithin)
             {
                 return;
             }

@@ -33,11 +33,11 @@ public static class AutoCompleteHighlight
         var swatchBinding = new PriorityBinding();
         swatchBinding.Bindings.Add(new Binding("SwatchBrush")
         {
-            Converter = NullToUnsetConverter.Instance
+            Converter = NonColorToUnsetConverter.Instance
         });
         swatchBinding.Bindings.Add(new Binding("Background")
         {
-            Converter = NullToUnsetConverter.Instance
+            Converter = NonColorToUnsetConverter.Instance
         });
         swatch.SetBinding(ColorSwatch.SwatchProperty, swatchBinding);
         root.AppendChild(swatch);
@@ -110,9 +110,9 @@ public static class AutoCompleteHighlight
             => Binding.DoNothing;
     }
 
-    private sealed class NullToUnsetConverter : IValueConverter
+    private sealed class NonColorToUnsetConverter : IValueConverter
     {
-        public static readonly NullToUnsetConverter Instance = new();
+        public static readonly NonColorToUnsetConverter Instance = new();
 
         public object Convert(
             object? value,

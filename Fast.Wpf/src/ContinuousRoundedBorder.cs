@@ -231,20 +231,20 @@ public sealed class ContinuousRoundedBorder : Decorator
     {
         // The child is inset by BorderThickness on every side. For example, a thickness of 1 with
         // a 100 by 40 constraint measures the child at 98 by 38.
-        double half = Math.Max(0, BorderThickness);
+        double thickness = Math.Max(0, BorderThickness);
         UIElement? child = Child;
         if (child is null)
         {
             // With no child and an unbounded axis, the desired size is just the space reserved for
             // the border on both sides.
-            double w = double.IsInfinity(constraint.Width) ? half * 2 : constraint.Width;
-            double h = double.IsInfinity(constraint.Height) ? half * 2 : constraint.Height;
+            double w = double.IsInfinity(constraint.Width) ? thickness * 2 : constraint.Width;
+            double h = double.IsInfinity(constraint.Height) ? thickness * 2 : constraint.Height;
             return new Size(Math.Max(0, w), Math.Max(0, h));
         }
-        child.Measure(new Size(Math.Max(0, constraint.Width - half * 2),
-                               Math.Max(0, constraint.Height - half * 2)));
-        double desiredW = child.DesiredSize.Width + half * 2;
-        double desiredH = child.DesiredSize.Height + half * 2;
+        child.Measure(new Size(Math.Max(0, constraint.Width - thickness * 2),
+                               Math.Max(0, constraint.Height - thickness * 2)));
+        double desiredW = child.DesiredSize.Width + thickness * 2;
+        double desiredH = child.DesiredSize.Height + thickness * 2;
         // A stretched border takes the whole finite constraint rather than only the child's size
         // plus the border, so its background fills the slot.
         if (!double.IsInfinity(constraint.Width) && HorizontalAlignment == HorizontalAlignment.Stretch)
@@ -288,14 +288,14 @@ public sealed class ContinuousRoundedBorder : Decorator
 
     private void ArrangeChild(Size finalSize)
     {
-        double half = Math.Max(0, BorderThickness);
-        double childW = Math.Max(0, finalSize.Width - half * 2);
-        double childH = Math.Max(0, finalSize.Height - half * 2);
+        double thickness = Math.Max(0, BorderThickness);
+        double childW = Math.Max(0, finalSize.Width - thickness * 2);
+        double childH = Math.Max(0, finalSize.Height - thickness * 2);
         if (Child is null)
             return;
         // The child is placed at the same inset that was used for measuring it, so its origin
         // lands at (BorderThickness, BorderThickness).
-        Child.Arrange(new Rect(half, half, childW, childH));
+        Child.Arrange(new Rect(thickness, thickness, childW, childH));
         // Children are clipped once — by the GetLayoutClip geometry below.
         if (Child.Clip is not null)
         {

@@ -71,7 +71,7 @@ public sealed class DimensionPicker : ChromeControl
     private int _hoverRows;
     private Point _tipAt;
     private bool _dragging;
-    private bool _syncDepth;
+    private bool _syncing;
     private bool _ready;
     private bool _closing;
     private Window _hookWindow;
@@ -247,7 +247,7 @@ public sealed class DimensionPicker : ChromeControl
 
     protected override void OnApplyChrome()
     {
-        var (idle, border) = InputChrome.Brushes(Palette);
+        var (idle, text) = InputChrome.Brushes(Palette);
         var edge = InputChrome.BorderBrush(Palette);
         var surface = Palette.Brush("Background");
         var readable = ChromeSystemColors.ContrastOf(Palette, "Background");
@@ -260,9 +260,9 @@ public sealed class DimensionPicker : ChromeControl
         _face.CornerRadius = face;
         RoundedClip.ApplyTo(_face, face);
 
-        _caption.Foreground = border;
+        _caption.Foreground = text;
         _caption.FontSize = Palette.FontSize;
-        _chevron.Fill = border;
+        _chevron.Fill = text;
 
         // Face height follows the font size plus 10, kept between 22 and 34. A font of 12 gives
         // 22, and a font of 30 is held at 34.
@@ -394,7 +394,7 @@ public sealed class DimensionPicker : ChromeControl
     /// <summary>Cell under <paramref name="pos"/>, clamped to the drag-preview extent and min edges.</summary>
     private (int Columns, int Rows) HitFromGrid(Point pos)
     {
-        // Cell size 20 and gap 1 must stay equal to cellSize and cellBorder in RebuildGrid, or
+        // Cell size 20 and gap 1 must stay equal to cellSize and cellGap in RebuildGrid, or
         // hits land on the wrong cell. A result of zero columns means there is no cell under the
         // point.
         var (c, r) = DimensionPick.HitTest(pos.X, pos.Y, _gridColumns, _gridRows, 20d, 1d);
@@ -540,11 +540,11 @@ public sealed class DimensionPicker : ChromeControl
         _cells.Clear();
 
         const double cellSize = 20d;
-        const double cellBorder = 1d;
-        double cell = cellSize + cellBorder;
+        const double cellGap = 1d;
+        double cell = cellSize + cellGap;
         // Gaps fall only between cells. Four columns give 4×20 + 3×1 = 83 DIPs.
-        _gridHost.Width = columns * cellSize + Math.Max(0, columns - 1) * cellBorder;
-        _gridHost.Height = rows * cellSize + Math.Max(0, rows - 1) * cellBorder;
+        _gridHost.Width = columns * cellSize + Math.Max(0, columns - 1) * cellGap;
+        _gridHost.Height = rows * cellSize + Math.Max(0, rows - 1) * cellGap;
 
         for (int row = 0; row < rows; row++)
         {
@@ -786,10 +786,10 @@ public sealed class DimensionPicker : ChromeControl
         // size, refreshes the caption but raises no event.
         bool changed = Columns != columns || Rows != rows;
 
-        // _syncDepth makes OnDimensionChanged and OnConstraintChanged return at once for the
+        // _syncing makes OnDimensionChanged and OnConstraintChanged return at once for the
         // writes below. Without it each SetCurrentValue would clamp again and raise
         // DimensionChanged a second time.
-        _syncDepth = true;
+        _syncing = true;
         try
         {
             // The normalized ranges are written back first, so Min/Max always hold a consistent
@@ -802,7 +802,7 @@ public sealed class DimensionPicker : ChromeControl
         }
         finally
         {
-            _syncDepth = false;
+            _syncing = false;
         }
 
         RefreshCaption();
@@ -878,10 +878,10 @@ public sealed class DimensionPicker : ChromeControl
 
     private static void OnDimensionChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
-        // Guard order matters: _syncDepth stops re-entry while this handler and ApplyDimension
+        // Guard order matters: _syncing stops re-entry while this handler and ApplyDimension
         // write Columns/Rows back. _ready drops the callbacks raised while the constructor is
         // still running, before NormalizeCommitted runs.
-        if (d is not DimensionPicker picker || picker._syncDepth || !picker._ready)
+        if (d is not DimensionPicker picker || picker._syncing || !picker._ready)
             return;
         // Only the property that changed has its old value in e. The other axis has not moved, so
         // its current value stands in as its old value when deciding whether to raise
@@ -893,7 +893,7 @@ public sealed class DimensionPicker : ChromeControl
         int c = DimensionPick.Clamp(picker.Columns, minC, maxC);
         int r = DimensionPick.Clamp(picker.Rows, minR, maxR);
 
-        picker._syncDepth = true;
+        picker._syncing = true;
         try
         {
             picker.CoerceRangeProperties(minC, maxC, minR, maxR);
@@ -904,7 +904,7 @@ public sealed class DimensionPicker : ChromeControl
         }
         finally
         {
-            picker._syncDepth = false;
+            picker._syncing = false;
         }
 
         picker.RefreshCaption();
@@ -916,7 +916,7 @@ public sealed class DimensionPicker : ChromeControl
 
     private static void OnConstraintChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
-        if (d is not DimensionPicker picker || picker._syncDepth || !picker._ready)
+        if (d is not DimensionPicker picker || picker._syncing || !picker._ready)
             return;
         // A new bound can push the committed size out of range. NormalizeCommitted clamps it and
         // raises DimensionChanged if it moved.

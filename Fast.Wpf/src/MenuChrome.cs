@@ -99,7 +99,7 @@ public static class MenuChrome
         Brush foreground = palette.Brush("Foreground");
         Brush border = palette.Brush("BorderColor");
         // Separator lines use the resolved input border, so they stay visible on dark themes.
-        Brush menuText = InputChrome.BorderBrush(palette);
+        Brush separatorLine = InputChrome.BorderBrush(palette);
         Brush selection = palette.Brush("SelectionColor");
         Brush selectedForeground = ChromeSystemColors.ContrastOf(
             palette,
@@ -147,7 +147,7 @@ public static class MenuChrome
                 foreground);
         }
 
-        Style separatorStyle = CreateThinSeparatorStyle(menuText, padX, padY);
+        Style separatorStyle = CreateThinSeparatorStyle(separatorLine, padX, padY);
         root.Resources[MenuItem.SeparatorStyleKey] = separatorStyle;
         // Every item in a context menu is styled as a submenu item, whatever its role.
         bool forceSubmenuChrome = root is ContextMenu;
@@ -163,7 +163,7 @@ public static class MenuChrome
             background,
             foreground,
             border,
-            menuText,
+            separatorLine,
             selection,
             selectedForeground,
             defaultMenuItemStyle,

@@ -188,10 +188,10 @@ public static class ScrollBarChrome
         var thickness = Math.Max(6, BaseThickness * zoom);
         var minThumb = Math.Max(8, BaseMinThumb * zoom);
         // The button length is twice the minimum thumb length.
-        var metric = minThumb * 2;
+        var buttonLength = minThumb * 2;
         var inner = Math.Max(4, thickness - 3);
 
-        var replicated = ControlCorners.Current.Of(Math.Max(1.5, Math.Min(inner * 0.5, thickness * 0.35)));
+        var cornerRadius = ControlCorners.Current.Of(Math.Max(1.5, Math.Min(inner * 0.5, thickness * 0.35)));
 
         var arrowBox = Math.Max(4, thickness * 0.5);
         var arrowMajor = arrowBox;
@@ -202,7 +202,7 @@ public static class ScrollBarChrome
         var gripThickness = Math.Max(1, BaseGripThickness * zoom);
         var gripGap = Math.Max(0.75, BaseGripGap * zoom);
 
-        return new Metrics(thickness, minThumb, metric, new CornerRadius(replicated), arrowMajor, arrowMinor, arrowBox, stroke, gripLength, gripThickness, gripGap);
+        return new Metrics(thickness, minThumb, buttonLength, new CornerRadius(cornerRadius), arrowMajor, arrowMinor, arrowBox, stroke, gripLength, gripThickness, gripGap);
     }
 
     /// <summary>Stamps tokens on a subtree (e.g. dialogs).</summary>
@@ -327,17 +327,17 @@ public static class ScrollBarChrome
         var bg = themes is not null ? ColorOf(themes, "Background", 255, 255, 255) : Color.FromRgb(255, 255, 255);
         // A missing theme or missing "Background" colour counts as white. A background luminance
         // below 0.45 takes the first colour of every pair below.
-        var light = FastColor.FromRgb(bg.R, bg.G, bg.B).Luminance < 0.45;
+        var darkBackground = FastColor.FromRgb(bg.R, bg.G, bg.B).Luminance < 0.45;
 
-        var thumb = light ? Color.FromRgb(176, 176, 180) : Color.FromRgb(168, 168, 168);
+        var thumb = darkBackground ? Color.FromRgb(176, 176, 180) : Color.FromRgb(168, 168, 168);
         // On the first branch the hover thumb is lightened by 0.18, otherwise darkened by 0.18, so
         // hovering always moves the thumb away from the background.
-        var thumbHover = light ? Lighten(thumb, 0.18) : Darken(thumb, 0.18);
+        var thumbHover = darkBackground ? Lighten(thumb, 0.18) : Darken(thumb, 0.18);
 
-        var arrow = light ? Color.FromRgb(176, 176, 180) : Color.FromRgb(136, 136, 136);
+        var arrow = darkBackground ? Color.FromRgb(176, 176, 180) : Color.FromRgb(136, 136, 136);
 
-        var grip = light ? Color.FromRgb(240, 240, 244) : Color.FromRgb(74, 74, 74);
-        var trackHover = light ? Color.FromArgb(40, 255, 255, 255) : Color.FromArgb(20, 0, 0, 0);
+        var grip = darkBackground ? Color.FromRgb(240, 240, 244) : Color.FromRgb(74, 74, 74);
+        var trackHover = darkBackground ? Color.FromArgb(40, 255, 255, 255) : Color.FromArgb(20, 0, 0, 0);
 
         return (thumb, thumbHover, arrow, grip, trackHover);
     }
