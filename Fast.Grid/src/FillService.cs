@@ -50,21 +50,21 @@ public static partial class FillService
         {
             // The planner already orders steps by row. Sorting again keeps the fill index i
             // matched to the on-screen order.
-            var seedsV = g.OrderBy(t => t.viewRow).ToList();
-            if (seedsV.Count == 0) continue;
+            var fills = g.OrderBy(t => t.viewRow).ToList();
+            if (fills.Count == 0) continue;
             int col = g.Key;
-            int seed0 = model.ViewToModelRow(seedsV[0].srcViewRow);
-            var first = model.GetCellValue(seed0, col);
-            var colorType = model.GetCellValueType(seed0, col);
+            int seedModelRow = model.ViewToModelRow(fills[0].srcViewRow);
+            var first = model.GetCellValue(seedModelRow, col);
+            var colorType = model.GetCellValueType(seedModelRow, col);
             // Example: a seed with 3 fills gives fillCount 4, so numbering runs from number to
             // number + 3.
-            int fillCount = seedsV.Count + 1; // seed plus its fills
+            int fillCount = fills.Count + 1; // seed plus its fills
             if (IsColorViewerCell(colorType, first))
             {
                 var source = ResolveColor(first);
-                for (int i = 0; i < seedsV.Count; i++)
+                for (int i = 0; i < fills.Count; i++)
                 {
-                    int r = model.ViewToModelRow(seedsV[i].viewRow);
+                    int r = model.ViewToModelRow(fills[i].viewRow);
                     if (!seen.Add((r, col))) continue;
                     // Fill index i + 1 picks the next distinct known color.
                     var next = ColorFormatting.CycleDistinctKnown(source, i + 1);
@@ -77,19 +77,19 @@ public static partial class FillService
                 if (!TrySplitLastNumber(text, out var prefix, out var number, out var suffix, out int digitLength))
                 {
                     // No number: copy the seed's text into every fill.
-                    foreach (var (_, viewRow, _) in seedsV)
+                    foreach (var (_, viewRow, _) in fills)
                     {
                         int r = model.ViewToModelRow(viewRow);
-                        if (seen.Add((r, col))) cells.Add((r, col, (object)text));
+                        if (seen.Add((r, col))) cells.Add((r, col, text));
                     }
                     continue;
                 }
                 // Zero pad to the widest value in this run; never truncate the seed's own digits.
                 long last = number + fillCount - 1;
                 int width = Math.Max(digitLength, DigitCount(last));
-                for (int i = 0; i < seedsV.Count; i++)
+                for (int i = 0; i < fills.Count; i++)
                 {
-                    int r = model.ViewToModelRow(seedsV[i].viewRow);
+                    int r = model.ViewToModelRow(fills[i].viewRow);
                     if (!seen.Add((r, col))) continue;
                     long n = number + i + 1;
                     string text2 = prefix + n.ToString("D" + width, CultureInfo.InvariantCulture) + suffix;

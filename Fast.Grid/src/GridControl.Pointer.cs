@@ -71,13 +71,13 @@ public partial class GridControl : System.Windows.Controls.Grid, Fast.Model.IFlu
         // insertion point; a drop past the last view row is an end-append in
         // model space too.
         int insertModelBefore = drop.Value >= Model.RowCount ? Model.RowCount : Model.ViewToModelRow(drop.Value);
-        var finalViews = Model.MoveRows(sources, insertModelBefore);
-        if (finalViews.Count == 0)
+        var movedModelRows = Model.MoveRows(sources, insertModelBefore);
+        if (movedModelRows.Count == 0)
             return;
 
         // Re-seat the selection at the moved rows' view positions so the
         // highlight stays on the rows the user picked up.
-        var selectedViews = finalViews.Select(Model.ModelToViewRow).ToArray();
+        var selectedViews = movedModelRows.Select(Model.ModelToViewRow).ToArray();
         Selection.SetRowSelection(selectedViews);
         if (selectedViews.Length > 0)
             EnsureVisible(new CellRef(selectedViews[0], 0));
@@ -506,8 +506,8 @@ public partial class GridControl : System.Windows.Controls.Grid, Fast.Model.IFlu
         if (selectedCols.Length > 1 && selectedCols.Contains(colR))
             return selectedCols;
 
-        double rowHeaderH = Engine.HeaderHeight * Zoom;
-        if (p.Y < rowHeaderH)
+        double headerH = Engine.HeaderHeight * Zoom;
+        if (p.Y < headerH)
         {
             // In the header band, a merged header cell whose span ends at this boundary resizes
             // its whole span.
@@ -523,8 +523,8 @@ public partial class GridControl : System.Windows.Controls.Grid, Fast.Model.IFlu
 
         // Merges in the body are tested against the first visible view row, converted to a model
         // row for GetMergeAt.
-        int viewRow = Model.RowCount > 0 ? Model.ViewToModelRow(Math.Max(0, Engine.RowAtY(ScrollY))) : 0;
-        var mg = Model.GetMergeAt(viewRow, colR);
+        int topModelRow = Model.RowCount > 0 ? Model.ViewToModelRow(Math.Max(0, Engine.RowAtY(ScrollY))) : 0;
+        var mg = Model.GetMergeAt(topModelRow, colR);
         if (mg is { } m && m.ColSpan > 1 && m.Column + m.ColSpan == boundary)
             return Enumerable.Range(m.Column, m.ColSpan).ToArray();
 
@@ -569,8 +569,8 @@ public partial class GridControl : System.Windows.Controls.Grid, Fast.Model.IFlu
 
         // In the body, the row merge is probed at the first visible cell.
         int dataCol = Model.ColumnCount > 0 ? Math.Max(0, Engine.ColAtX(ScrollX)) : 0;
-        int viewRow = Model.RowCount > 0 ? Model.ViewToModelRow(Math.Max(0, Engine.RowAtY(ScrollY))) : 0;
-        var mg = Model.GetMergeAt(viewRow, dataCol);
+        int topModelRow = Model.RowCount > 0 ? Model.ViewToModelRow(Math.Max(0, Engine.RowAtY(ScrollY))) : 0;
+        var mg = Model.GetMergeAt(topModelRow, dataCol);
         if (mg is { } m && m.RowSpan > 1 &&
             Model.TryGetMergeViewRange(m, out var vr) && vr.Bottom + 1 == boundary)
             return Enumerable.Range(vr.Top, vr.Bottom - vr.Top + 1).ToArray();
@@ -713,9 +713,9 @@ public partial class GridControl : System.Windows.Controls.Grid, Fast.Model.IFlu
                     // The pointer delta is in device pixels; dividing by zoom turns it into
                     // logical width. At zoom 2, a 20 px drag adds 10.
                     double adjustedDx = (p.X - rd.StartPoint.X) / z;
-                    // boundary_ is the grabbed column; its start width drives every column in a
+                    // resizedCol is the grabbed column; its start width drives every column in a
                     // uniform-width resize.
-                    int boundary_ = rd.Boundary - 1;
+                    int resizedCol = rd.Boundary - 1;
 
                     // Single column: simple 1:1, clamp at min 8.
                     if (cols.Length == 1)
@@ -724,9 +724,9 @@ public partial class GridControl : System.Windows.Controls.Grid, Fast.Model.IFlu
                         Model.SetColumnWidth(cols[0], newWidth);
                     }
                     // List-binding shared group or multi-selection: set all to the same width.
-                    else if (IsListBindingSharedGroup(cols, boundary_) || IsMultiSelectedColumns(cols, boundary_))
+                    else if (IsListBindingSharedGroup(cols, resizedCol) || IsMultiSelectedColumns(cols, resizedCol))
                     {
-                        int idx = Array.IndexOf(cols, boundary_);
+                        int idx = Array.IndexOf(cols, resizedCol);
                         if (idx < 0) idx = 0;
                         double originalWidth = rd.ProRataSizes[idx];
                         double newWidth = Math.Max(8, originalWidth + adjustedDx);
@@ -756,13 +756,13 @@ public partial class GridControl : System.Windows.Controls.Grid, Fast.Model.IFlu
                 if (rows != null)
                 {
                     double adjustedDy = (p.Y - rd.StartPoint.Y) / z;
-                    int boundary_ = rd.Boundary - 1;
+                    int resizedRow = rd.Boundary - 1;
 
                     // Fixed rows-per-page mode: the dragged row's new height becomes the
                     // global row height so all rows stay in lockstep.
                     if (Model.Config.RowHeightMode == RowHeightMode.FixedRowsPerPage)
                     {
-                        int idx = Array.IndexOf(rows, boundary_);
+                        int idx = Array.IndexOf(rows, resizedRow);
                         double originalHeight = rd.ProRataSizes is { } sizes && idx >= 0
                             ? sizes[idx]
                             : rd.StartSize / rows.Length;
@@ -775,7 +775,7 @@ public partial class GridControl : System.Windows.Controls.Grid, Fast.Model.IFlu
                     else if (Model.Config.RowHeightMode == RowHeightMode.FixedHeightVariableCount)
                     {
                         var (_, viewportH) = BodyViewportLogical();
-                        int idx = Array.IndexOf(rows, boundary_);
+                        int idx = Array.IndexOf(rows, resizedRow);
                         double originalHeight = rd.ProRataSizes is { } sizes && idx >= 0
                             ? sizes[idx]
                             : rd.StartSize / rows.Length;
@@ -797,9 +797,9 @@ public partial class GridControl : System.Windows.Controls.Grid, Fast.Model.IFlu
                     // VariableHeight mode: store the new heights per model row.
                     else if (Model.Config.RowHeightMode == RowHeightMode.VariableHeight)
                     {
-                        if (IsMultiSelectedRows(rows, boundary_))
+                        if (IsMultiSelectedRows(rows, resizedRow))
                         {
-                            int idx = Array.IndexOf(rows, boundary_);
+                            int idx = Array.IndexOf(rows, resizedRow);
                             if (idx < 0) idx = 0;
                             double originalHeight = rd.ProRataSizes[idx];
                             double newHeight = Math.Max(6, originalHeight + adjustedDy);

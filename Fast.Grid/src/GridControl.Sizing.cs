@@ -240,7 +240,7 @@ public partial class GridControl
 
                     var rotated = TextRenderCache.RotatedBounds(size, mergeStyle?.Rotation ?? 0);
                     // The extra 2 is added on top of the padding on both sides.
-                    double width = rotated.Width + 2 * Palette.CellPaddingX + 2;
+                    double width = rotated.Width + 2 * Palette.CellPaddingX + TextRenderCache.AutoFitComfort;
                     // Distribute width across the spanned columns so a narrow
                     // column doesn't expand far beyond its actual share.
                     double share = 1.0 / merge.ColSpan;
@@ -263,7 +263,7 @@ public partial class GridControl
                 var rotated2 = TextRenderCache.RotatedBounds(size2, style2?.Rotation ?? 0);
                 desired = Math.Max(
                     desired,
-                    rotated2.Width + 2 * Palette.CellPaddingX + 2);
+                    rotated2.Width + 2 * Palette.CellPaddingX + TextRenderCache.AutoFitComfort);
             }
         }
 
@@ -356,7 +356,7 @@ public partial class GridControl
                 if (size.IsEmpty) continue;
 
                 var rotated = TextRenderCache.RotatedBounds(size, mergeStyle?.Rotation ?? 0);
-                double height = rotated.Height + 2 * Palette.CellPaddingY + 2;
+                double height = rotated.Height + 2 * Palette.CellPaddingY + TextRenderCache.AutoFitComfort;
                 desired = Math.Max(desired, height / merge.RowSpan);
                 continue;
             }
@@ -372,7 +372,7 @@ public partial class GridControl
             if (!size2.IsEmpty)
             {
                 var rotated2 = TextRenderCache.RotatedBounds(size2, style?.Rotation ?? 0);
-                desired = Math.Max(desired, rotated2.Height + 2 * Palette.CellPaddingY + 2);
+                desired = Math.Max(desired, rotated2.Height + 2 * Palette.CellPaddingY + TextRenderCache.AutoFitComfort);
             }
         }
 

@@ -606,11 +606,11 @@ public partial class GridControl : System.Windows.Controls.Grid, IFluentGrid<Gri
             _resize = null;
             _pendingResize = null;
             ClearHoverToolTip();
-            bool circumWanted = Keyboard.Modifiers.HasFlag(ModifierKeys.Control);
+            bool fitAll = Keyboard.Modifiers.HasFlag(ModifierKeys.Control);
 
             if (kind == DividerKind.DataColumn)
             {
-                if (circumWanted)
+                if (fitAll)
                     AutoFitColumns(Enumerable.Range(0, Model.ColumnCount));
                 else
                 {
@@ -628,7 +628,7 @@ public partial class GridControl : System.Windows.Controls.Grid, IFluentGrid<Gri
             }
             else if (kind == DividerKind.DataRow)
             {
-                if (circumWanted)
+                if (fitAll)
                     AutoFitRows(Enumerable.Range(0, Model.RowCount));
                 else
                 {
@@ -642,7 +642,7 @@ public partial class GridControl : System.Windows.Controls.Grid, IFluentGrid<Gri
             }
             else if (kind == DividerKind.ColumnHeaderRow)
             {
-                if (circumWanted)
+                if (fitAll)
                 {
                     for (int hdr = 0; hdr < Model.ColumnHeaderRows; hdr++)
                         AutoFitColumnHeaderRow(hdr, negotiateWithSiblings: false);
@@ -653,7 +653,7 @@ public partial class GridControl : System.Windows.Controls.Grid, IFluentGrid<Gri
                 else
                     AutoFitColumnHeaderRow(idx - 1);
             }
-            else if (circumWanted)
+            else if (fitAll)
             {
                 for (int rh = 0; rh < Model.RowHeaderColumns; rh++)
                     AutoFitRowHeaderColumn(rh);

@@ -168,7 +168,7 @@ internal static class GridCursors {
         int xor = rowBytes * size;
         // The AND mask is 1 bit per pixel with rows padded to 4 bytes. At size 32 this is
         // (63/32)*4*32 = 128 bytes.
-        int and = (((size + 31) / Size * 4) * size); // rows padded to DWORDs
+        int and = (((size + 31) / 32 * 4) * size); // rows padded to DWORDs
         // At size 32 the image is 40 + 4096 + 128 = 4264 bytes.
         int imageSize = 40 + xor + and;
         // 22 is the 6-byte ICONDIR plus one 16-byte directory entry.
@@ -192,7 +192,7 @@ internal static class GridCursors {
         w.Write(size * 2); // XOR + AND stacked
         w.Write((ushort)1);
         // 32 bits per pixel.
-        w.Write((ushort)Size);
+        w.Write((ushort)32);
         w.Write(0); // BI_RGB
         w.Write(xor);
         w.Write(0);

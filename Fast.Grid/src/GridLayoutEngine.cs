@@ -487,7 +487,6 @@ public sealed partial class GridLayoutEngine
             // Negative scroll offsets count as 0 so the first row never drops below row 0.
             double firstRowF = Math.Max(0, scrollY) / _uniformRowHeight;
             double visibleHeightF = Math.Max(0, viewHeight);
-            double halfPixelU = UniformRowEpsilon;
             double viewBottomF = Math.Max(0, scrollY) + visibleHeightF;
 
             // The small epsilon makes a quotient like 2.9999999999 land on row 3 instead of row 2.
@@ -495,7 +494,7 @@ public sealed partial class GridLayoutEngine
             // Moving the bottom edge up by an epsilon leaves out a row that begins exactly at the
             // bottom of the view; e.g. bottom 100 at height 20 gives row 4, not 5.
             lastRow = Math.Clamp(
-                (int)Math.Floor((viewBottomF - halfPixelU) / _uniformRowHeight),
+                (int)Math.Floor((viewBottomF - UniformRowEpsilon) / _uniformRowHeight),
                 0,
                 _model.RowCount - 1
             );

@@ -1691,16 +1691,16 @@ public sealed class GridViewport : FrameworkElement
 
         // Cleared on every call, so editability is read fresh for each header paint.
         _editableColumnCache.Clear();
-        for (int vr = 0; vr < model.ColumnHeaderRows; vr++)
+        for (int headerRow = 0; headerRow < model.ColumnHeaderRows; headerRow++)
         {
             for (int c = firstCol; c <= lastCol; c++)
             {
-                int startRow = vr;
+                int startRow = headerRow;
                 int startCol = c;
                 int rowSpan = 1;
                 int colSpan = 1;
 
-                if (model.GetColumnHeaderMergeAt(vr, c) is var (mergeRow, mergeCol, mergeRowSpan, mergeColSpan))
+                if (model.GetColumnHeaderMergeAt(headerRow, c) is var (mergeRow, mergeCol, mergeRowSpan, mergeColSpan))
                 {
                     startRow = mergeRow;
                     startCol = mergeCol;
@@ -1712,7 +1712,7 @@ public sealed class GridViewport : FrameworkElement
                         continue; // paint merged header group just once
                     }
                 }
-                else if (!_drawnHeaderCells.Add((vr, c)))
+                else if (!_drawnHeaderCells.Add((headerRow, c)))
                 {
                     continue;
                 }
@@ -2164,7 +2164,7 @@ public sealed class GridViewport : FrameworkElement
         string text = $"{Math.Round(_grid.Zoom * 100)}%";
         var theme = _grid.Palette;
         var typeface = theme.GetTypeface(bold: true);
-        var formatted = _grid.TextCache.Get(text, typeface, 15, theme.Brush("OverlayForeground"),
+        var formatted = _grid.TextCache.Get(text, typeface, ZoomBadgeMetrics.FontSize, theme.Brush("OverlayForeground"),
             double.PositiveInfinity, false, false);
         var box = ZoomBadgeMetrics.PlaceBottom(ActualWidth, ActualHeight, formatted.Width, formatted.Height);
         var overlayRect = new Rect(box.X, box.Y, box.Width, box.Height);
@@ -2172,7 +2172,7 @@ public sealed class GridViewport : FrameworkElement
         // of 0.01 or less skips the badge entirely.
         dc.PushOpacity(_grid.ZoomOverlayOpacity);
         var overlayBackground = theme.Brush("OverlayBackground");
-        dc.DrawRoundedRectangle(overlayBackground, null, overlayRect, 6, 6);
+        dc.DrawRoundedRectangle(overlayBackground, null, overlayRect, ZoomBadgeMetrics.Radius, ZoomBadgeMetrics.Radius);
         dc.DrawText(formatted, new Point(box.TextX, box.TextY));
         dc.Pop();
     }

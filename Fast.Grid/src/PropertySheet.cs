@@ -79,7 +79,7 @@ public sealed class PropertySheet : UserControl, IFastAttachable<PropertySheet> 
             for (int i = 0; i < _rows.Count; i++) {
                 PropertySheetRow row = _rows[i];
                 if (row.IsCategory) {
-                    _ = g.Cell(i, 0, c => c.Value((object?)row.Caption).ReadOnly(true).Style(s => s.Bold(true)));
+                    _ = g.Cell(i, 0, c => c.Value(row.Caption).ReadOnly(true).Style(s => s.Bold(true)));
                     // The covered cells get empty read-only values so the merged category row
                     // cannot be edited through them.
                     _ = g.Cell(i, 1, c => c.Value(string.Empty!).ReadOnly(true));
@@ -90,7 +90,7 @@ public sealed class PropertySheet : UserControl, IFastAttachable<PropertySheet> 
                     continue;
                 }
 
-                _ = g.Cell(i, 0, c => c.Value((object?)row.Caption).ReadOnly(true));
+                _ = g.Cell(i, 0, c => c.Value(row.Caption).ReadOnly(true));
                 _ = g.Cell(i, 1, c => {
                     _ = c.Bind(DataKey, row.PropertyName)
                         .Style(s => s.Alignment(HAlign.Left));
@@ -99,7 +99,7 @@ public sealed class PropertySheet : UserControl, IFastAttachable<PropertySheet> 
                     if (row.Choices is IReadOnlyList<string> choices)
                         _ = c.SourceList(choices);
                 });
-                _ = g.Cell(i, 2, c => c.Value((object?)(row.Description ?? string.Empty)).ReadOnly(true));
+                _ = g.Cell(i, 2, c => c.Value(row.Description ?? string.Empty).ReadOnly(true));
             }
         });
     }

@@ -134,7 +134,7 @@ public sealed class TextRenderCache
     {
         // For example, textBreadth 30, paddingX 3 and swatch inset 6 give 30 + 6 + 6 + 2 = 44; a
         // negative inset counts as 0.
-        return textBreadth + (2 * paddingX) + Math.Max(0, swatchWidthInset) + 2;
+        return textBreadth + (2 * paddingX) + Math.Max(0, swatchWidthInset) + AutoFitComfort;
     }
 
     /// <summary>

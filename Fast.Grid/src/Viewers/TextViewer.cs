@@ -50,10 +50,10 @@ public sealed class TextViewer : ICellViewer
             return false;
         }
 
-        var baseline = ctx.TextCache.Measure("Ag", ctx.Typeface, ctx.FontSize, wrap: false).Height;
+        var lineHeight = ctx.TextCache.Measure("Ag", ctx.Typeface, ctx.FontSize, wrap: false).Height;
         // Needs room for about 1.6 lines; a single-line-high cell keeps text on one line and
         // truncated.
-        if (availH < (baseline * 1.6))
+        if (availH < (lineHeight * 1.6))
         {
             return false;
         }
