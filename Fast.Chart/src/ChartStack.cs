@@ -21,7 +21,7 @@ public sealed class ChartStack : Grid, IFastAttachable<ChartStack>
     private FastServices? _services;
     private IReadOnlyList<ChartBase> _charts = Array.Empty<ChartBase>();
     private IReadOnlyCollection<ChartBase> _highlighted = Array.Empty<ChartBase>();
-    private (double Min, double Max)? _x;
+    private (double Min, double Max)? _xWindow;
     private int _visiblePanes = 4;
     private int _firstPane;
     private bool _syncing;
@@ -112,7 +112,7 @@ public sealed class ChartStack : Grid, IFastAttachable<ChartStack>
         set { _highlighted = value ?? Array.Empty<ChartBase>(); ApplyFrames(); }
     }
 
-    public (double Min, double Max) XWindow => _x ?? FullX();
+    public (double Min, double Max) XWindow => _xWindow ?? FullX();
 
     /// <summary>Fires if the user scrolls through the chart list.</summary>
     public event Action? FirstPaneChanged;
@@ -150,7 +150,7 @@ public sealed class ChartStack : Grid, IFastAttachable<ChartStack>
     {
         // Intervals narrower than 1e-12 are ignored so zoom cannot collapse X to zero width.
         if (max - min < 1e-12) return;
-        _x = (min, max);
+        _xWindow = (min, max);
         ApplyX();
         XWindowChanged?.Invoke();
     }
@@ -158,7 +158,7 @@ public sealed class ChartStack : Grid, IFastAttachable<ChartStack>
     /// <summary>Show the full available range in every chart.</summary>
     public void ZoomAll()
     {
-        _x = null;
+        _xWindow = null;
         ApplyX(fitY: true);
         XWindowChanged?.Invoke();
     }
@@ -285,14 +285,14 @@ public sealed class ChartStack : Grid, IFastAttachable<ChartStack>
         // the full range and every chart is refitted.
         if (chart.IsZoomed)
         {
-            _x = (chart.ViewXMin, chart.ViewXMax);
+            _xWindow = (chart.ViewXMin, chart.ViewXMax);
             // The source chart already shows the user's X; it is refitted only when X alone
             // changed, so a combined X+Y gesture keeps the Y the user chose.
             ApplyX(chart, AutoFitY, AutoFitY && chart.Viewport.LastChangedAxes == ChartViewAxes.X);
         }
         else
         {
-            _x = null;
+            _xWindow = null;
             ApplyX(fitY: true);
         }
         XWindowChanged?.Invoke();

@@ -279,11 +279,11 @@ public abstract class ChromatogramChart : ChartBase
                 double baseYMax = yMax;
                 // Compact cells get more headroom (8% instead of 5%).
                 double padFactor = IsCompactCell ? 0.08 : 0.05;
-                double bottomPad = (baseYMax - baseYMin) * padFactor;
+                double headroom = (baseYMax - baseYMin) * padFactor;
                 // A flat signal gives a zero span, so pad by 5% of |yMax| with a floor of 0.5.
                 // Example: a constant 0 signal gives yMax 0.5.
-                if (bottomPad <= 0) bottomPad = Math.Max(Math.Abs(baseYMax) * 0.05, 0.5);
-                yMax = baseYMax + bottomPad;
+                if (headroom <= 0) headroom = Math.Max(Math.Abs(baseYMax) * 0.05, 0.5);
+                yMax = baseYMax + headroom;
                 // Include peak text before converting vertical headroom into
                 // the bottom-anchored Y span, so tall labels cannot fall outside the plot.
                 if (ShowPeakLabels)
@@ -504,7 +504,7 @@ public abstract class ChromatogramChart : ChartBase
 
         double clickX = PxToX(p.X);
         int best = -1;
-        double bestApexY = -1;
+        double bestHeight = -1;
 
         for (int i = 0; i < _peaks.Count; i++)
         {
@@ -519,8 +519,8 @@ public abstract class ChromatogramChart : ChartBase
             if (s is null) continue;
             // Compares height above the baseline at the click X, not absolute apex Y, so a tall
             // peak on a low baseline beats a short peak on a high one.
-            double apexY = FindApex(s, peak).y - peak.BaselineAt(clickX);
-            if (apexY > bestApexY) { bestApexY = apexY; best = i; }
+            double height = FindApex(s, peak).y - peak.BaselineAt(clickX);
+            if (height > bestHeight) { bestHeight = height; best = i; }
         }
         return best;
     }
@@ -945,7 +945,7 @@ public abstract class ChromatogramChart : ChartBase
         PeakIntegration? best = null;
         // When a tall peak and a short peak slightly overlap, pick the taller one
         // above its baseline at the cursor.
-        double bestApexY = -1;
+        double bestHeight = -1;
         foreach (var pk in _peaks)
         {
             if (pk.IsOriginalAutoOverlay) continue;
@@ -960,8 +960,8 @@ public abstract class ChromatogramChart : ChartBase
             // Hit only between trace and baseline at the cursor X, with a 4 px allowance so thin
             // peaks remain hoverable.
             if (p.Y < yLo - yFudge || p.Y > yHi + yFudge) continue;
-            double apexY = FindApex(s, pk).y - pk.BaselineAt(x);
-            if (apexY > bestApexY) { bestApexY = apexY; best = pk; }
+            double height = FindApex(s, pk).y - pk.BaselineAt(x);
+            if (height > bestHeight) { bestHeight = height; best = pk; }
         }
         return best;
     }
@@ -1078,8 +1078,8 @@ public abstract class ChromatogramChart : ChartBase
             _ => Theme.AlternatePeakFill
         };
         bool overlay = s.Role == SignalRole.Overlay;
-        if (peak.FillColor is { } customFill2)
-            baseColor = Theme.AdaptPeakFill(customFill2, overlay);
+        if (peak.FillColor is { } customFill)
+            baseColor = Theme.AdaptPeakFill(customFill, overlay);
         else
             baseColor = Theme.AdaptPeakFill(baseColor, overlay);
         if (highlight)
@@ -1174,7 +1174,7 @@ public abstract class ChromatogramChart : ChartBase
     /// non-overlay peaks, tick markers at both ends. Nothing is drawn for the peak whose
     /// endpoints are being edited; the edit overlay draws it instead.
     /// </summary>
-    void DrawIntegrationLines(SKCanvas canvas, PeakIntegration peak, bool hideEndpointMarkers = false)
+    void DrawIntegrationLines(SKCanvas canvas, PeakIntegration peak, bool beingEdited = false)
     {
         static void DrawTick(SKCanvas c, SKPaint p, float x, float y)
         {
@@ -1191,9 +1191,9 @@ public abstract class ChromatogramChart : ChartBase
         float ay = YToPx(peak.BegBaseline), by = YToPx(peak.EndBaseline);
         // Peaks that lie completely outside the plot horizontally are skipped.
         if (bx < PlotRect.Left || ax > PlotRect.Right) return;
-        // When set, the whole integration is hidden, not just the ticks, so the edit overlay alone
+        // When set, the whole integration is hidden, so the edit overlay alone
         // shows the active peak.
-        if (hideEndpointMarkers)
+        if (beingEdited)
             return;
 
         var color = IntegrationColor(peak);
@@ -1461,7 +1461,7 @@ public abstract class ChromatogramChart : ChartBase
         float fs = ResolvePeakLabelFontSize();
         using var font = new SKFont(SKTypeface.Default, fs);
 
-        var @out = new List<PlacedPeakLabel>();
+        var labels = new List<PlacedPeakLabel>();
         var placed = new List<SKRect>();
 
         // The label size is measured after rotation, so every fit and overlap test uses the
@@ -1577,18 +1577,18 @@ public abstract class ChromatogramChart : ChartBase
                 for (int v = 0; v < variants.Length; v++)
                 {
                     var (dx, dy) = variants[v];
-                    var eps = RectFromCenter(
+                    var candidate = RectFromCenter(
                         px + dx - lowestCharSideCenter.X,
                         py + dy - lowestCharSideCenter.Y,
                         w, h);
                     // Variant rects are not clamped, so a variant that runs off the plot is
                     // rejected.
-                    if (!RectFitsPlot(eps, w, h)) continue;
-                    if (Intersects(placed, eps)) continue;
-                    if (OverlapsPeakApexMarker(eps, apexRects, peaks, peak)) continue;
+                    if (!RectFitsPlot(candidate, w, h)) continue;
+                    if (Intersects(placed, candidate)) continue;
+                    if (OverlapsPeakApexMarker(candidate, apexRects, peaks, peak)) continue;
                     if (!hasPeakSelectionMarker && !overlayChannel && !cramped &&
-                        SignalCrossesRect(s, eps)) continue;
-                    chosen = eps;
+                        SignalCrossesRect(s, candidate)) continue;
+                    chosen = candidate;
                     needsLeader = true;
                     break;
                 }
@@ -1620,7 +1620,7 @@ public abstract class ChromatogramChart : ChartBase
 
             // Reserve the rect so labels placed later avoid it.
             placed.Add(chosenRect);
-            @out.Add(new PlacedPeakLabel
+            labels.Add(new PlacedPeakLabel
             {
                 Peak = peak, Rect = chosenRect, Lines = lines,
                 ApexPx = px, ApexPy = py,
@@ -1629,7 +1629,7 @@ public abstract class ChromatogramChart : ChartBase
                 AttachPx = midX, AttachPy = midY
             });
         }
-        return @out;
+        return labels;
     }
 
     /// <summary>
@@ -1737,17 +1737,17 @@ public abstract class ChromatogramChart : ChartBase
             if (!selectedPeak && apexOffscreen) continue;
             // The anchor is clamped to the view, so a selected peak with an off-screen apex is
             // labelled at the view edge.
-            double px = Math.Clamp(ax, ViewXMin, ViewXMax);
-            float pxPx = XToPx(px);
+            double anchorX = Math.Clamp(ax, ViewXMin, ViewXMax);
+            float px = XToPx(anchorX);
             // Overlay labels attach at the baseline. An off-screen selected apex attaches to the
             // trace at the clamped edge X.
-            float pyPx = s.Role == SignalRole.Overlay
-                ? YToPx(p.BaselineAt(px))
+            float py = s.Role == SignalRole.Overlay
+                ? YToPx(p.BaselineAt(anchorX))
                 : (selectedPeak && apexOffscreen)
-                    ? YToPx(InterpolateY(s, px))
+                    ? YToPx(InterpolateY(s, anchorX))
                     : YToPx(ay);
             double area = PeakMetrics.Area(s.X, s.Y, p.BegX, p.EndX, p.BegBaseline, p.EndBaseline);
-            peaks.Add(new PeakLabelCandidate(p, s, ax, ay, pxPx, pyPx, area));
+            peaks.Add(new PeakLabelCandidate(p, s, ax, ay, px, py, area));
         }
         return peaks;
     }
@@ -1777,16 +1777,16 @@ public abstract class ChromatogramChart : ChartBase
             Take(c);
 
         double? center = CorrectedExpectedRt is { } rt && double.IsFinite(rt) ? rt : (double?)null;
-        // Stores half the window, so the test below is center ± half.
-        double? window = RtRecognitionWindow is { } w && w > 0 && double.IsFinite(w) ? w * 0.5 : (double?)null;
+        // Stores half the halfWindow, so the test below is center ± half.
+        double? halfWindow = RtRecognitionWindow is { } w && w > 0 && double.IsFinite(w) ? w * 0.5 : (double?)null;
 
-        if (center is { } c0 && window is { } w2)
+        if (center is { } c0 && halfWindow is { } half)
         {
             PeakLabelCandidate? central = null;
             foreach (var c in peaks)
             {
                 if (seen.Contains(c.Peak)) continue;
-                if (c.ApexX < c0 - w2 || c.ApexX > c0 + w2) continue;
+                if (c.ApexX < c0 - half || c.ApexX > c0 + half) continue;
                 if (central is null ||
                     c.ApexY > central.Value.ApexY ||
                     (c.ApexY == central.Value.ApexY && c.Area > central.Value.Area))
@@ -2041,7 +2041,7 @@ public abstract class ChromatogramChart : ChartBase
                 _newEndX = x; _newEndY = y;
                 // A Ctrl gesture that moved more than 1 % of the visible X span is a drag,
                 // not a split click: drop the split preview.
-                if (_ctrlGesture && ControlStartsBaseline && Math.Abs(x - _newBegX) > (ViewXMax - ViewXMin) * 0.01)
+                if (_ctrlGesture && ControlStartsBaseline && Math.Abs(x - _newBegX) > (ViewXMax - ViewXMin) * IntegrationGestures.DragFraction)
                 {
                     _ctrlSplitPreviewX = null;
                 }

@@ -144,14 +144,14 @@ internal static partial class PointLabelLayout
                 cx /= members.Count;
                 cy /= members.Count;
 
-                var diameter = 0f;
+                var radius = 0f;
                 for (var m = 0; m < members.Count; m++)
                 {
                     var i = members[m];
                     var dx = _points[i].X - cx;
                     var dy = _points[i].Y - cy;
                     var d = MathF.Sqrt(dx * dx + dy * dy);
-                    if (d > diameter) diameter = d;
+                    if (d > radius) radius = d;
                     // A point sitting on the centroid has no meaningful direction, so it gets
                     // angle 0. This keeps the sort deterministic.
                     _geoAngle[i] = d < 0.5f ? 0 : MathF.Atan2(dy, dx);
@@ -166,10 +166,10 @@ internal static partial class PointLabelLayout
                         return c != 0 ? c : a.CompareTo(b);
                     });
 
-                // Fan example: three points 5 px from their centroid give diameter 5, and 10 <= 26
+                // Fan example: three points 5 px from their centroid give radius 5, and 10 <= 26
                 // qualifies. Each label then gets an evenly spaced direction of 120°, starting
                 // straight up.
-                var localFan = members.Count >= 2 && diameter * 2f <= TightDiameter;
+                var localFan = members.Count >= 2 && radius * 2f <= TightDiameter;
                 if (localFan)
                 {
                     var step = MathF.Tau / members.Count;
@@ -442,12 +442,12 @@ internal static partial class PointLabelLayout
             else
             {
                 // Each point takes the other's label offset.
-                var offA = _slots[i].Box.MidX - a.X;
-                var offB = _slots[i].Box.MidY - a.Y;
-                var offC = _slots[j].Box.MidX - b.X;
-                var offD = _slots[j].Box.MidY - b.Y;
-                boxA = Centered(a.X + offC, a.Y + offD, a.Width, a.Height);
-                boxB = Centered(b.X + offA, b.Y + offB, b.Width, b.Height);
+                var offAX = _slots[i].Box.MidX - a.X;
+                var offAY = _slots[i].Box.MidY - a.Y;
+                var offBX = _slots[j].Box.MidX - b.X;
+                var offBY = _slots[j].Box.MidY - b.Y;
+                boxA = Centered(a.X + offBX, a.Y + offBY, a.Width, a.Height);
+                boxB = Centered(b.X + offAX, b.Y + offAY, b.Width, b.Height);
             }
 
             // Each box ignores its partner's old slot, because both slots are about to be

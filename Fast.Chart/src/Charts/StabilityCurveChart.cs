@@ -100,7 +100,6 @@ public sealed class StabilityCurveChart : ChartBase
         using var font = new SKFont(SKTypeface.Default, FontSize - 2);
         using var line = new SKPaint { IsAntialias = false, Style = SKPaintStyle.Stroke, StrokeWidth = 1 };
         using var text = new SKPaint { IsAntialias = true };
-        using var dash = SKPathEffect.CreateDash(new float[] { 5, 4 }, 0);
         void Band(double y, SKColor color, string label, bool dashed)
         {
             var py = YToPx(y);
@@ -111,7 +110,7 @@ public sealed class StabilityCurveChart : ChartBase
                 return;
             }
             line.Color = color;
-            line.PathEffect = dashed ? dash : null;
+            line.PathEffect = dashed ? PaintCache.Dash : null;
             canvas.DrawLine(PlotRect.Left, py, PlotRect.Right, py, line);
             text.Color = color;
             canvas.DrawText(label, PlotRect.Right - 4, py - 3, SKTextAlign.Right, font, text);

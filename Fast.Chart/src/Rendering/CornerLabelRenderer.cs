@@ -18,17 +18,17 @@ internal static class CornerLabelRenderer
     {
         paint.Color = ctx.Theme.MutedForeground;
         // The first baseline is one line spacing below the plot top.
-        float yy = ctx.PlotRect.Top + font.Spacing;
+        float baseline = ctx.PlotRect.Top + font.Spacing;
         if (belowYExponent)
         {
             // Shifting by 0.85 of a line clears the Y exponent; Measure applies the same offset
             // and must stay in step.
-            yy += font.Spacing * 0.85f;
+            baseline += font.Spacing * 0.85f;
         }
         foreach (string line in label.Split('\n'))
         {
-            canvas.DrawText(line, ctx.PlotRect.Left + 6, yy, SKTextAlign.Left, font, paint);
-            yy += font.Spacing;
+            canvas.DrawText(line, ctx.PlotRect.Left + 6, baseline, SKTextAlign.Left, font, paint);
+            baseline += font.Spacing;
         }
     }
 

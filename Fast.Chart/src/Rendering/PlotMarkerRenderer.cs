@@ -29,9 +29,9 @@ internal static class PlotMarkerRenderer
             path.LineTo(c.X, c.Y + r);
             path.LineTo(c.X - r, c.Y);
             path.Close();
-            using SKPath pathn = path.Detach();
+            using SKPath shape = path.Detach();
             using var fill = new SKPaint { IsAntialias = true, Style = SKPaintStyle.Fill, Color = m.Color };
-            canvas.DrawPath(pathn, fill);
+            canvas.DrawPath(shape, fill);
         }
     }
 }
