@@ -8,7 +8,7 @@ namespace Fast.Grid;
 /// lambda expressions instead of string keys/paths.</summary>
 public static class GridFluent
 {
-    /// <summary>POCO list → grid.Model["Items"] + matching dimensions (call before .Col/.Bind).</summary>
+    /// <summary>POCO list → grid.Model[dataKey] + matching dimensions (call before .Col/.Bind).</summary>
     public static BoundGrid<TItem> From<TItem>(this GridControl grid, IList<TItem> rows, string dataKey = "Items")
     {
         // A single batch covers the data swap and the row resize, so listeners never see a row
@@ -21,20 +21,20 @@ public static class GridFluent
             grid.Model.SetDimensions(rows?.Count ?? 0, grid.Model.ColumnCount);
         }
         finally { grid.Model.EndUpdate(); }
-        return new BoundGrid<TItem>(grid);
+        return new BoundGrid<TItem>(grid, dataKey);
     }
 
-    /// <summary>Appends a column bound to the item property, as the grid's <c>Col</c>; the item type comes from <see cref="From{TItem}"/>.</summary>
+    /// <summary>Appends a column bound to the item property, as the grid's <c>Col</c>; the item type and data key come from <see cref="From{TItem}"/>.</summary>
     public static BoundGrid<TItem> Col<TItem, TProp>(this BoundGrid<TItem> rows, Expression<Func<TItem, TProp>> propertySelector,
         Action<ColumnBuilder>? configure = null)
     {
-        rows.Grid.Col(propertySelector, configure);
+        rows.Grid.Col(propertySelector, configure, rows.DataKey);
         return rows;
     }
 
     /// <summary>Append one column bound to p => p.Prop, complete with Key + Caption + type + width.</summary>
     public static GridControl Col<TItem, TProp>(this GridControl grid, Expression<Func<TItem, TProp>> propertySelector,
-        Action<ColumnBuilder>? configure = null)
+        Action<ColumnBuilder>? configure = null, string dataKey = "Items")
     {
         string propName = GetMemberName(propertySelector);
         // The new column goes at the current end, so chained Col calls add columns left to right.
@@ -44,7 +44,7 @@ public static class GridFluent
             g.Column(idx, c =>
             {
                 c.Key(propName).Caption(Caption.Complete(title: title))
-                 .Bind("Items", propName)
+                 .Bind(dataKey, propName)
                  .Type(typeof(TProp))
                  .Width(EstimateWidth(typeof(TProp)));
                 // Mark non-writable properties as ReadOnly so the user cannot edit them directly.
@@ -154,4 +154,4 @@ public static class GridFluent
 }
 
 /// <summary>A grid bound to a list of <typeparamref name="TItem"/> by <see cref="GridFluent.From{TItem}"/>, so <c>Col</c> knows the item type.</summary>
-public readonly record struct BoundGrid<TItem>(GridControl Grid);
+public readonly record struct BoundGrid<TItem>(GridControl Grid, string DataKey = "Items");

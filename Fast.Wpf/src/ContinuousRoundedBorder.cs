@@ -385,15 +385,15 @@ public sealed class ContinuousRoundedBorder : Decorator
             double bottomArc = Math.Max(0, bottomR - inset);
             // Round caps and joins matter where the open gapped path ends. Without them the ribbon
             // ends would be cut off square at the gap.
-            var sharedPen = new Pen(BorderBrush, t)
+            // The pen only shapes the widening and the ribbon is filled with BorderBrush, so the pen
+            // carries a frozen brush and freezing it leaves BorderBrush unfrozen.
+            var sharedPen = new Pen(Brushes.Black, t)
             {
                 StartLineCap = PenLineCap.Round,
                 EndLineCap = PenLineCap.Round,
                 LineJoin = PenLineJoin.Round,
                 MiterLimit = 2.0
             };
-            // The pen is frozen before widening so the geometry does not track later changes to a
-            // shared brush.
             sharedPen.Freeze();
 
             if (TryGetGap(l, tp, r, b, out TabStripPlacement edge, out double gapA, out double gapB))
