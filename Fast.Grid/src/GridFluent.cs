@@ -154,4 +154,4 @@ public static class GridFluent
 }
 
 /// <summary>A grid bound to a list of <typeparamref name="TItem"/> by <see cref="GridFluent.From{TItem}"/>, so <c>Col</c> knows the item type.</summary>
-public readonly record struct BoundGrid<TItem>(GridControl Grid, string DataKey = "Items");
+public readonly record struct BoundGrid<TItem>(GridControl Grid, string DataKey);
